@@ -5,9 +5,9 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
 
 namespace YukSeferPro {
     // Ekranlarda paylaşılan YS'e özel arayüz parçaları: pano, kayıt özetleri, kâr-zarar ve tahsilat.
@@ -20,6 +20,7 @@ namespace YukSeferPro {
         public static TextBlock Kucuk(string metin, string firca = null) { var t = Ui.Yazi(metin, firca == null, 11.5, false, true); if (firca != null) t.SetResourceReference(TextBlock.ForegroundProperty, firca); return t; }
         public static Border DurumRozeti(IReadOnlyDictionary<string, string> adlar, IReadOnlyDictionary<string, string> renkler, string anahtar) =>
             Ui.Rozet(adlar.TryGetValue(anahtar, out string a) ? a : anahtar, renkler.TryGetValue(anahtar, out string r) ? r : "gri");
+        public static object Surec(string durum) => durum == null ? "—" : DurumRozeti(Ys.SeferDurum, Ys.SeferRenk, durum);
 
         // 🔑 yönetici+operasyon — CARİ DETAY: Alacağımız/Borcumuz, vadesi geçen (açık faturalardan), risk limiti.
         public static object CariOzeti(Kayit k, Uygulama app) {
@@ -156,7 +157,7 @@ namespace YukSeferPro {
             if (f.Metin("durum") == "kesildi" && f.Ondalik("kalan") > 0 && app.Kimlik.Izin("kasa_hareket", "yaz")) {
                 long cari = f.Tam("cari_id"); long faturaId = f.Id; decimal kalan = f.Ondalik("kalan");
                 yigin.Children.Add(Ui.Yatay(8, Ui.Buton("Tahsilat gir", "basari", "para",
-                    () => { if (Gezgin.YeniKayit("kasa_hareket", new { tur = "tahsilat", cari_id = cari, fatura_id = faturaId, tutar = kalan }).HasValue) KayitIslemleri.Duyur("fatura", faturaId); })));
+                    () => { if (Gezgin.YeniKayit("kasa_hareket", new { hareket_tipi = "tahsilat", cari_id = cari, fatura_id = faturaId, tutar = kalan }).HasValue) KayitIslemleri.Duyur("fatura", faturaId); })));
             }
             return Ui.Bolum("Tahsilat durumu", yigin);
         }

@@ -1,9 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
-using static ALMERO.Arayuz.Ui;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
+using static CY.Arayuz.Ui;
 
 namespace YukSeferPro;
 
@@ -124,7 +124,7 @@ public static class PlanlamaSayfasi
                HafifYazi(a.Yas > 0 ? Tr.SayiBicim(a.Yas) + " yaş" : "—"),
                HafifYazi(a.DurumAdi),
                YsArayuz.Surec(a.Son?.Metin("durum")),
-               ALMERO.Arayuz.Ui.Puan(a.Puan, a.Puan >= 70 ? "yesil" : (a.Puan >= 40 ? "sari" : "kirmizi"), ipucu: string.Join(" ", a.Nedenler)),
+               CY.Arayuz.Ui.Puan(a.Puan, a.Puan >= 70 ? "yesil" : (a.Puan >= 40 ? "sari" : "kirmizi"), ipucu: string.Join(" ", a.Nedenler)),
                (object?)(yetkili ? Buton("Seç", "hayalet", "hedef", () => seferOlustur(secili.Id, a.AracId)) : null)
           }).ToList();
           var km = Ys.MesafeKm(secili["yukleme_il"], secili["bosaltma_il"]);
@@ -159,7 +159,7 @@ public static class PlanlamaSayfasi
           {
                var bagli = app.Db.Satirlar("SELECT * FROM `yuk` WHERE `sefer_id` = ? AND `durum` <> 'iptal'", s.Id);
                var uygun = Ys.SeferUygunluk(app, s, bagli.Append(secili).ToList());
-               var kalan = (Ys.Tasiyan(app, s).arac?.Ondalik("istiab_kg") ?? 0m) - bagli.Sum(y => y.Ondalik("agirlik_kg"));
+               var kalan = (Ys.Tasiyan(app, s).tasiyan?.Ondalik("istiab_kg") ?? 0m) - bagli.Sum(y => y.Ondalik("agirlik_kg"));
                var sapma = Ys.MesafeKm(s["cikis_il"], secili["yukleme_il"]) + Ys.MesafeKm(s["varis_il"], secili["bosaltma_il"]);
                if (sapma > esik) continue;
                var (sid, yid) = (s.Id, secili.Id);

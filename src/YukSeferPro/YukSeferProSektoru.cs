@@ -189,7 +189,7 @@ public sealed class YukSeferProSektoru : ArayuzSektoru
             "planlanan_baslangic ASC", 1).FirstOrDefault();
         if (seferSecimi != null)
             yield return new("sayfa-planlama-parsiyel", "s:planlama",
-                new { mod = "sefer", sefer = seferSecimi.Id });
+                new { v = "sefer", id = seferSecimi.Id });
 
         // Şoför ekranı: yoldaki ve planlı seferin şoförü
         var aktifSefer = app.Db.DegerTam(

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
 
 namespace YukSeferPro;
 
@@ -126,7 +126,7 @@ public static class TopluFaturaSayfasi
             Gezgin.Liste("fatura", new { durum = "taslak" });
         });
         olustur.IsEnabled = yetkili;
-        var islem = Ui.Form(new[] { (tarih, AlanGenisligi.Ceyrek), (mod, AlanGenisligi.Ceyrek) });
+        var islem = Ui.Form((tarih, AlanGenisligi.Ceyrek), (mod, AlanGenisligi.Ceyrek));
         sayfa.Children.Add(Ui.Kart(Ui.Dikey(14, Ui.GenisTablo(tablo), islem), "Teslim edilmiş, faturalanmamış yükler", olustur));
         sayfa.Children.Add(Ui.Ipucu("KDV kalem bazında, tevkifat fatura kaydında hesaplanır: müşteri kartında \"KDV tevkifatı uygulanır\" işaretli ve KDV dahil tutar alt sınırı aşıyorsa " + app.SektorAyarTam("tevkifat_pay", 2).ToString(Inv) + "/10 tevkifat uygulanır. Vade = fatura tarihi + müşterinin vade günü. e-Fatura gönderimi entegratör portalından yapılır; dönen fatura no ve ETTN fatura kaydına yazılır."));
         return new SayfaIcerigi(sayfa) { Aksiyonlar = { aktarimBtn } };
