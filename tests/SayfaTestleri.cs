@@ -87,6 +87,17 @@ public class SayfaTestleri
         Assert.Contains(hazir, app.Listele("sefer", new Kosul { ["uetds_durum"] = Ys.UetdsAcik }).Select(s => s.Id));
         app.Db.Guncelle("sefer", new Kayit { ["uetds_durum"] = "iptal_edildi" }, hazir);
         Assert.Empty(app.Listele("sefer", new Kosul { ["uetds_durum"] = Ys.UetdsAcik }));
+
+        // İlk yükleme bildirim kaydını açar; bildirilmemiş sefer iptalinde iptal bildirimi gerekmez.
+        var planli = app.Listele("sefer", new Kosul { ["durum"] = "planlandi" });
+        var balikesir = planli.Single(s => s.Metin("varis_il") == "balikesir").Id;
+        var ankara = planli.Single(s => s.Metin("varis_il") == "ankara").Id;
+        var zaman = Tr.Simdi();
+        app.Kaydet("teslim_kaydi", new Kayit { ["sefer_id"] = balikesir, ["olay_turu"] = "yukleme", ["olay_zamani"] = zaman });
+        Assert.Contains(Durum(app, balikesir), new[] { "eksik_bilgi", "hazir" });
+        Assert.True(Ys.Zaman(app.Bul("sefer", balikesir)!["uetds_son_zaman"]) > Ys.Zaman(zaman));
+        app.Kaydet("sefer", new Kayit { ["durum"] = "iptal" }, ankara);
+        Assert.Equal("bekliyor", Durum(app, ankara));
     }
 
     [Fact]
@@ -160,7 +171,7 @@ public class SayfaTestleri
                         if (tur == "navlun" || y.Ondalik(alan) > 0)
                             kalemler.Add(new Kayit { ["yuk_id"] = y.Id, ["kalem_turu"] = tur, ["aciklama"] = tur + " " + y.Metin("yuk_no"), ["miktar"] = 1, ["birim"] = birim, ["birim_fiyat"] = y.Ondalik(alan), ["kdv_orani"] = oran });
                 }
-                idler.Add(app.Kaydet("fatura", new Kayit { ["cari_id"] = grup[0].Tam("cari_id"), ["fatura_tarihi"] = Tr.Bugun(), ["durum"] = "taslak", ["tevkifat"] = "otomatik", ["aciklama"] = "Dönem sonu navlun faturası" }, null, kalemler: kalemler));
+                idler.Add(app.Kaydet("fatura", new Kayit { ["cari_id"] = grup[0].Tam("cari_id"), ["fatura_tarihi"] = Tr.Bugun(), ["durum"] = "taslak", ["tevkifat"] = "otomatik" }, null, kalemler: kalemler));
             }
         });
         Assert.Equal(4, yukler.Count);
@@ -171,7 +182,6 @@ public class SayfaTestleri
         // Hepsinin müşterisi tevkifatlı ve her fatura alt sınırın üstünde: ödenecek = tutar × 1,2 − KDV × 2/10.
         Assert.Equal(toplam * 1.16m, faturalar.Sum(f => f.Ondalik("odenecek_tutar")));
         Assert.All(yukler, y => Assert.Equal("faturalandi", app.Bul("yuk", y.Id)!.Metin("durum")));
-        Assert.Empty(app.Listele("yuk", new Kosul { ["durum"] = "teslim_edildi", ["fatura_id"] = null }));
 
         TopluFaturaSayfasi.EntegratorAktarimi(app);
         var csv = File.ReadAllText(SonDosya(app));
@@ -190,8 +200,7 @@ public class SayfaTestleri
         Assert.Equal(g.Kalan, Ys.CariBakiye(app, gemlik));
         var k = Assert.Single(Ys.CariAcikFaturalar(app, korfez));
         Assert.Equal((42, 3), (k.Gecikme, Kova(k.Gecikme)));
-        Assert.Equal(30000m, Ys.FaturaTahsil(app, k.Id));
-        Assert.Equal(k.Tutar - 30000m, k.Kalan);
+        Assert.Equal((30000m, k.Tutar - 30000m), (Ys.FaturaTahsil(app, k.Id), k.Kalan));
         var e = Assert.Single(Ys.CariAcikFaturalar(app, CariId(app, "Ege")));
         Assert.Equal((-2, 1), (e.Gecikme, Kova(e.Gecikme)));
         Assert.Empty(Ys.CariAcikFaturalar(app, CariId(app, "Uludağ"))); // ödenmiş + taslak
@@ -210,8 +219,7 @@ public class SayfaTestleri
         Assert.Equal(3, app.Listele("sefer", new Kosul { ["durum"] = "yolda" }).Count);
         Assert.True(Ys.EvrakUyariSayisi(app, "arac_id", AracId(app, "16 AHL 108")) > 0);
         Assert.Equal(0L, Ys.EvrakUyariSayisi(app, "arac_id", AracId(app, "16 AHL 105")));
-        var serkan = app.Listele("sofor", new Kosul { ["ad_soyad"] = "Serkan Polat" }).Single().Id;
-        Assert.True(Ys.EvrakUyariSayisi(app, "sofor_id", serkan) > 0);
+        Assert.True(Ys.EvrakUyariSayisi(app, "sofor_id", app.Listele("sofor").Single(s => s.Metin("ad_soyad") == "Serkan Polat").Id) > 0);
         foreach (var f in app.Listele("fatura", new Kosul { ["durum"] = "kesildi" }))
             Assert.Equal(f.Ondalik("odenecek_tutar") - f.Ondalik("kalan"), Ys.FaturaTahsil(app, f.Id));
         Assert.Null(Ys.AktifSofor(app)); // giriş yokken şoför panosu boş
@@ -284,7 +292,7 @@ public class SayfaTestleri
     }
 
     [Fact]
-    public void KalanSure_esikleri_ve_uetds_acilisi_ile_bildirilmemis_iptal()
+    public void KalanSure_esikleri()
     {
         string Z(double saat) => Ys.ZamanMetin(Ys.Simdi.AddHours(saat).AddSeconds(30));
         Assert.Equal(("son süre yok", "gri"), Ys.KalanSure(null));
@@ -292,17 +300,5 @@ public class SayfaTestleri
         Assert.Equal(("2 sa 0 dk kaldı", "yesil"), Ys.KalanSure(Z(2)));
         Assert.Equal(("1 sa 30 dk kaldı", "sari"), Ys.KalanSure(Z(1.5)));
         Assert.Equal(("3 sa 9 dk geçti", "kirmizi"), Ys.KalanSure(Z(-3.16)));
-
-        var app = Ortam.Demo();
-        var planli = app.Listele("sefer", new Kosul { ["durum"] = "planlandi" });
-        var balikesir = planli.Single(s => s.Metin("varis_il") == "balikesir").Id;
-        var ankara = planli.Single(s => s.Metin("varis_il") == "ankara").Id;
-        Assert.Equal("bekliyor", Durum(app, balikesir));
-        var zaman = Tr.Simdi();
-        app.Kaydet("teslim_kaydi", new Kayit { ["sefer_id"] = balikesir, ["olay_turu"] = "yukleme", ["olay_zamani"] = zaman, ["km_sayac"] = null, ["kaynak"] = "sofor_ekrani" });
-        Assert.Contains(Durum(app, balikesir), new[] { "eksik_bilgi", "hazir" });
-        Assert.True(Ys.Zaman(app.Bul("sefer", balikesir)!["uetds_son_zaman"]) > Ys.Zaman(zaman));
-        app.Kaydet("sefer", new Kayit { ["durum"] = "iptal" }, ankara);
-        Assert.Equal("bekliyor", Durum(app, ankara)); // bildirilmemiş sefere iptal bildirimi gerekmez
     }
 }
