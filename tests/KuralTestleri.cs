@@ -220,8 +220,6 @@ public class KuralTestleri
         Assert.Equal((1000m, 0L, 0m, 6000m), (f.Ondalik("kdv_tutari"), f.Tam("tevkifat_pay"), f.Ondalik("tevkif_edilen_kdv"), f.Ondalik("odenecek_tutar")));
         Assert.Equal(24000m, k.Bul("fatura", k.Fatura(k.Yuk(durum: "teslim_edildi"), 20000, tevkifat: "yok")).Ondalik("odenecek_tutar"));
         Assert.Contains("teslim edilmemiş", k.Hata(() => k.Fatura(k.Yuk(), 1000)));
-        long baska = k.App.Kaydet("cari", new Kayit { ["unvan"] = "Başka Ltd.", ["tur"] = "musteri", ["aktif"] = 1 });
-        Assert.Contains("başka bir cariye", k.Hata(() => k.Fatura(k.Yuk(durum: "teslim_edildi", cari: baska), 1000)));
 
         long y = k.Yuk(durum: "teslim_edildi"), fid = k.Fatura(y, 20000, "kesildi");
         Assert.Equal((23200m, 23200m), (k.Bul("fatura", fid).Ondalik("odenecek_tutar"), k.Bul("fatura", fid).Ondalik("kalan")));
@@ -253,6 +251,5 @@ public class KuralTestleri
         k.Masraf(s, "yemek_konaklama", 600, 10, odeme: "sofor_nakit");
         k.Masraf(s, "park", 100, 20, "reddedildi", odeme: "sofor_nakit");
         Assert.Equal((1900m, 500m), (Ys.SoforAvans(k.App, k.Sofor), k.Bul("kasa_hareket", iade).Ondalik("giris")));
-        Assert.Contains("şoför", k.Hata(() => k.App.Kaydet("kasa_hareket", new Kayit { ["hareket_tipi"] = "sofor_avans", ["tutar"] = 100 })));
     }
 }

@@ -56,17 +56,12 @@ public static partial class Ys
 
     public static void AracOnce(Kayit a, Kayit? eski, Uygulama app)
     {
-        if (a.Bos("plaka") || a.Bos("arac_tipi")) throw new Hata("Plaka ve araç tipini girin.");
-        if (VarMi(app, "SELECT COUNT(*) FROM `arac` WHERE `plaka` = ? AND `id` <> ?", a.Metin("plaka"), a.Id)) throw Red(a, "plaka", "plaka zaten kayıtlı.");
         bool dorse = a.Metin("arac_tipi") == "dorse";
         a["sinif"] = dorse ? "dorse" : "motorlu";
         if (a.Bos("kasa_tipi") && a.Metin("arac_tipi") == "cekici") a["kasa_tipi"] = "kasasiz";
         if (a.Bos("durum")) a["durum"] = "musait";
         if (a.Bos("sahiplik")) a["sahiplik"] = "ozmal";
         if (a.Metin("sahiplik") != "taseron") a["taseron_cari_id"] = null;
-        else if (a.Bos("taseron_cari_id")) throw new Hata("Taşeron araç için taşeron cariyi seçin.");
-        if (!a.Bos("varsayilan_dorse_id") && (dorse || app.Bul("arac", a.Tam("varsayilan_dorse_id"))?.Metin("arac_tipi") != "dorse"))
-            throw new Hata("Varsayılan dorse dorse tipinde olmalı ve motorlu araca bağlanır.");
         decimal gider = a.Ondalik("yillik_sabit_gider"), hedef = a.Ondalik("yillik_hedef_km");
         a["km_basi_sabit_maliyet"] = !dorse && gider > 0 && hedef > 0 ? Yuvarla(gider / hedef, 4) : null;
     }
@@ -103,16 +98,11 @@ public static partial class Ys
     public static void EvrakOnce(Kayit e, Kayit? eski, Uygulama app)
     {
         var ait = e.Metin("ait_oldugu");
-        if (ait is not ("arac" or "sofor" or "firma")) throw new Hata("Evrakın kime ait olduğunu seçin: araç, şoför ya da firma.");
         if (ait != "arac") e["arac_id"] = null;
         if (ait != "sofor") e["sofor_id"] = null;
-        if (ait != "firma" && e.Bos(ait + "_id")) throw new Hata("Evrakın ait olduğu " + (ait == "arac" ? "aracı" : "şoförü") + " seçin.");
-        if (e.Bos("evrak_turu")) throw new Hata("Evrak türünü seçin.");
         if (e["aktif"] == null) e["aktif"] = 1;
         if (e.Tam("hatirlat_gun") <= 0) e["hatirlat_gun"] = 30;
         if (e.Bos("sefer_engeli")) e["sefer_engeli"] = "otomatik";
-        string bas = Gun(e["baslangic_tarihi"]), bit = Gun(e["bitis_tarihi"]);
-        if (bas.Length > 0 && bit.Length > 0 && string.CompareOrdinal(bit, bas) < 0) throw new Hata("Bitiş tarihi başlangıçtan önce olamaz.");
     }
 
     // Yenileme: aynı sahibin aynı türdeki, en geç bununla biten diğer etkin evrakı pasife alınır.
@@ -166,13 +156,6 @@ public static partial class Ys
 
     public static void TarifeOnce(Kayit t, Kayit? eski, Uygulama app)
     {
-        if (t.Bos("cikis_il") || t.Bos("varis_il")) throw new Hata("Tarifenin çıkış ve varış ilini seçin.");
-        if (t.Metin("fiyat_tipi") is not ("ton_basi" or "sefer_basi" or "palet_basi" or "km_basi" or "m3_basi")) throw new Hata("Fiyat tipini seçin.");
-        if (t.Ondalik("birim_fiyat") <= 0) throw new Hata("Birim fiyat sıfırdan büyük olmalı.");
-        if (Evet(t["yakit_endeksli"]) && (t.Ondalik("baz_motorin_fiyati") <= 0 || t.Ondalik("yakit_payi_yuzde") <= 0))
-            throw new Hata("Motorine endeksli tarifede baz motorin fiyatı ve yakıt payı girilmeli.");
-        string bas = Gun(t["gecerlilik_baslangic"]), bit = Gun(t["gecerlilik_bitis"]);
-        if (bas.Length > 0 && bit.Length > 0 && string.CompareOrdinal(bit, bas) < 0) throw new Hata("Geçerlilik bitişi başlangıçtan önce olamaz.");
         if (t.Ondalik("mesafe_km") <= 0 && MesafeKm(t["cikis_il"], t["varis_il"]) is > 0 and var km) t["mesafe_km"] = km;
         if (t["aktif"] == null) t["aktif"] = 1;
         if (t.Bos("ad"))
@@ -219,8 +202,6 @@ public static partial class Ys
     public static void YukOnce(Kayit y, Kayit? eski, Uygulama app)
     {
         if (eski == null && y.Bos("yuk_no")) y["yuk_no"] = YeniNo(app, "yuk", "yuk_no", "YK");
-        if (y.Bos("cari_id") || y.Bos("yukleme_il") || y.Bos("bosaltma_il")) throw new Hata("Yükün müşterisini, yükleme ve boşaltma ilini seçin.");
-        if (y.Ondalik("agirlik_kg") < 0 || y.Ondalik("hacim_m3") < 0 || y.Tam("palet_adedi") < 0) throw new Hata("Yük miktarları negatif olamaz.");
         if (y.Bos("siparis_tarihi")) y["siparis_tarihi"] = GunMetin(Saat.Bugun);
         string ed = eski?.Metin("durum") ?? "";
         bool kilitli = ed == "faturalandi" || eski?.Bos("fatura_id") == false;
@@ -410,9 +391,6 @@ public static partial class Ys
             s["calisma_sekli"] = arac.Metin("sahiplik") == "taseron" ? "taseron" : "ozmal";
             s["taseron_cari_id"] = arac["taseron_cari_id"];
         }
-        if (!s.Bos("dorse_id") && app.Bul("arac", s.Tam("dorse_id"))?.Metin("arac_tipi") != "dorse") throw new Hata("Seçilen dorse, dorse tipinde değil.");
-        if (!s.Bos("ikinci_sofor_id") && s.Tam("ikinci_sofor_id") == s.Tam("sofor_id")) throw new Hata("İkinci şoför ana şoförle aynı olamaz.");
-        if (s.Bos("cikis_il") || s.Bos("varis_il")) throw new Hata("Seferin çıkış ve varış ilini seçin.");
         if (s.Bos("planlanan_baslangic")) s["planlanan_baslangic"] = ZamanMetin(Simdi);
         if (s.Ondalik("planlanan_km") <= 0 || !Degisti(s, eski, "planlanan_km") && Degisti(s, eski, "cikis_il", "varis_il"))
             s["planlanan_km"] = MesafeKm(s["cikis_il"], s["varis_il"]) is > 0 and var km ? km : null;
@@ -686,7 +664,6 @@ public static partial class Ys
         var s = app.Bul("sefer", o.Tam("sefer_id")) ?? throw new Hata("Olayın seferini seçin.");
         if (y != null && y.Tam("sefer_id") != s.Id) throw Red(y, "yuk_no", "bu sefere bağlı değil.");
         string tur = o.Metin("olay_turu"), d = s.Metin("durum");
-        if (!OlayTurleri.ContainsKey(tur)) throw new Hata("Olay türünü seçin.");
         if (d is "kapandi" or "iptal") throw Red(s, "sefer_no", "kapanmış ya da iptal edilmiş sefere olay girilemez.");
         if (o.Bos("olay_zamani")) o["olay_zamani"] = ZamanMetin(Simdi);
         if (o.Bos("sofor_id")) o["sofor_id"] = s["sofor_id"];
@@ -703,8 +680,6 @@ public static partial class Ys
             if (tur == "kismi_teslim") o["eksik_hasar"] = 1;
         }
         else if (tur is "bekleme_basladi" or "bekleme_bitti" && d == "planlandi") throw Red(s, "sefer_no", "sefer yola çıkmadı; önce yükleme kaydını girin.");
-        if (tur != "yukleme" && o["km_sayac"] != null && s["baslangic_km"] != null && o.Tam("km_sayac") < s.Tam("baslangic_km"))
-            throw new Hata("Km sayacı başlangıç km'sinden (" + Tr.SayiBicim(s["baslangic_km"], 0) + ") küçük olamaz.");
         if (tur == "bekleme_bitti" && !BeklemeAcik(app, o)) throw new Hata("Önce \"Bekleme başladı\" kaydı girilmeli.");
         // KVKK: konum izni olmayan şoförün konumu saklanmaz.
         if (!o.Bos("sofor_id") && app.Bul("sofor", o.Tam("sofor_id")) is { } so && so["kvkk_konum_onay"] != null && !Evet(so["kvkk_konum_onay"]))
@@ -755,7 +730,6 @@ public static partial class Ys
 
     public static void MasrafOnce(Kayit m, Kayit? eski, Uygulama app)
     {
-        if (m.Bos("sefer_id") && m.Bos("arac_id")) throw new Hata("Masrafın seferini ya da aracını seçin.");
         if (!m.Bos("sefer_id"))
         {
             var s = app.Bul("sefer", m.Tam("sefer_id")) ?? throw new Hata("Sefer bulunamadı.");
@@ -764,9 +738,7 @@ public static partial class Ys
             if (m.Bos("arac_id")) m["arac_id"] = s["arac_id"];
             if (m.Bos("sofor_id")) m["sofor_id"] = s["sofor_id"];
         }
-        if (m.Ondalik("tutar_kdv_dahil") <= 0) throw new Hata("Masraf tutarını girin.");
         if (m["kdv_orani"] == null) m["kdv_orani"] = Cevir.Ondalik(app.SektorAyar("kdv_orani", 20));
-        if (m.Ondalik("kdv_orani") is < 0 or > 100) throw new Hata("KDV oranı 0 ile 100 arasında olmalı.");
         foreach (var (alan, deger) in new[] { ("islem_zamani", ZamanMetin(Simdi)), ("masraf_turu", "diger"), ("onay_durumu", "onaylandi"), ("kaynak", "elle") })
         {
             if (m.Bos(alan)) m[alan] = deger;
@@ -800,7 +772,6 @@ public static partial class Ys
         string ed = eski?.Metin("durum") ?? "";
         if (f.Bos("durum")) f["durum"] = "taslak";
         string d = f.Metin("durum");
-        if (d is not ("taslak" or "kesildi" or "iptal")) throw new Hata("Fatura durumu taslak, kesildi ya da iptal olmalı.");
         bool icerik = kalemler != null || Degisti(f, eski, "cari_id", "fatura_tarihi");
         if (ed == "iptal" && (d != "iptal" || icerik)) throw Red(f, "fatura_no", "iptal edilmiş fatura değiştirilemez.");
         if (ed == "kesildi" && d == "taslak") throw Red(f, "fatura_no", "kesilmiş fatura taslağa alınamaz; iptal edin.");
@@ -817,7 +788,6 @@ public static partial class Ys
         if (f.Bos("vade_tarihi") || eski != null && Degisti(f, eski, "fatura_tarihi", "cari_id")) f["vade_tarihi"] = GunMetin(tarih.AddDays(cari.Tam("vade_gun")));
 
         var liste = kalemler ?? (eski == null ? new List<Kayit>() : app.Kalemler("fatura", f.Id));
-        if (liste.Count == 0 && d != "iptal") throw new Hata("Faturaya en az bir kalem girin.");
         decimal ara = 0, kdv = 0;
         foreach (var k in liste)
         {
@@ -846,7 +816,6 @@ public static partial class Ys
             long fid = y.Tam("fatura_id");
             if ((fid != 0 || y.Metin("durum") == "faturalandi") && fid != f.Id)
                 throw Red(y, "yuk_no", $"yük zaten faturalanmış ({(fid != 0 ? app.Bul("fatura", fid)?.Metin("fatura_no") : null) ?? "başka fatura"}).");
-            if (y.Tam("cari_id") != f.Tam("cari_id")) throw Red(y, "yuk_no", "yük başka bir cariye ait.");
             if (y.Metin("durum") is not ("teslim_edildi" or "faturalandi")) throw Red(y, "yuk_no", "teslim edilmemiş yük faturalanamaz.");
         }
     }
@@ -891,21 +860,17 @@ public static partial class Ys
     {
         if (h.Bos("hareket_tipi") && !h.Bos("fatura_id")) h["hareket_tipi"] = "tahsilat";
         var tip = h.Metin("hareket_tipi");
-        if (tip is not ("tahsilat" or "odeme" or "sofor_avans" or "sofor_iade" or "genel_gider")) throw new Hata("Hareket tipini seçin.");
         if (h.Bos("tarih")) h["tarih"] = GunMetin(Saat.Bugun);
-        if (h.Ondalik("tutar") <= 0) throw new Hata("Tutarı girin.");
         if (tip == "tahsilat" && !h.Bos("fatura_id"))
         {
             var f = app.Bul("fatura", h.Tam("fatura_id")) ?? throw new Hata("Fatura bulunamadı.");
             if (f.Metin("durum") != "kesildi") throw Red(f, "fatura_no", "yalnız kesilmiş faturaya tahsilat girilir.");
             if (h.Bos("cari_id")) h["cari_id"] = f["cari_id"];
-            if (h.Tam("cari_id") != f.Tam("cari_id")) throw Red(f, "fatura_no", "fatura başka bir cariye ait.");
             var kalan = f.Ondalik("odenecek_tutar") - FaturaTahsil(app, f.Id) + (eski?.Metin("hareket_tipi") == "tahsilat" && eski.Tam("fatura_id") == f.Id ? eski.Ondalik("tutar") : 0);
             if (h.Ondalik("tutar") > kalan + 0.005m) throw Red(f, "fatura_no", $"tahsilat faturanın kalanını ({Tr.ParaBicim(kalan, "₺")}) aşıyor.");
         }
-        if (tip is "tahsilat" or "odeme" && h.Bos("cari_id")) throw new Hata("Carisini seçin.");
         if (tip is "sofor_avans" or "sofor_iade" && h.Bos("sofor_id"))
-            h["sofor_id"] = (h.Bos("sefer_id") ? null : app.Bul("sefer", h.Tam("sefer_id"))?["sofor_id"]) ?? throw new Hata("Avansın şoförünü seçin.");
+            h["sofor_id"] = h.Bos("sefer_id") ? null : app.Bul("sefer", h.Tam("sefer_id"))?["sofor_id"];
         h["giris"] = tip is "tahsilat" or "sofor_iade" ? h.Ondalik("tutar") : 0;
     }
 
