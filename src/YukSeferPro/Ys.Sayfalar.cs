@@ -11,18 +11,12 @@ public static partial class Ys
 
     public sealed record AcikFatura(long Id, string No, string Tarih, string Vade, decimal Tutar, decimal Kalan, int Gecikme);
 
-    const double SyHiz = 70; // km/sa, tahmini karayolu ortalaması
-
-    static readonly string[] SyEngelleyici = ["arac_muayene", "trafik_sigortasi", "takograf_muayene", "tasit_karti", "ehliyet", "src", "psikoteknik", "surucu_karti", "yetki_belgesi"];
-    static readonly string[] SyAdrEvrak = ["adr_uygunluk", "adr_sertifikasi", "tmfb"];
-
     /// <summary>Araç bekleyen yük için motorlu araç önerileri. Engelleyici evrakı geçmiş, ADR'ye, kasaya ya da
     /// kapasiteye uymayan araç listelenmez; kalanlar 35·kasa + 20·kapasite + 30·boş km + 15·zaman ile puanlanır.</summary>
     public static List<AracOneri> Eslestir(Uygulama app, Kayit yuk)
     {
         var t = Zaman(yuk["yukleme_zamani"]) ?? Simdi;
-        var gun = GunMetin(t);
-        var yukSaat = MesafeKm(yuk["yukleme_il"], yuk["bosaltma_il"]) / SyHiz;
+        var yukSaat = MesafeKm(yuk["yukleme_il"], yuk["bosaltma_il"]) / OrtalamaHiz;
         var adr = Evet(yuk["adr"]);
         var gerekli = Metin(yuk["gerekli_kasa_tipi"]);
         decimal kg = yuk.Ondalik("agirlik_kg"), m3 = yuk.Ondalik("hacim_m3"), palet = yuk.Ondalik("palet_adedi");
@@ -37,13 +31,14 @@ public static partial class Ys
             if (adr && !Evet(tasiyan["adr_uygun"])) continue;
             decimal istiab = tasiyan.Ondalik("istiab_kg"), hacim = tasiyan.Ondalik("hacim_m3"), paletKap = tasiyan.Ondalik("palet_kapasite");
             if ((istiab > 0 && kg > istiab) || (hacim > 0 && m3 > hacim) || (paletKap > 0 && palet > paletKap)) continue;
-            if (SyEvrakEngeli(app, a, dorse, gun, adr) is not null) continue;
+            var sefer = new Kayit { ["arac_id"] = a.Id, ["dorse_id"] = dorse?.Id, ["sofor_id"] = a["varsayilan_sofor_id"], ["planlanan_baslangic"] = ZamanMetin(t) };
+            if (Evet(app.SektorAyar("evrak_engel", 1)) && EvrakEngelleri(app, sefer, adr).Count > 0) continue;
 
             var nedenler = new List<string> { gerekli.Length > 0 ? KasaTipleri.GetValueOrDefault(gerekli, gerekli) + " kasa uygun (+35)." : "Kasa uygun (+35)." };
             var oran = Math.Max(istiab > 0 ? kg / istiab : 0, Math.Max(hacim > 0 ? m3 / hacim : 0, paletKap > 0 ? palet / paletKap : 0));
             var c = (double)Math.Min(1m, oran / 0.6m);
             nedenler.Add(istiab > 0 || hacim > 0 || paletKap > 0
-                ? "Kapasite kullanımı %" + Math.Round(oran * 100).ToString(CultureInfo.InvariantCulture) + " (+" + SyPay(20 * c) + ")."
+                ? "Kapasite kullanımı %" + Math.Round(oran * 100).ToString(CultureInfo.InvariantCulture) + " (+" + PuanPayi(20 * c) + ")."
                 : "Kapasite bilinmiyor (+0).");
             double b = 0;
             if (a.Bos("son_konum_il")) nedenler.Add("Son konum bilinmiyor (+0).");
@@ -51,9 +46,9 @@ public static partial class Ys
             {
                 var bos = MesafeKm(a["son_konum_il"], yuk["yukleme_il"]);
                 b = Math.Max(0, 1 - bos / 400.0);
-                nedenler.Add("Boş km ~" + bos.ToString(CultureInfo.InvariantCulture) + " (+" + SyPay(30 * b) + ").");
+                nedenler.Add("Boş km ~" + bos.ToString(CultureInfo.InvariantCulture) + " (+" + PuanPayi(30 * b) + ").");
             }
-            var zamaninda = SyMusait(app, a, t, t.AddHours(yukSaat), Metin(yuk["yukleme_il"]));
+            var zamaninda = AracMusait(app, a, t, t.AddHours(yukSaat), Metin(yuk["yukleme_il"]));
             nedenler.Add(zamaninda ? "Zamanında müsait (+15)." : a.Metin("durum") == "bakimda" ? "Araç bakımda (+0)." : "Yükleme zamanında müsait değil (+0).");
             var puan = (int)Math.Round(35 + 20 * c + 30 * b + (zamaninda ? 15 : 0), MidpointRounding.AwayFromZero);
             var yil = a.Tam("model_yili");
@@ -65,48 +60,18 @@ public static partial class Ys
         return sonuc.OrderByDescending(o => o.Puan).ThenBy(o => o.AracId).ToList();
     }
 
-    static string SyPay(double x) => Math.Round(x, MidpointRounding.AwayFromZero).ToString(CultureInfo.InvariantCulture);
-
-    /// <summary>Araç, varsayılan dorsesi, varsayılan şoförü ve firma için, verilen günde süresi geçmiş engelleyici
-    /// evrakın iletisi; yoksa null. Eksik evrak engellemez; her tür için en geç bitiş tarihi esas alınır.</summary>
-    static string? SyEvrakEngeli(Uygulama app, Kayit arac, Kayit? dorse, string gun, bool adr)
-    {
-        if (!Evet(app.SektorAyar("evrak_engel", 1))) return null;
-        var sofor = arac.Tam("varsayilan_sofor_id");
-        var satirlar = app.Db.Satirlar("SELECT * FROM `evrak` WHERE COALESCE(`aktif`, 1) <> 0 AND (`ait_oldugu` = 'firma' OR (`ait_oldugu` = 'arac' AND `arac_id` IN (?, ?)) OR (`ait_oldugu` = 'sofor' AND `sofor_id` = ?))",
-            arac.Id, dorse?.Id ?? -1L, sofor);
-        foreach (var g in satirlar.GroupBy(e => (e.Metin("ait_oldugu"), e.Tam("arac_id"), e.Tam("sofor_id"), e.Metin("evrak_turu"))))
-        {
-            if (g.Any(e => e.Bos("bitis_tarihi"))) continue;
-            var son = g.OrderByDescending(e => Gun(e["bitis_tarihi"]), StringComparer.Ordinal).First();
-            var bitis = Gun(son["bitis_tarihi"]);
-            if (bitis.Length == 0 || string.CompareOrdinal(bitis, gun) >= 0) continue;
-            var tur = g.Key.Item4;
-            var engel = son.Metin("sefer_engeli") switch
-            {
-                "hayir" => false,
-                "evet" => true,
-                _ => SyEngelleyici.Contains(tur) || (adr && SyAdrEvrak.Contains(tur)),
-            };
-            if (!engel) continue;
-            var sahip = g.Key.Item1 == "firma" ? "Firma"
-                : g.Key.Item1 == "sofor" ? app.Bul("sofor", g.Key.Item3)?.Metin("ad_soyad") ?? "Şoför"
-                : (g.Key.Item2 == arac.Id ? arac : dorse)?.Metin("plaka") ?? "Araç";
-            return sahip + ": " + EvrakTurleri.GetValueOrDefault(tur, tur) + " süresi " + DateTime.ParseExact(bitis, "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString("dd.MM.yyyy", CultureInfo.InvariantCulture) + " tarihinde dolmuş.";
-        }
-        return null;
-    }
+    static string PuanPayi(double x) => Math.Round(x, MidpointRounding.AwayFromZero).ToString(CultureInfo.InvariantCulture);
 
     /// <summary>Araç [bas, bit] aralığında boş mu: bakımda/pasif değil, müsait zamanı geçmiş, planlı ya da yoldaki
     /// seferi (tahmini varış + yükleme iline sürüş) bu aralıkla çakışmıyor.</summary>
-    static bool SyMusait(Uygulama app, Kayit a, DateTime bas, DateTime bit, string yuklemeIl)
+    static bool AracMusait(Uygulama app, Kayit a, DateTime bas, DateTime bit, string yuklemeIl)
     {
         if (a.Metin("durum") is "bakimda" or "pasif") return false;
         if (Zaman(a["musait_zaman"]) is { } mz && mz > bas) return false;
         foreach (var s in app.Listele("sefer", new Kosul { ["arac_id"] = a.Id, ["durum"] = new[] { "planlandi", "yolda" } }))
         {
             var sBas = Zaman(s["baslangic_zamani"]) ?? Zaman(s["planlanan_baslangic"]) ?? Simdi;
-            var sBit = (Zaman(s["tahmini_varis"]) ?? sBas).AddHours(MesafeKm(s["varis_il"], yuklemeIl) / SyHiz);
+            var sBit = (Zaman(s["tahmini_varis"]) ?? sBas).AddHours(MesafeKm(s["varis_il"], yuklemeIl) / OrtalamaHiz);
             if (sBas < bit && bas < sBit) return false;
         }
         return true;
