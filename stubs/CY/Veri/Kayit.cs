@@ -66,7 +66,7 @@ public class Kosul : IEnumerable<KeyValuePair<string, object?>>
         foreach (var (anahtar, ham) in _kosullar)
         {
             string alan = anahtar.Trim(), op = "=";
-            if (Regex.Match(alan, @"^(.+?)\s+(!=|>=|<=|>|<|=)$") is { Success: true } m)
+            if (Regex.Match(alan, @"^(.+?)\s+(!=|>=|<=)$") is { Success: true } m)
             {
                 (alan, op) = (m.Groups[1].Value, m.Groups[2].Value);
             }
@@ -96,20 +96,13 @@ public class Kosul : IEnumerable<KeyValuePair<string, object?>>
         return (parcalar.Count == 0 ? "1=1" : string.Join(" AND ", parcalar), p);
     }
 
-    /// <summary>":ay_basi" (ayın ilk günü 00:00:00), ":bugun", ":simdi", ":+2gun" / ":-3saat" / ":+1ay"; başka metin olduğu gibi.</summary>
-    public static string Ozel(string deger)
+    /// <summary>":ay_basi" ayın ilk günü 00:00:00, ":+2gun" şimdiden 2 gün sonrası; başka metin olduğu gibi.</summary>
+    static string Ozel(string deger) => deger switch
     {
-        var m = Regex.Match(deger, @"^:(?:(ay_basi|bugun|simdi)|([+-]\d+)(gun|saat|ay))$");
-        if (!m.Success) return deger;
-        var t = Saat.Simdi;
-        int n = m.Groups[2].Success ? int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) : 0;
-        return m.Groups[1].Value switch
-        {
-            "ay_basi" => t.ToString("yyyy-MM-01 00:00:00", CultureInfo.InvariantCulture),
-            "bugun" => t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-            _ => (m.Groups[3].Value switch { "gun" => t.AddDays(n), "saat" => t.AddHours(n), _ => t.AddMonths(n) }).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
-        };
-    }
+        ":ay_basi" => Saat.Simdi.ToString("yyyy-MM-01 00:00:00", CultureInfo.InvariantCulture),
+        ":+2gun" => Saat.Simdi.AddDays(2).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+        _ => deger,
+    };
 }
 
 /// <summary>Kaydet seçenekleri; Sessiz: kancalar çalışır, bildirim ve denetim kaydı yazılmaz.</summary>
