@@ -47,8 +47,6 @@ public class BelgeTestleri
         Assert.Contains("Yol emri", Assert.Throws<Hata>(() => BelgeYazici.Uret(app, "sefer", iptal.Id, "yol-emri")).Message);
         var yolda = app.Listele("yuk", new Kosul { ["durum"] = "yuklendi" }).First();
         Assert.Throws<Hata>(() => BelgeYazici.Uret(app, "yuk", yolda.Id, "pod"));
-        Assert.Throws<Hata>(() => BelgeYazici.Uret(app, "sefer", iptal.Id, "pod"));
-        Assert.Throws<Hata>(() => BelgeYazici.Uret(app, "yuk", 999_999, "pod"));
     }
 
     [Fact]

@@ -56,7 +56,7 @@ public static class Baslat
         return y;
     }
 
-    // First start: the firm by hand or the demo firm; either way the first yonetici account.
+    // İlk açılış: firma elle ya da demo firma; her durumda ilk yonetici hesabı.
     static bool IlkAcilis(ArayuzSektoru s, Uygulama app)
     {
         var firma = Ui.Metin(s.FirmaEtiketi, null, s.FirmaOrnegi);
@@ -118,7 +118,7 @@ public static class Baslat
         return tamam;
     }
 
-    // --ekran <klasor>: every scenario of a fresh demo database, rendered to <klasor>/<ad>.png.
+    // --ekran <klasor>: yeni demo veritabanının her senaryosu <klasor>/<ad>.png olarak çizilir.
     static int Ekranlar(ArayuzSektoru s, Davranis d, string hedef)
     {
         string gecici = Path.Combine(Path.GetTempPath(), s.Marka.AsciiAd + "-ekran-" + Guid.NewGuid().ToString("N"));

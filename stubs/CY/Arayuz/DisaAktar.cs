@@ -8,7 +8,7 @@ namespace CY.Arayuz;
 
 public static class DisaAktar
 {
-    /// <summary>Writes a CSV (UTF-8 with BOM, ';') to Klasor/disa-aktar/&lt;dosyaAdi&gt;.csv and tells its path through Bildir.</summary>
+    /// <summary>CSV'yi (BOM'lu UTF-8, ';') Klasor/disa-aktar/&lt;dosyaAdi&gt;.csv dosyasına yazar, yolunu Bildir ile bildirir.</summary>
     public static void Tablo(Uygulama app, string dosyaAdi, string baslik, IReadOnlyList<string> basliklar, IReadOnlyList<IReadOnlyList<object>> satirlar)
     {
         string klasor = Path.Combine(app.Klasor, "disa-aktar");
@@ -33,7 +33,7 @@ public static class Alan
 {
     static readonly string[] Bicimler = ["yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "dd.MM.yyyy", "d.M.yyyy", "dd.MM.yyyy HH:mm", "dd/MM/yyyy", "d/M/yyyy"];
 
-    /// <summary>User date text to "yyyy-MM-dd"; null when empty or not a date.</summary>
+    /// <summary>Girilen tarih → "yyyy-MM-dd"; boşsa ya da tarih değilse null.</summary>
     public static string TarihCoz(string girdi) =>
         DateTime.TryParseExact((girdi ?? "").Trim(), Bicimler, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t) ? t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null;
 }

@@ -8,7 +8,7 @@ using CY.Veri;
 
 namespace CY.Arayuz;
 
-/// <summary>What a page returns: its content, header actions and subtitle.</summary>
+/// <summary>Sayfanın döndürdüğü: içerik, başlık aksiyonları ve alt başlık.</summary>
 public sealed class SayfaIcerigi(UIElement icerik, string altBaslik = null)
 {
     public UIElement Icerik { get; } = icerik;
@@ -28,7 +28,7 @@ public static class Gezgin
 
     public static bool Duzenle(string varlik, long id) => AnaPencere.Etkin?.Form(varlik, id, null) != null;
 
-    /// <summary>Saves the document's HTML under Klasor/belgeler and opens it with the shell (to print from there).</summary>
+    /// <summary>Belgenin HTML'ini Klasor/belgeler altına kaydeder ve kabukla açar (oradan yazdırılsın diye).</summary>
     public static void Yazdir(string varlik, long id, string belgeKodu)
     {
         if (AnaPencere.Etkin?.App is not { } app) return;
@@ -46,13 +46,13 @@ public static class Gezgin
     }
 }
 
-// No WPF here: the host window plugs in how a message is shown and how open screens are refreshed.
+// Burada WPF yok: iletinin gösterilişini ve açık ekranların yenilenişini ana pencere bağlar.
 public static class KayitIslemleri
 {
     internal static Action<string> Uyarici;
     internal static Action<string, long> Yenileyici;
 
-    /// <summary>Runs islem; a Hata or any other error is shown (the latter also logged) and gives false.</summary>
+    /// <summary>islem'i çalıştırır; hata (Hata değilse günlüğe de yazılır) gösterilir ve false döner.</summary>
     public static bool Dene(Uygulama app, Action islem)
     {
         try
@@ -70,7 +70,7 @@ public static class KayitIslemleri
         }
     }
 
-    /// <summary>Data of varlik changed: the open screen showing it is drawn again.</summary>
+    /// <summary>varlik verisi değişti: onu gösteren açık ekran yeniden çizilir.</summary>
     public static void Duyur(string varlik, long id = 0) => Yenileyici?.Invoke(varlik, id);
 }
 

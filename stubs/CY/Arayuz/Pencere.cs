@@ -86,7 +86,7 @@ internal sealed class AnaPencere : Window
         Pano();
     }
 
-    // ---- screens ----
+    // ---- ekran ----
     void Goster(Ekran e)
     {
         if (acik != null) gecmis.Push(acik);
@@ -141,7 +141,7 @@ internal sealed class AnaPencere : Window
 
     internal static string Etiket(string ad) => ad.Length == 0 ? ad : char.ToUpper(ad[0], new CultureInfo("tr-TR")) + ad[1..].Replace('_', ' ').Replace('-', ' ');
 
-    // The table a *_id column points to: the longest table name it ends with (dorse → arac).
+    // *_id sütununun gösterdiği tablo: adın bittiği en uzun tablo adı (dorse → arac).
     static string Baglanti(string alan)
     {
         if (!alan.EndsWith("_id")) return null;
@@ -210,7 +210,7 @@ internal sealed class AnaPencere : Window
         return s;
     }));
 
-    // The record form from the schema columns; returns the saved id, or null when cancelled.
+    // Şema sütunlarından kayıt formu; kaydedilen id'yi, iptal edilirse null döndürür.
     internal long? Form(string tablo, long? id, object onDeger)
     {
         var t = Sema.Tablolar[tablo];

@@ -28,7 +28,7 @@ public sealed class Marka
     public string[] GirisMaddeleri { get; init; } = [];
 }
 
-/// <summary>A named screen: hedef "s:kod" (page) or "r:kod" (report) opened with the given parameters.</summary>
+/// <summary>Adı olan ekran: verilen parametrelerle açılan hedef "s:kod" (sayfa) ya da "r:kod" (rapor).</summary>
 public sealed class EkranSenaryosu(string ad, string hedef, object parametreler)
 {
     public string Ad { get; } = ad;
@@ -36,7 +36,7 @@ public sealed class EkranSenaryosu(string ad, string hedef, object parametreler)
     public IReadOnlyDictionary<string, string> Parametreler { get; } = SayfaBaglami.Metinler(parametreler);
 }
 
-/// <summary>What a page or report gets: its parameters (strings) and a way to draw itself again.</summary>
+/// <summary>Sayfaya ya da rapora verilen: parametreleri (metin) ve kendini yeniden çizme yolu.</summary>
 public sealed class SayfaBaglami(IDictionary<string, string> parametreler, Action yenile)
 {
     public IDictionary<string, string> Parametreler { get; } = parametreler ?? new Dictionary<string, string>();
@@ -47,7 +47,7 @@ public sealed class SayfaBaglami(IDictionary<string, string> parametreler, Actio
 
     public void Yenile() => yenile?.Invoke();
 
-    /// <summary>An anonymous object's (or a dictionary's) values as invariant strings.</summary>
+    /// <summary>Anonim nesne (ya da sözlük) değerleri, kültürden bağımsız metinler.</summary>
     public static Dictionary<string, string> Metinler(object parametreler) =>
         Ozellikler(parametreler).ToDictionary(p => p.Ad, p => Convert.ToString(p.Deger, CultureInfo.InvariantCulture));
 

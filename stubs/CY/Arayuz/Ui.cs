@@ -29,7 +29,7 @@ public static class Ui
 
     internal static readonly SolidColorBrush Soluk = Firca("gri");
 
-    // ---- text ----
+    // ---- yazı ----
     public static TextBlock Yazi(string metin, bool ikincil = false, double boyut = 13, bool yariKalin = false, bool sar = false)
     {
         var t = new TextBlock { Text = metin ?? "", FontSize = boyut, TextWrapping = sar ? TextWrapping.Wrap : TextWrapping.NoWrap };
@@ -47,7 +47,7 @@ public static class Ui
 
     public static TextBlock HafifYazi(string metin) => Yazi(metin, true);
 
-    // Parts: a string, or a (metin, kalin) pair shown muted.
+    // Parçalar: metin ya da soluk (metin, kalin) çifti.
     public static TextBlock ZenginYazi(params object[] parcalar)
     {
         var t = Yazi("", sar: true);
@@ -82,8 +82,8 @@ public static class Ui
         return y;
     }
 
-    // ---- layout ----
-    // A stack that keeps its spacing for children added later through Children.Add.
+    // ---- düzen ----
+    // Sonradan Children.Add ile eklenen çocuklarda da aralığını koruyan yığın.
     sealed class Yigin : StackPanel
     {
         public double Aralik;
@@ -115,7 +115,7 @@ public static class Ui
 
     public static UIElement DengeliIzgara(IEnumerable<UIElement> ogeler, int sutun = 4, double aralik = 16, double minGenislik = 200) => Kafes(ogeler, sutun, aralik, minGenislik, true);
 
-    // Columns drop when a cell would be narrower than minGenislik; "dengeli" spreads the cells evenly over the rows.
+    // Hücre minGenislik'ten dar kalacaksa sütun sayısı düşer; "dengeli" hücreleri satırlara eşit dağıtır.
     static UIElement Kafes(IEnumerable<UIElement> ogeler, int sutun, double aralik, double minGenislik, bool dengeli)
     {
         sutun = Math.Max(1, sutun);
@@ -210,7 +210,7 @@ public static class Ui
         return b;
     }
 
-    // ---- controls ----
+    // ---- denetim ----
     public static Button Buton(string metin, string tur, string ikon, Action tikla, string ipucu = null)
     {
         var b = new Button { Content = metin, Padding = new Thickness(12, 6, 12, 6), ToolTip = ipucu, HorizontalAlignment = HorizontalAlignment.Left, Cursor = Cursors.Hand };
@@ -236,7 +236,7 @@ public static class Ui
         };
     }
 
-    // Label and colour of an option value from the schema (gri when the schema gives none).
+    // Seçenek değerinin şemadaki etiketi ve rengi (şema vermezse gri).
     public static Border SecimRozeti(Uygulama app, string varlik, string alan, object deger)
     {
         var d = Convert.ToString(deger, CultureInfo.InvariantCulture) ?? "";
@@ -271,7 +271,7 @@ public static class Ui
         return g;
     }
 
-    // A cell or value: string → text, UIElement as is, null → nothing.
+    // Hücre ya da değer: string → yazı, UIElement aynen, null → yok.
     internal static UIElement Oge(object deger, bool sar) => deger switch
     {
         null => null,
@@ -283,7 +283,7 @@ public static class Ui
         string bosMetin = "Kayıt bulunamadı.", bool zebra = true, Action<int> acilis = null, bool vurgu = true) =>
         new(sutunlar, satirlar, ipucu, car, bosMetin, zebra, acilis, vurgu);
 
-    // Horizontal scroll for a wide table: it fills the width but never narrows below minGenislik.
+    // Geniş tablo için yatay kaydırma: genişliği doldurur ama minGenislik'ten hiç daralmaz.
     public static UIElement GenisTablo(UIElement tablo, double minGenislik = 0)
     {
         var sv = new ScrollViewer { Content = tablo, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled };
@@ -301,7 +301,7 @@ public static class Ui
         return sv;
     }
 
-    // ---- form fields ----
+    // ---- alanlar ----
     public static UIElement Form(params (UIElement Alan, AlanGenisligi Genislik)[] alanlar)
     {
         var g = new Grid();
@@ -338,7 +338,7 @@ public static class Ui
         p.Children.Add(t);
     }
 
-    // A text box with a muted placeholder shown while it is empty.
+    // Boşken soluk bir yer tutucu gösteren metin kutusu.
     internal static UIElement YerTutucu(TextBox kutu, string metin)
     {
         if (string.IsNullOrEmpty(metin)) return kutu;

@@ -47,7 +47,7 @@ public class SayiAlani : StackPanel
     readonly int basamak;
     public TextBox Kutu { get; } = new() { Padding = new Thickness(6, 4, 6, 4), TextAlignment = TextAlignment.Right };
 
-    // A comma (or a whole-number field) reads Turkish "1.234,5"; otherwise "12.5" reads as a decimal point.
+    // Virgül varsa (ya da tam sayı alanıysa) Türkçe "1.234,5" okunur; yoksa "12.5" ondalık noktadır.
     public decimal? Deger
     {
         get
@@ -96,7 +96,7 @@ public sealed class SecimAlani : StackPanel
     public ComboBox Kutu { get; } = new() { DisplayMemberPath = nameof(SecimOgesi.Metin), Padding = new Thickness(6, 4, 6, 4) };
     public string SeciliDeger => (Kutu.SelectedItem as SecimOgesi)?.Deger;
 
-    // bosMetin adds an empty option (SeciliDeger null); arama lets the user type to find an option.
+    // bosMetin boş bir seçenek ekler (SeciliDeger null); arama, seçeneği yazarak bulmayı sağlar.
     internal SecimAlani(string etiket, IEnumerable<SecimOgesi> secenekler, string secili, string bosMetin, bool zorunlu, bool arama)
     {
         Ui.Etiket(this, etiket, zorunlu);
@@ -122,8 +122,8 @@ public sealed class TarihAlani : StackPanel
     }
 }
 
-// Callers name the slots in two ways: (Metin, Sigdir, Genislik, MinGenislik) and (metin, w, en, sag/sayisal).
-// Sigdir = sag = sayisal: a right-aligned number column. Genislik: "Auto", "*", "1.6*" or pixels. Sar: cells wrap.
+// Alanlar iki türlü adlandırılır: (Metin, Sigdir, Genislik, MinGenislik) ve (metin, w, en, sag/sayisal).
+// Sigdir = sag = sayisal: sağa yaslı sayı sütunu. Genislik: "Auto", "*", "1.6*" veya piksel. Sar: metni kaydırır.
 public sealed record TabloSutunu(string Metin, bool Sigdir = false, string Genislik = "Auto", double MinGenislik = 0, bool Sar = false)
 {
     public TabloSutunu(string Metin) : this(Metin, false) { }
@@ -131,8 +131,8 @@ public sealed record TabloSutunu(string Metin, bool Sigdir = false, string Genis
     public TabloSutunu(string metin, string w = "Auto", double en = 0, bool sag = false, bool sayisal = false) : this(metin, sag || sayisal, w, en) { }
 }
 
-// A table: header row, the rows (string → text, UIElement as is, null → empty), an optional footer row.
-// car: click on a row (by index); acilis: double click on a row; zebra: shaded alternate rows; vurgu: row under the mouse.
+// Tablo: başlık satırı, satırlar (string → yazı, UIElement aynen, null → boş), isteğe bağlı alt satır.
+// car: satıra tıklama (indeksle); acilis: satıra çift tık; zebra: sırayla gölgeli satırlar; vurgu: fare altındaki satır.
 public sealed class TabloGorunumu : Border
 {
     static readonly Brush Golge = Ui.Firca("gri", 0x0d), Vurgu = Ui.Firca("mavi", 0x16);

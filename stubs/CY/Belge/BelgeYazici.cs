@@ -8,15 +8,15 @@ namespace CY.Belge;
 
 public enum Hiza { Sol, Orta, Sag }
 
-/// <summary>Signature block: heading, the line under it, optionally an image file of the signature.</summary>
+/// <summary>İmza bloğu: başlık, altındaki satır ve isteğe bağlı imza görseli dosyası.</summary>
 public sealed record Imza(string Baslik, string AltMetin, string Gorsel);
 
 public static class BelgeBicim
 {
-    /// <summary>Data text: markup characters are escaped so they print as written.</summary>
+    /// <summary>Veri metni: biçim karakterleri kaçışlanır, yazıldığı gibi basılır.</summary>
     public static string Kacis(string metin) => (metin ?? "").Replace("\\", "\\\\").Replace("*", "\\*");
 
-    /// <summary>Markup to HTML: **bold**, \n line break, \x literal x; everything else HTML-escaped.</summary>
+    /// <summary>Biçimden HTML'e: **kalın**, \n satır sonu, \x düz x; gerisi HTML kaçışlı.</summary>
     internal static string Html(string metin)
     {
         var sb = new StringBuilder();
@@ -59,7 +59,7 @@ public class KutuYazici
 
     public void Paragraf(string metin) => H.Append("<p>").Append(BelgeBicim.Html(metin)).Append("</p>");
 
-    /// <summary>sagaYasli: indexes of right-aligned columns.</summary>
+    /// <summary>sagaYasli: sağa yaslı sütunların sırası.</summary>
     public void Tablo(IReadOnlyList<string> basliklar, IEnumerable<IReadOnlyList<string>> satirlar, int[] sagaYasli = null)
     {
         string Hucre(string etiket, int i, string m) => $"<{etiket}{(sagaYasli?.Contains(i) == true ? " class=\"sag\"" : "")}>{BelgeBicim.Html(m)}</{etiket}>";
@@ -75,7 +75,7 @@ public class KutuYazici
         H.Append("</tbody></table>");
     }
 
-    /// <summary>Embeds an image file (width/height in pt); nothing when the file does not exist.</summary>
+    /// <summary>Görsel dosyasını gömer (en/boy pt); dosya yoksa hiçbir şey yapmaz.</summary>
     public void Gorsel(string yol, float genislik, float? yukseklik = null, Hiza hiza = Hiza.Sol)
     {
         var inv = CultureInfo.InvariantCulture;
@@ -123,7 +123,7 @@ public sealed class BelgeYazici : SutunYazici
         + ".liste th{border-bottom:1px solid #333}.liste td{border-bottom:1px solid #ddd}.sag{text-align:right}.not{font-size:9pt;color:#444}.imzalar{display:flex;gap:40px;margin-top:30px}"
         + ".imza{flex:1}.imza .alan{height:64pt;border-bottom:1px solid #333}@media print{body{margin:0}}";
 
-    /// <summary>The document belgeKodu of record (tablo, id) as a complete HTML page; Hata when it cannot be given.</summary>
+    /// <summary>(tablo, id) kaydının belgeKodu belgesi tam bir HTML sayfası olarak; verilemezse Hata.</summary>
     public static string Uret(Uygulama app, string tablo, long id, string belgeKodu)
     {
         if (!Sema.Tablolar.TryGetValue(tablo, out var t)) throw new Hata($"Bilinmeyen tablo: {tablo}.");
