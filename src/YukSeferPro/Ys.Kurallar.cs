@@ -489,7 +489,7 @@ public static partial class Ys
                     // Bitiş: son teslim zamanı ve yükleme dışı olaylardaki en büyük km (bilinmiyorsa boş kalır).
                     if (s.Bos("bitis_zamani")) deg["bitis_zamani"] = olaylar.LastOrDefault(o => o.Metin("olay_turu") is "teslim" or "kismi_teslim")?["olay_zamani"];
                     var km = olaylar.Where(o => o.Metin("olay_turu") != "yukleme" && o["km_sayac"] != null).Select(o => o.Tam("km_sayac")).DefaultIfEmpty(0).Max();
-                    if (s["bitis_km"] == null && km > 0 && km >= Cevir.Tam(deg.Var("baslangic_km") ? deg["baslangic_km"] : s["baslangic_km"])) deg["bitis_km"] = km;
+                    if (s["bitis_km"] == null && km > 0 && km >= Cevir.Tam(deg["baslangic_km"] ?? s["baslangic_km"])) deg["bitis_km"] = km;
                 }
                 else if (d == "tamamlandi") deg["bitis_zamani"] = deg["bitis_km"] = null;
             }

@@ -47,7 +47,7 @@ public class Db
     };
 
     /// <summary>Sorgu dışı komut; etkilenen satır sayısı.</summary>
-    public int Calistir(string sql, params object?[] p)
+    internal int Calistir(string sql, params object?[] p)
     {
         using var k = Komut(sql, p ?? [null]);
         return k.ExecuteNonQuery();
@@ -72,7 +72,7 @@ public class Db
 
     public Kayit? Satir(string sql, params object?[] p) => Satirlar(sql, p).FirstOrDefault();
 
-    public object? Deger(string sql, params object?[] p)
+    internal object? Deger(string sql, params object?[] p)
     {
         using var k = Komut(sql, p ?? [null]);
         var d = k.ExecuteScalar();

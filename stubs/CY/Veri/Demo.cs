@@ -6,7 +6,7 @@ namespace CY.Veri;
 
 public static class Demo
 {
-    public const int Tohum = 20260312;
+    const int Tohum = 20260312;
     [ThreadStatic] static Random? _r;
     static Random R => _r ??= new Random(Tohum);
 
@@ -15,7 +15,7 @@ public static class Demo
     static readonly string[] Alanlar = { "gmail.com", "hotmail.com", "outlook.com", "yandex.com" };
 
     /// <summary>Üreteci baştan başlatır (Davranis.Demo her yüklemeden önce çağırır).</summary>
-    public static void Sifirla(int tohum = Tohum) => _r = new Random(tohum);
+    internal static void Sifirla() => _r = new Random(Tohum);
 
     /// <summary>min ile max arası (ikisi dahil).</summary>
     public static int Sayi(int min, int max) => (int)R.NextInt64(min, (long)max + 1);

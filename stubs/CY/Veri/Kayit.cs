@@ -17,9 +17,8 @@ public class Kayit : IEnumerable<KeyValuePair<string, object?>>
     }
 
     public long Id => Tam("id");
-    public IEnumerable<string> Anahtarlar => _alanlar.Keys;
-    public bool Var(string alan) => _alanlar.ContainsKey(alan);
-    public void Kaldir(string alan) => _alanlar.Remove(alan);
+    internal IEnumerable<string> Anahtarlar => _alanlar.Keys;
+    internal void Kaldir(string alan) => _alanlar.Remove(alan);
     public string Metin(string alan) => Cevir.Metin(this[alan]);
     public string? MetinVeyaNull(string alan) => Bos(alan) ? null : Metin(alan);
     public long Tam(string alan) => Cevir.Tam(this[alan]);
@@ -39,7 +38,7 @@ public class Kayit : IEnumerable<KeyValuePair<string, object?>>
         return this;
     }
 
-    public Kayit Kopya() => new Kayit().Birlestir(this);
+    internal Kayit Kopya() => new Kayit().Birlestir(this);
     public IEnumerator<KeyValuePair<string, object?>> GetEnumerator() => _alanlar.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -7,11 +7,11 @@ namespace CY.Veri;
 public static class Tr
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    public static readonly string[] Aylar = { "Ocak", "Şubat", "Mart", "Nisan", "Mayıs", "Haziran", "Temmuz", "Ağustos", "Eylül", "Ekim", "Kasım", "Aralık" };
-    public static readonly string[] Gunler = { "Pazar", "Pazartesi", "Salı", "Çarşamba", "Perşembe", "Cuma", "Cumartesi" };
+    static readonly string[] Aylar = { "Ocak", "Şubat", "Mart", "Nisan", "Mayıs", "Haziran", "Temmuz", "Ağustos", "Eylül", "Ekim", "Kasım", "Aralık" };
+    static readonly string[] Gunler = { "Pazar", "Pazartesi", "Salı", "Çarşamba", "Perşembe", "Cuma", "Cumartesi" };
 
     /// <summary>Sayı biçimi tr-TR ayraçlarıyla (ICU olmayan makinede de aynı).</summary>
-    public static readonly NumberFormatInfo Sayi = new()
+    static readonly NumberFormatInfo Sayi = new()
     {
         NumberDecimalSeparator = ",", NumberGroupSeparator = ".", CurrencyDecimalSeparator = ",", CurrencyGroupSeparator = ".", NumberNegativePattern = 1,
     };

@@ -6,7 +6,7 @@ using Microsoft.Data.Sqlite;
 
 namespace CY.Veri;
 
-public class Uygulama : IDisposable
+public class Uygulama
 {
     readonly SqliteConnection _baglanti;
     int _sessiz;
@@ -55,8 +55,6 @@ public class Uygulama : IDisposable
         });
         return app;
     }
-
-    public void Dispose() => _baglanti.Dispose();
 
     // ---- okuma: Sanal sütun, ListeKosul, SatirRengi uygulanmaz (ev sahibinin işi) ----
 
