@@ -45,6 +45,30 @@ public static class Baslat
         ResizeMode = ResizeMode.NoResize, Content = new Border { Padding = new Thickness(24), Child = icerik },
     };
 
+    // Pencerenin kırmızı hata satırı.
+    internal static TextBlock HataSatiri()
+    {
+        var t = Ui.Yazi("", false, 12.5, false, true);
+        t.SetResourceReference(TextBlock.ForegroundProperty, "DangerBrush");
+        return t;
+    }
+
+    // islem'i çalıştırır; hata iletisi hata satırına yazılır (Hata değilse günlüğe de).
+    internal static bool Dene(Uygulama app, TextBlock hata, Action islem)
+    {
+        try
+        {
+            islem();
+            return true;
+        }
+        catch (Exception ex)
+        {
+            if (ex is not Hata) app.GunlukYaz(ex.ToString());
+            hata.Text = ex.Message;
+            return false;
+        }
+    }
+
     static StackPanel Etiketli(string etiket, Control kutu) => Ui.Dikey(4, Ui.Yazi(etiket, true, 12.5), kutu);
 
     static StackPanel Tanitim(ArayuzSektoru s, string alt)
@@ -63,8 +87,7 @@ public static class Baslat
         var ad = Ui.Metin("Yönetici ad soyad");
         var eposta = Ui.Metin("Yönetici e-posta");
         var sifre = new PasswordBox { Padding = new Thickness(6, 4, 6, 4) };
-        var hata = Ui.Yazi("", false, 12.5, false, true);
-        hata.SetResourceReference(TextBlock.ForegroundProperty, "DangerBrush");
+        var hata = HataSatiri();
         Window w = null;
         bool tamam = false;
         void Kur(bool demo)
@@ -75,21 +98,15 @@ public static class Baslat
                 hata.Text = (demo ? "" : s.FirmaEtiketi + ", ") + "yönetici e-postası ve en az 6 karakterli şifre gerekli.";
                 return;
             }
-            try
-            {
-                app.Db.Islem(() =>
+            if (Dene(app, hata, () => app.Db.Islem(() =>
                 {
                     app.KullaniciOlustur(ad.Deger.Trim().Length > 0 ? ad.Deger.Trim() : "Yönetici", eposta.Deger.Trim(), sifre.Password, "yonetici");
                     if (demo) app.Davranis.DemoYukleyici?.Invoke(app);
                     if (app.SektorAyarMetin("firma_adi", "").Length == 0) app.AyarYaz("firma_adi", f);
-                });
+                })))
+            {
                 tamam = true;
                 w.Close();
-            }
-            catch (Exception ex)
-            {
-                if (ex is not Hata) app.GunlukYaz(ex.ToString());
-                hata.Text = ex.Message;
             }
         }
         w = Pencere(s.Marka.Ad + " · İlk açılış", Ui.Dikey(12, Tanitim(s, s.GirisBasligi), firma, ad, eposta, Etiketli("Şifre", sifre), hata,
@@ -102,8 +119,7 @@ public static class Baslat
     {
         var eposta = Ui.Metin("E-posta");
         var sifre = new PasswordBox { Padding = new Thickness(6, 4, 6, 4) };
-        var hata = Ui.Yazi("", false, 12.5, false, true);
-        hata.SetResourceReference(TextBlock.ForegroundProperty, "DangerBrush");
+        var hata = HataSatiri();
         Window w = null;
         bool tamam = false;
         var giris = Ui.Buton("Giriş yap", "ana", "onay", () =>

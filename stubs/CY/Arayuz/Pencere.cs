@@ -248,8 +248,7 @@ internal sealed class AnaPencere : Window
             }
             alanlar.Add((ad, oku, oge, Cevir.Metin(oku())));
         }
-        var hata = Ui.Yazi("", false, 12.5, false, true);
-        hata.SetResourceReference(TextBlock.ForegroundProperty, "DangerBrush");
+        var hata = Baslat.HataSatiri();
         long? sonuc = null;
         Window w = null;
         var kaydet = Ui.Buton("Kaydet", "ana", "kaydet", () =>
@@ -257,16 +256,7 @@ internal sealed class AnaPencere : Window
             var veri = new Kayit();
             foreach (var (ad, oku, _, ilk) in alanlar)
                 if (id == null || Cevir.Metin(oku()) != ilk) veri[ad] = oku();
-            try
-            {
-                sonuc = App.Kaydet(tablo, veri, id);
-                w.DialogResult = true;
-            }
-            catch (Exception ex)
-            {
-                if (ex is not Hata) App.GunlukYaz(ex.ToString());
-                hata.Text = ex.Message;
-            }
+            if (Baslat.Dene(App, hata, () => sonuc = App.Kaydet(tablo, veri, id))) w.DialogResult = true;
         });
         kaydet.IsDefault = true;
         var govdeForm = new ScrollViewer { Content = Ui.Form(alanlar.Select(a => (a.Oge, AlanGenisligi.Yarim)).ToArray()), MaxHeight = 620, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };

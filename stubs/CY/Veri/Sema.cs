@@ -34,11 +34,11 @@ public static class Sema
 
     public static IReadOnlyDictionary<string, SemaTablo> Tablolar => _tablolar.Value;
 
-    public static IReadOnlyDictionary<string, string> Secenekler(string tablo, string alan)
-        => Tablolar.TryGetValue(tablo, out var t) && t.Alanlar.TryGetValue(alan, out var a) ? a.Secenekler : Bos;
+    public static IReadOnlyDictionary<string, string> Secenekler(string tablo, string alan) => Alan(tablo, alan)?.Secenekler ?? Bos;
 
-    public static IReadOnlyDictionary<string, string> Renkler(string tablo, string alan)
-        => Tablolar.TryGetValue(tablo, out var t) && t.Alanlar.TryGetValue(alan, out var a) ? a.Renkler : Bos;
+    public static IReadOnlyDictionary<string, string> Renkler(string tablo, string alan) => Alan(tablo, alan)?.Renkler ?? Bos;
+
+    static SemaAlan? Alan(string tablo, string alan) => Tablolar.TryGetValue(tablo, out var t) && t.Alanlar.TryGetValue(alan, out var a) ? a : null;
 
     static IReadOnlyDictionary<string, SemaTablo> Yukle()
     {
