@@ -194,6 +194,50 @@ public class KuralTestleri
     }
 
     [Fact]
+    public void Ilk_yukleme_duzeltilince_baslangic_uetds_son_suresi_ve_gercek_km_izler()
+    {
+        var k = Kur();
+        long s = k.Sefer(), y = k.Yuk(sefer: s);
+        var bas = Saat.Simdi.AddHours(-3);
+        long yukleme = k.Olay(s, "yukleme", km: 1050, zaman: Ys.ZamanMetin(bas));
+        k.Olay(s, "teslim", y, km: 1300);
+        k.App.Kaydet("teslim_kaydi", new Kayit { ["km_sayac"] = 1100, ["olay_zamani"] = Ys.ZamanMetin(bas.AddHours(1)) }, yukleme);
+        var sefer = k.Bul("sefer", s);
+        Assert.Equal((1100L, Ys.ZamanMetin(bas.AddHours(1)), Ys.ZamanMetin(bas.AddHours(5)), 200m),
+            (sefer.Tam("baslangic_km"), sefer.Metin("baslangic_zamani"), sefer.Metin("uetds_son_zaman"), sefer.Ondalik("gercek_km")));
+    }
+
+    [Fact]
+    public void Adr_yuku_sefere_eklenirken_sertifika_ve_adr_evraki_gecerli_olmali()
+    {
+        var k = Kur();
+        k.App.Kaydet("arac", new Kayit { ["adr_uygun"] = 1 }, k.Arac);
+        long s = k.Sefer(), y = k.Yuk();
+        void Evrak(string ait, string tur, int gun) => k.App.Kaydet("evrak", new Kayit
+        {
+            ["ait_oldugu"] = ait, [ait + "_id"] = ait == "arac" ? k.Arac : k.Sofor, ["evrak_turu"] = tur, ["bitis_tarihi"] = Ys.GunMetin(Saat.Bugun.AddDays(gun)),
+        });
+        void Ekle() => k.App.Kaydet("yuk", new Kayit { ["adr"] = 1, ["sefer_id"] = s }, y);
+        Evrak("sofor", "adr_sertifikasi", -1);
+        Assert.Contains("SRC5 belgesi ya da ADR sertifikası yok", k.Hata(Ekle));
+        Evrak("sofor", "adr_sertifikasi", 365);
+        Evrak("arac", "adr_uygunluk", -1);
+        Assert.Contains("ADR uygunluk belgesi süresi", k.Hata(Ekle));
+        Evrak("arac", "adr_uygunluk", 365);
+        Ekle();
+        Assert.Equal(s, k.Bul("yuk", y).Tam("sefer_id"));
+    }
+
+    [Fact]
+    public void Adiyla_yazilan_il_anahtarla_saklanir_ve_tarifesini_bulur()
+    {
+        var k = Kur();
+        k.App.Kaydet("navlun_tarife", new Kayit { ["cikis_il"] = "istanbul", ["varis_il"] = "bursa", ["fiyat_tipi"] = "sefer_basi", ["birim_fiyat"] = 9000 });
+        var y = k.Bul("yuk", k.App.Kaydet("yuk", new Kayit { ["cari_id"] = k.Cari, ["yukleme_il"] = "İstanbul", ["bosaltma_il"] = "Bursa", ["agirlik_kg"] = 1000 }));
+        Assert.Equal(("istanbul", "bursa", 9000m, "34"), (y.Metin("yukleme_il"), y.Metin("bosaltma_il"), y.Ondalik("navlun_tutari"), Ys.Iller[y.Metin("yukleme_il")].Kod));
+    }
+
+    [Fact]
     public void Masraf_kdv_onay_supheli_ve_yakit_tahmini()
     {
         var k = Kur();

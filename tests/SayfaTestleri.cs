@@ -74,12 +74,15 @@ public class SayfaTestleri
         Assert.Equal(("bildirildi", "bildirildi"), (Durum(app, eksikli), Durum(app, hazir)));
         Assert.Equal(("1", "0"), (Durum(app, eksikli, "uetds_gec"), Durum(app, hazir, "uetds_gec")));
 
-        // Bildirimden sonra ikinci şoför: güncelleme gerekir, yeni ref kapatır.
+        // Bildirimden sonra ikinci şoför: güncelleme gerekir; sayfadan kaydedilen aynı ref kapatır, şoför değiştiren kayıt kapatmaz.
         var ikinci = app.Listele("sofor").First(s => s.Id != app.Bul("sefer", hazir)!.Tam("sofor_id")).Id;
         app.Kaydet("sefer", new Kayit { ["ikinci_sofor_id"] = ikinci }, hazir);
         Assert.Equal("guncelleme_gerekli", Durum(app, hazir));
-        app.Kaydet("sefer", new Kayit { ["uetds_ref"] = "U-2b" }, hazir);
-        Assert.Equal("bildirildi", Durum(app, hazir));
+        app.Kaydet("sefer", new Kayit { ["ikinci_sofor_id"] = null, ["uetds_ref"] = "U-2" }, hazir);
+        Assert.Equal("guncelleme_gerekli", Durum(app, hazir));
+        app.Db.Guncelle("sefer", new Kayit { ["uetds_bildirim_zamani"] = null }, hazir);
+        app.Kaydet("sefer", new Kayit { ["uetds_ref"] = "U-2" }, hazir);
+        Assert.Equal(("bildirildi", false), (Durum(app, hazir), app.Bul("sefer", hazir)!.Bos("uetds_bildirim_zamani")));
 
         // Bildirilmiş sefer iptal: iptal bildirimi istenir; sayfanın düğmesi iptal_edildi yazar.
         app.Kaydet("sefer", new Kayit { ["durum"] = "iptal" }, hazir);
@@ -243,20 +246,22 @@ public class SayfaTestleri
         var kucuk = Arac("58 A 4", "sivas", new Kayit { ["istiab_kg"] = 5000 });
         var muayene = Arac("58 A 5", "sivas");
         app.Kaydet("evrak", new Kayit { ["ait_oldugu"] = "arac", ["arac_id"] = muayene, ["evrak_turu"] = "arac_muayene", ["bitis_tarihi"] = Ys.GunMetin(Saat.Bugun.AddDays(-1)), ["aktif"] = 1 });
-        var bakim = Arac("58 A 6", "sivas", aracEk: new Kayit { ["durum"] = "bakimda" });
+        Arac("58 A 6", "sivas", aracEk: new Kayit { ["durum"] = "bakimda" });
         var mesgul = Arac("58 A 7", "sivas");
         app.Kaydet("sefer", new Kayit { ["arac_id"] = mesgul, ["cikis_il"] = "sivas", ["varis_il"] = "tokat", ["planlanan_baslangic"] = Ys.ZamanMetin(yarin.AddHours(-1)) });
 
         Kayit Yuk(Kayit? ek = null) => new Kayit { ["yukleme_il"] = "sivas", ["bosaltma_il"] = "tokat", ["yukleme_zamani"] = Ys.ZamanMetin(yarin), ["agirlik_kg"] = 6000 }.Birlestir(ek);
         var oneriler = Ys.Eslestir(app, Yuk());
-        Assert.Equal([tam, frigo, uzak, bakim, mesgul], oneriler.Select(o => o.AracId));
+        Assert.Equal([tam, frigo, uzak, mesgul], oneriler.Select(o => o.AracId)); // bakımdaki önerilmez
         var uzakPuan = (int)Math.Round(70 + 30 * (1 - Ys.MesafeKm("tokat", "sivas") / 400.0), MidpointRounding.AwayFromZero);
-        Assert.Equal([100, 100, uzakPuan, 85, 85], oneriler.Select(o => o.Puan));
+        Assert.Equal([100, 100, uzakPuan, 85], oneriler.Select(o => o.Puan));
         Assert.Equal(["Kasa uygun (+35).", "Kapasite kullanımı %60 (+20).", "Boş km ~0 (+30).", "Zamanında müsait (+15)."], oneriler[0].Nedenler);
         Assert.Equal((10000m, 3), (oneriler[0].Istiab, oneriler[0].Yas));
-        Assert.Contains("Araç bakımda (+0).", oneriler[3].Nedenler);
         Assert.Equal(90, Ys.Eslestir(app, Yuk(new Kayit { ["agirlik_kg"] = 3000 })).Single(o => o.AracId == tam).Puan); // %30 doluluk: 20 × 0,5
         Assert.Equal([frigo], Ys.Eslestir(app, Yuk(new Kayit { ["gerekli_kasa_tipi"] = "frigo" })).Select(o => o.AracId));
+        var gebze = Arac("58 A 9", "Gebze"); // il değil: konum bilinmiyor
+        Assert.Equal((70, "Son konum bilinmiyor (+0)."), Ys.Eslestir(app, Yuk()).Where(o => o.AracId == gebze).Select(o => (o.Puan, o.Nedenler[2])).Single());
+        Arac("58 A 8", "sivas", new Kayit { ["adr_uygun"] = 1 }); // ADR dorse, şoförün SRC5'i ya da sertifikası yok
         Assert.Empty(Ys.Eslestir(app, Yuk(new Kayit { ["adr"] = 1 })));
 
         // Reddedilen atama yeni seferi de geri alır.

@@ -31,6 +31,12 @@ public static partial class Ys
 
     static bool IlBilinir(object? il) => Iller.ContainsKey(IlAnahtar(il));
 
+    // Adıyla yazılan bilinen il, her okuyan bulsun diye Iller anahtarıyla saklanır ("İstanbul" → "istanbul").
+    static void IlAnahtarla(Kayit k, params string[] alanlar)
+    {
+        foreach (var a in alanlar.Where(a => IlBilinir(k[a]))) k[a] = IlAnahtar(k[a]);
+    }
+
     static decimal Pozitif(decimal deger, decimal yedek) => deger > 0 ? deger : yedek;
 
     static Hata Red(Kayit k, string alan, string mesaj) => new(k.Metin(alan) + ": " + mesaj);
@@ -56,6 +62,7 @@ public static partial class Ys
 
     public static void AracOnce(Kayit a, Kayit? eski, Uygulama app)
     {
+        IlAnahtarla(a, "son_konum_il");
         bool dorse = a.Metin("arac_tipi") == "dorse";
         a["sinif"] = dorse ? "dorse" : "motorlu";
         if (a.Bos("kasa_tipi") && a.Metin("arac_tipi") == "cekici") a["kasa_tipi"] = "kasasiz";
@@ -134,7 +141,7 @@ public static partial class Ys
     // esas alınır; bitişi boş ya da hiç girilmemiş evrak engellemez. ADR belgeleri yalnız ADR yükü taşıyan seferde aranır.
     static List<string> EvrakEngelleri(Uygulama app, Kayit s, bool adr)
     {
-        var gun = Gun(s.Bos("baslangic_zamani") ? s["planlanan_baslangic"] : s["baslangic_zamani"]) is { Length: > 0 } g ? g : GunMetin(Saat.Bugun);
+        var gun = SeferGunu(s);
         var satirlar = app.Db.Satirlar("SELECT * FROM `evrak` WHERE COALESCE(`aktif`, 1) <> 0 AND (`ait_oldugu` = 'firma' OR (`ait_oldugu` = 'arac' AND `arac_id` IN (?, ?)) OR (`ait_oldugu` = 'sofor' AND `sofor_id` IN (?, ?)))",
             s.Tam("arac_id"), s.Tam("dorse_id"), s.Tam("sofor_id"), s.Tam("ikinci_sofor_id"));
         var sonuc = new List<string>();
@@ -152,10 +159,13 @@ public static partial class Ys
         return sonuc;
     }
 
+    static string SeferGunu(Kayit s) => Gun(s.Bos("baslangic_zamani") ? s["planlanan_baslangic"] : s["baslangic_zamani"]) is { Length: > 0 } g ? g : GunMetin(Saat.Bugun);
+
     // ---------------- Navlun tarifesi ----------------
 
     public static void TarifeOnce(Kayit t, Kayit? eski, Uygulama app)
     {
+        IlAnahtarla(t, "cikis_il", "varis_il");
         if (t.Ondalik("mesafe_km") <= 0 && MesafeKm(t["cikis_il"], t["varis_il"]) is > 0 and var km) t["mesafe_km"] = km;
         if (t["aktif"] == null) t["aktif"] = 1;
         if (t.Bos("ad"))
@@ -201,6 +211,7 @@ public static partial class Ys
 
     public static void YukOnce(Kayit y, Kayit? eski, Uygulama app)
     {
+        IlAnahtarla(y, "yukleme_il", "bosaltma_il");
         if (eski == null && y.Bos("yuk_no")) y["yuk_no"] = YeniNo(app, "yuk", "yuk_no", "YK");
         if (y.Bos("siparis_tarihi")) y["siparis_tarihi"] = GunMetin(Saat.Bugun);
         string ed = eski?.Metin("durum") ?? "";
@@ -307,10 +318,13 @@ public static partial class Ys
         if (adr.Count > 0)
         {
             if (!Evet(t["adr_uygun"])) sorunlar.Add($"{string.Join(", ", adr)}: ADR yükü için taşıyan araç/dorse ADR uygun değil.");
-            // ADR sürücüsü: SRC5 ya da etkin ADR sertifikası.
+            // ADR sürücüsü: SRC5 ya da etkin, sefer günü süresi dolmamış ADR sertifikası.
             if (!sefer.Bos("sofor_id") && app.Bul("sofor", sefer.Tam("sofor_id")) is { } so && !so.Metin("src_turleri").Split(',').Any(x => x.Trim() == "src5")
-                && !VarMi(app, "SELECT COUNT(*) FROM `evrak` WHERE `sofor_id` = ? AND `evrak_turu` = 'adr_sertifikasi' AND COALESCE(`aktif`, 1) <> 0", so.Id))
+                && !app.Db.Satirlar("SELECT `bitis_tarihi` FROM `evrak` WHERE `sofor_id` = ? AND `evrak_turu` = 'adr_sertifikasi' AND COALESCE(`aktif`, 1) <> 0", so.Id)
+                    .Any(e => e.Bos("bitis_tarihi") || string.CompareOrdinal(Gun(e["bitis_tarihi"]), SeferGunu(sefer)) >= 0))
                 sorunlar.Add($"ADR yükü için şoförün ({so.Metin("ad_soyad")}) SRC5 belgesi ya da ADR sertifikası yok.");
+            // Sefer kurallarındaki ADR evrak denetimi (taşıyanın ADR uygunluk belgesi, sürücü sertifikası, TMFB).
+            if (Evet(app.SektorAyar("evrak_engel", 1))) sorunlar.AddRange(EvrakEngelleri(app, sefer, true));
         }
         foreach (var (ad, alan, kapasite, birim) in new[] { ("Ağırlık", "agirlik_kg", "istiab_kg", "kg"), ("Hacim", "hacim_m3", "hacim_m3", "m³"), ("Palet", "palet_adedi", "palet_kapasite", "palet") })
         {
@@ -362,7 +376,10 @@ public static partial class Ys
 
     public static void SeferOnce(Kayit s, Kayit? eski, Uygulama app)
     {
+        IlAnahtarla(s, "cikis_il", "varis_il");
         string ed = eski?.Metin("durum") ?? "", d = s.Metin("durum");
+        // U-ETDS güncellenen seferin referansını korur: hiçbir alanı değiştirmeden kaydedilen referans güncellemenin bildirimidir.
+        bool yeniden = eski?.Metin("uetds_durum") == "guncelleme_gerekli" && !Degisti(s, eski, [.. eski.Select(p => p.Key)]);
         if (eski == null)
         {
             s["durum"] = d = "planlandi";
@@ -372,7 +389,7 @@ public static partial class Ys
         else if (ed is "kapandi" or "iptal")
         {
             if (Degisti(s, eski, KapaliSeferAlanlari)) throw Red(s, "sefer_no", (ed == "kapandi" ? "kapanmış" : "iptal edilmiş") + " sefer değiştirilemez.");
-            UetdsBildirim(s, eski);
+            UetdsBildirim(s, eski, yeniden);
             return;
         }
         else if (d != ed && d is not ("iptal" or "kapandi"))
@@ -413,7 +430,7 @@ public static partial class Ys
 
         // U-ETDS: bildirimden sonra araç/şoför değişirse güncelleme, yeni referans bildirildi, bildirilmiş sefer iptalinde iptal bildirimi.
         if (eski?.Metin("uetds_durum") == "bildirildi" && Degisti(s, eski, "arac_id", "dorse_id", "sofor_id", "ikinci_sofor_id")) s["uetds_durum"] = "guncelleme_gerekli";
-        UetdsBildirim(s, eski);
+        UetdsBildirim(s, eski, yeniden);
         if (d == "iptal" && ed != "iptal")
         {
             if (VarMi(app, "SELECT COUNT(*) FROM `yuk` WHERE `sefer_id` = ? AND `durum` IN ('teslim_edildi', 'faturalandi')", s.Id))
@@ -431,10 +448,10 @@ public static partial class Ys
         }
     }
 
-    // Yeni U-ETDS referansı: bildirildi, bildirim zamanı ve son süreden sonraysa geç işareti.
-    static void UetdsBildirim(Kayit s, Kayit? eski)
+    // Yeni (ya da güncellemede aynı) U-ETDS referansı: bildirildi, bildirim zamanı ve son süreden sonraysa geç işareti.
+    static void UetdsBildirim(Kayit s, Kayit? eski, bool yeniden)
     {
-        if (s.Bos("uetds_ref") || !Degisti(s, eski, "uetds_ref") || s.Metin("uetds_durum") is "iptal_gerekli" or "iptal_edildi") return;
+        if (s.Bos("uetds_ref") || !yeniden && !Degisti(s, eski, "uetds_ref") || s.Metin("uetds_durum") is "iptal_gerekli" or "iptal_edildi") return;
         s["uetds_durum"] = "bildirildi";
         s["uetds_bildirim_zamani"] = ZamanMetin(Simdi);
         s["uetds_gec"] = Zaman(s["uetds_son_zaman"]) is { } son && Simdi > son ? 1 : 0;
@@ -482,8 +499,9 @@ public static partial class Ys
             }
             else
             {
-                if (s.Bos("baslangic_zamani")) deg["baslangic_zamani"] = yukleme["olay_zamani"];
-                if (s["baslangic_km"] == null) deg["baslangic_km"] = yukleme["km_sayac"] ?? arac?["km_sayac"];
+                // Başlangıç ilk yükleme kaydını izler (düzeltilirse de); km'siz yüklemede ilk okunan araç sayacı kalır.
+                deg["baslangic_zamani"] = yukleme["olay_zamani"];
+                deg["baslangic_km"] = yukleme["km_sayac"] ?? s["baslangic_km"] ?? arac?["km_sayac"];
                 if (yeni == "tamamlandi")
                 {
                     // Bitiş: son teslim zamanı ve yükleme dışı olaylardaki en büyük km (bilinmiyorsa boş kalır).
@@ -504,7 +522,7 @@ public static partial class Ys
         // U-ETDS ilk yüklemede açılır: son süre yükleme + ayardaki saat; eksik bilgi yoksa bildirime hazır.
         if (yukleme != null && d != "iptal")
         {
-            if (s.Bos("uetds_son_zaman") && Zaman(yukleme["olay_zamani"]) is { } t0)
+            if (Zaman(yukleme["olay_zamani"]) is { } t0)
                 deg["uetds_son_zaman"] = s["uetds_son_zaman"] = ZamanMetin(t0.AddHours((double)app.SektorAyarOndalik("uetds_bildirim_saat", 4)));
             if (s.Metin("uetds_durum") is "" or "bekliyor" or "eksik_bilgi" or "hazir")
                 deg["uetds_durum"] = UetdsEksikler(app, s, yukler).Count > 0 ? "eksik_bilgi" : "hazir";

@@ -11,8 +11,8 @@ public static partial class Ys
 
     public sealed record AcikFatura(long Id, string No, string Tarih, string Vade, decimal Tutar, decimal Kalan, int Gecikme);
 
-    /// <summary>Araç bekleyen yük için motorlu araç önerileri. Engelleyici evrakı geçmiş, ADR'ye, kasaya ya da
-    /// kapasiteye uymayan araç listelenmez; kalanlar 35·kasa + 20·kapasite + 30·boş km + 15·zaman ile puanlanır.</summary>
+    /// <summary>Araç bekleyen yük için motorlu araç önerileri. Bakımdaki, engelleyici evrakı geçmiş, sefer kurallarınca
+    /// (SeferUygunluk: ADR, kasa, kapasite) reddedilecek araç listelenmez; kalanlar 35·kasa + 20·kapasite + 30·boş km + 15·zaman ile puanlanır.</summary>
     public static List<AracOneri> Eslestir(Uygulama app, Kayit yuk)
     {
         var t = Zaman(yuk["yukleme_zamani"]) ?? Simdi;
@@ -25,13 +25,10 @@ public static partial class Ys
         {
             var dorse = a.Bos("varsayilan_dorse_id") ? null : app.Bul("arac", a.Tam("varsayilan_dorse_id"));
             var tasiyan = dorse ?? a;
-            var kasa = Metin(tasiyan["kasa_tipi"]);
-            if (kasa == "kasasiz" || (dorse is null && a.Metin("arac_tipi") == "cekici")) continue;
-            if (gerekli.Length > 0 && gerekli != kasa) continue;
-            if (adr && !Evet(tasiyan["adr_uygun"])) continue;
-            decimal istiab = tasiyan.Ondalik("istiab_kg"), hacim = tasiyan.Ondalik("hacim_m3"), paletKap = tasiyan.Ondalik("palet_kapasite");
-            if ((istiab > 0 && kg > istiab) || (hacim > 0 && m3 > hacim) || (paletKap > 0 && palet > paletKap)) continue;
+            if (a.Metin("durum") == "bakimda" || (dorse is null && a.Metin("arac_tipi") == "cekici")) continue;
             var sefer = new Kayit { ["arac_id"] = a.Id, ["dorse_id"] = dorse?.Id, ["sofor_id"] = a["varsayilan_sofor_id"], ["planlanan_baslangic"] = ZamanMetin(t) };
+            if (SeferUygunluk(app, sefer, [yuk]).Count > 0) continue;
+            decimal istiab = tasiyan.Ondalik("istiab_kg"), hacim = tasiyan.Ondalik("hacim_m3"), paletKap = tasiyan.Ondalik("palet_kapasite");
             if (Evet(app.SektorAyar("evrak_engel", 1)) && EvrakEngelleri(app, sefer, adr).Count > 0) continue;
 
             var nedenler = new List<string> { gerekli.Length > 0 ? KasaTipleri.GetValueOrDefault(gerekli, gerekli) + " kasa uygun (+35)." : "Kasa uygun (+35)." };
@@ -41,7 +38,7 @@ public static partial class Ys
                 ? "Kapasite kullanımı %" + Math.Round(oran * 100).ToString(CultureInfo.InvariantCulture) + " (+" + PuanPayi(20 * c) + ")."
                 : "Kapasite bilinmiyor (+0).");
             double b = 0;
-            if (a.Bos("son_konum_il")) nedenler.Add("Son konum bilinmiyor (+0).");
+            if (!IlBilinir(a["son_konum_il"])) nedenler.Add("Son konum bilinmiyor (+0).");
             else
             {
                 var bos = MesafeKm(a["son_konum_il"], yuk["yukleme_il"]);
@@ -49,7 +46,7 @@ public static partial class Ys
                 nedenler.Add("Boş km ~" + bos.ToString(CultureInfo.InvariantCulture) + " (+" + PuanPayi(30 * b) + ").");
             }
             var zamaninda = AracMusait(app, a, t, t.AddHours(yukSaat), Metin(yuk["yukleme_il"]));
-            nedenler.Add(zamaninda ? "Zamanında müsait (+15)." : a.Metin("durum") == "bakimda" ? "Araç bakımda (+0)." : "Yükleme zamanında müsait değil (+0).");
+            nedenler.Add(zamaninda ? "Zamanında müsait (+15)." : "Yükleme zamanında müsait değil (+0).");
             var puan = (int)Math.Round(35 + 20 * c + 30 * b + (zamaninda ? 15 : 0), MidpointRounding.AwayFromZero);
             var yil = a.Tam("model_yili");
             var durum = app.Goster("arac", "durum", a["durum"]);
@@ -62,11 +59,10 @@ public static partial class Ys
 
     static string PuanPayi(double x) => Math.Round(x, MidpointRounding.AwayFromZero).ToString(CultureInfo.InvariantCulture);
 
-    /// <summary>Araç [bas, bit] aralığında boş mu: bakımda/pasif değil, müsait zamanı geçmiş, planlı ya da yoldaki
+    /// <summary>Araç [bas, bit] aralığında boş mu: müsait zamanı geçmiş, planlı ya da yoldaki
     /// seferi (tahmini varış + yükleme iline sürüş) bu aralıkla çakışmıyor.</summary>
     static bool AracMusait(Uygulama app, Kayit a, DateTime bas, DateTime bit, string yuklemeIl)
     {
-        if (a.Metin("durum") is "bakimda" or "pasif") return false;
         if (Zaman(a["musait_zaman"]) is { } mz && mz > bas) return false;
         foreach (var s in app.Listele("sefer", new Kosul { ["arac_id"] = a.Id, ["durum"] = new[] { "planlandi", "yolda" } }))
         {
