@@ -191,11 +191,11 @@ public class Uygulama
 
     public void GunlukYaz(string mesaj) => File.AppendAllText(Path.Combine(Klasor, "gunluk.txt"), Tr.Simdi() + " " + mesaj + Environment.NewLine);
 
-    /// <summary>Şemanın "gorunum" sütunu; yoksa/boşsa "#id"; id 0 ise "".</summary>
+    /// <summary>Şemanın "gorunum" sütunu (kullanici: ad_soyad); yoksa/boşsa "#id"; id 0 ise "".</summary>
     public string GorunumAdi(string varlik, long id)
     {
         if (id <= 0) return "";
-        string? sutun = Sema.Tablolar.GetValueOrDefault(varlik)?.Gorunum;
+        string? sutun = varlik == "kullanici" ? "ad_soyad" : Sema.Tablolar.GetValueOrDefault(varlik)?.Gorunum;
         var k = sutun == null ? null : Bul(varlik, id);
         return k == null || k.Bos(sutun!) ? "#" + id : k.Metin(sutun!);
     }
