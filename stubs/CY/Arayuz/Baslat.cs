@@ -24,6 +24,8 @@ public static class Baslat
         string klasor = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), m.AsciiAd);
         Directory.CreateDirectory(klasor);
         var app = Uygulama.Ac(Path.Combine(klasor, m.AsciiAd + ".db"), d);
+        // Sayfaların try'ı dışında (ör. bir buton) atılan hata programı kapatmaz: sayfa hataları gibi gösterilir.
+        wpf.DispatcherUnhandledException += (_, a) => { a.Handled = true; KayitIslemleri.HataGoster(app, a.Exception); };
         if (app.SektorAyarMetin("firma_adi", "").Length == 0 && !IlkAcilis(sektor, app)) return 0;
         if (!GirisYap(sektor, app)) return 0;
         var p = new AnaPencere(sektor, app);

@@ -62,12 +62,18 @@ public static class KayitIslemleri
         }
         catch (Exception ex)
         {
-            if (ex is not Hata) app.GunlukYaz(ex.ToString());
-            string mesaj = ex is Hata ? ex.Message : "Beklenmeyen hata: " + ex.Message;
-            app.Bildir("uyari", mesaj);
-            Uyarici?.Invoke(mesaj);
+            HataGoster(app, ex);
             return false;
         }
+    }
+
+    /// <summary>Hata durum satırında ve uyarı olarak gösterilir; Hata değilse günlüğe de yazılır.</summary>
+    internal static void HataGoster(Uygulama app, Exception ex)
+    {
+        if (ex is not Hata) app.GunlukYaz(ex.ToString());
+        string mesaj = ex is Hata ? ex.Message : "Beklenmeyen hata: " + ex.Message;
+        app.Bildir("uyari", mesaj);
+        Uyarici?.Invoke(mesaj);
     }
 
     /// <summary>varlik verisi değişti: onu gösteren açık ekran yeniden çizilir.</summary>
