@@ -141,6 +141,9 @@ internal sealed class AnaPencere : Window
 
     internal static string Etiket(string ad) => ad.Length == 0 ? ad : char.ToUpper(ad[0], new CultureInfo("tr-TR")) + ad[1..].Replace('_', ' ').Replace('-', ' ');
 
+    // Şemadaki etiket, yoksa sütun adından.
+    static string Etiket(string tablo, string ad) => Sema.Etiket(tablo, ad) ?? Etiket(ad);
+
     // *_id sütununun gösterdiği tablo: adın bittiği en uzun tablo adı (dorse → arac).
     static string Baglanti(string alan)
     {
@@ -176,12 +179,12 @@ internal sealed class AnaPencere : Window
         var sanal = (dv.Sanallar.GetValueOrDefault(tablo) ?? []).Select(s => s.Alan);
         var alanlar = Sema.Tablolar[tablo].Alanlar.Keys.Take(7).Concat(sanal).Distinct().ToList();
         var renk = dv.SatirRenkleri.GetValueOrDefault(tablo);
-        var tbl = Ui.Tablo([new TabloSutunu("", "12"), .. alanlar.Select(a => new TabloSutunu(Etiket(a)))],
+        var tbl = Ui.Tablo([new TabloSutunu("", "12"), .. alanlar.Select(a => new TabloSutunu(Etiket(tablo, a)))],
             satirlar.Select(r => (object[])[renk?.Invoke(r, App) is { } c ? Ui.Rozet(" ", c, true) : null, .. alanlar.Select(a => Deger(tablo, a, r[a], false))]),
             null, i => Ac(tablo, satirlar[i].Id));
         var s = new SayfaIcerigi(Ui.GenisTablo(tbl, 900))
         {
-            AltBaslik = satirlar.Count + " kayıt" + (suzgec.Count > 0 ? " · " + string.Join(", ", suzgec.Select(p => Etiket(p.Ad) + ": " + Deger(tablo, p.Ad, p.Deger, false))) : ""),
+            AltBaslik = satirlar.Count + " kayıt" + (suzgec.Count > 0 ? " · " + string.Join(", ", suzgec.Select(p => Etiket(tablo, p.Ad) + ": " + Deger(tablo, p.Ad, p.Deger, false))) : ""),
         };
         if (App.Kimlik.Izin(tablo, "yaz"))
             s.Aksiyonlar.Add(Ui.Buton("Yeni", "ana", "ekle", () => { if (Form(tablo, null, filtre) is { } id) Ac(tablo, id); }));
@@ -194,7 +197,7 @@ internal sealed class AnaPencere : Window
         var t = Sema.Tablolar[tablo];
         var k = App.Bul(tablo, id) ?? throw new Hata("Kayıt bulunamadı.");
         App.SanalEkle(tablo, k);
-        var y = Ui.Dikey(16, Ui.Kart(Ui.TanimListesi(Alanlar(tablo).Select(a => (Etiket(a), Deger(tablo, a, k[a], true))).ToArray())));
+        var y = Ui.Dikey(16, Ui.Kart(Ui.TanimListesi(Alanlar(tablo).Select(a => (Etiket(tablo, a), Deger(tablo, a, k[a], true))).ToArray())));
         foreach (var ek in dv.DetayEkleri.GetValueOrDefault(tablo) ?? []) if (ek(k, App) is UIElement u) y.Children.Add(u);
         var s = new SayfaIcerigi(y) { AltBaslik = App.GorunumAdi(tablo, id) };
         for (int i = 0; i < t.Islemler.Count; i++)
@@ -220,7 +223,7 @@ internal sealed class AnaPencere : Window
         var alanlar = new List<(string Ad, Func<object> Oku, UIElement Oge, string Ilk)>();
         foreach (var (ad, sa) in t.Alanlar)
         {
-            string e = Etiket(ad);
+            string e = Etiket(tablo, ad);
             object v = k[ad];
             var sec = Sema.Secenekler(tablo, ad);
             string hedef = Baglanti(ad);
