@@ -51,7 +51,9 @@ internal sealed class AnaPencere : Window
         Grup("Genel", [("Pano", Pano)]);
         if (dv.Sayfalar.Count > 0) Grup("Sayfalar", dv.Sayfalar.Keys.Select(k => (Etiket(k), (Action)(() => Sayfa(k, new Dictionary<string, string>(), false)))));
         if (dv.Raporlar.Count > 0) Grup("Raporlar", dv.Raporlar.Keys.Select(k => (Etiket(k), (Action)(() => Sayfa(k, new Dictionary<string, string>(), true)))));
-        Grup("Kayıtlar", Sema.Tablolar.Select(p => (p.Value.Ad, (Action)(() => Liste(p.Key, null)))));
+        // Kalem tabloları ayrıca listelenmez: kalem ancak ana kaydıyla (kurallarıyla) kaydedilir.
+        Grup("Kayıtlar", Sema.Tablolar.Where(p => !(p.Key.EndsWith("_kalem") && Sema.Tablolar.ContainsKey(p.Key[..^6])))
+            .Select(p => (p.Value.Ad, (Action)(() => Liste(p.Key, null)))));
 
         var ust = new DockPanel { Margin = new Thickness(24, 16, 24, 8) };
         var geri = Ui.Buton("‹ Geri", "hayalet", "geri", Geri);
@@ -136,7 +138,7 @@ internal sealed class AnaPencere : Window
     {
         if (!(rapor ? App.Davranis.Raporlar : App.Davranis.Sayfalar).TryGetValue(kod, out var ciz)) { App.Bildir("uyari", "Sayfa bulunamadı: " + kod); return; }
         var b = new SayfaBaglami(p, Yenile);
-        Goster(new Ekran(Etiket(kod), null, () => ciz(App, b)));
+        Goster(new Ekran(Etiket(kod), "*", () => ciz(App, b)));
     }
 
     internal static string Etiket(string ad) => ad.Length == 0 ? ad : char.ToUpper(ad[0], new CultureInfo("tr-TR")) + ad[1..].Replace('_', ' ').Replace('-', ' ');
@@ -198,6 +200,13 @@ internal sealed class AnaPencere : Window
         var k = App.Bul(tablo, id) ?? throw new Hata("Kayıt bulunamadı.");
         App.SanalEkle(tablo, k);
         var y = Ui.Dikey(16, Ui.Kart(Ui.TanimListesi(Alanlar(tablo).Select(a => (Etiket(tablo, a), Deger(tablo, a, k[a], true))).ToArray())));
+        // Kalemler (<tablo>_kalem): salt okunur tablo; kalem ana kayıtla kaydedilir.
+        if (Sema.Tablolar.TryGetValue(tablo + "_kalem", out var kt))
+        {
+            var ka = kt.Alanlar.Keys.Where(a => a != tablo + "_id").ToList();
+            y.Children.Add(Ui.Kart(Ui.GenisTablo(Ui.Tablo(ka.Select(a => new TabloSutunu(Etiket(kt.Kod, a))).ToList(),
+                App.Kalemler(tablo, id).Select(r => ka.Select(a => Deger(kt.Kod, a, r[a], true)).ToArray())), 700), kt.Ad));
+        }
         foreach (var ek in dv.DetayEkleri.GetValueOrDefault(tablo) ?? []) if (ek(k, App) is UIElement u) y.Children.Add(u);
         var s = new SayfaIcerigi(y) { AltBaslik = App.GorunumAdi(tablo, id) };
         for (int i = 0; i < t.Islemler.Count; i++)
@@ -209,9 +218,23 @@ internal sealed class AnaPencere : Window
         foreach (var (kod, ad) in t.Belgeler)
             if (!dv.BelgeKosullari.TryGetValue(kod, out var bk) || bk(k, App))
                 s.Aksiyonlar.Add(Ui.Buton(ad, "hayalet", "belge", () => Gezgin.Yazdir(tablo, id, kod)));
-        if (App.Kimlik.Izin(tablo, "yaz")) s.Aksiyonlar.Add(Ui.Buton("Düzenle", "ana", "kaydet", () => Form(tablo, id, null)));
+        if (App.Kimlik.Izin(tablo, "yaz"))
+        {
+            s.Aksiyonlar.Add(Ui.Buton("Düzenle", "ana", "kaydet", () => Form(tablo, id, null)));
+            s.Aksiyonlar.Add(Ui.Buton("Sil", "tehlike", "sil", () => Sil(tablo, id)));
+        }
         return s;
     }));
+
+    // Onaydan sonra App.Sil (SilOnce/SilSonra kurallarıyla); ret durum satırında, başarıda önceki ekrana dönülür (Geri yeniden çizer).
+    void Sil(string tablo, long id)
+    {
+        string ad = Sema.Tablolar[tablo].Ad + ": " + App.GorunumAdi(tablo, id);
+        if (MessageBox.Show(this, ad + " silinsin mi?", Title, MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+        if (!KayitIslemleri.Dene(App, () => App.Sil(tablo, id))) return;
+        App.Bildir("basari", ad + " silindi.");
+        Geri();
+    }
 
     // Şema sütunlarından kayıt formu; kaydedilen id'yi, iptal edilirse null döndürür.
     internal long? Form(string tablo, long? id, object onDeger)
