@@ -71,7 +71,7 @@ public static class Baslat
         }
     }
 
-    static StackPanel Etiketli(string etiket, Control kutu) => Ui.Dikey(4, Ui.Yazi(etiket, true, 12.5), kutu);
+    internal static StackPanel Etiketli(string etiket, Control kutu) => Ui.Dikey(4, Ui.Yazi(etiket, true, 12.5), kutu);
 
     static StackPanel Tanitim(ArayuzSektoru s, string alt)
     {

@@ -11,6 +11,7 @@ internal sealed class AnaPencere : Window
 {
     internal static AnaPencere Etkin;
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    static readonly Dictionary<string, string> Roller = new() { ["yonetici"] = "Yönetici", ["operasyon"] = "Operasyon", ["muhasebe"] = "Muhasebe", ["sofor"] = "Şoför" };
 
     sealed record Ekran(string Baslik, string Tablo, Func<object> Ciz);
 
@@ -54,6 +55,7 @@ internal sealed class AnaPencere : Window
         // Kalem tabloları ayrıca listelenmez: kalem ancak ana kaydıyla (kurallarıyla) kaydedilir.
         Grup("Kayıtlar", Sema.Tablolar.Where(p => !(p.Key.EndsWith("_kalem") && Sema.Tablolar.ContainsKey(p.Key[..^6])))
             .Select(p => (p.Value.Ad, (Action)(() => Liste(p.Key, null)))));
+        if (app.Kimlik.Rol == "yonetici") Grup("Yönetim", [("Kullanıcılar", Kullanicilar), ("Ayarlar", Ayarlar)]);
 
         var ust = new DockPanel { Margin = new Thickness(24, 16, 24, 8) };
         var geri = Ui.Buton("‹ Geri", "hayalet", "geri", Geri);
@@ -146,12 +148,12 @@ internal sealed class AnaPencere : Window
     // Şemadaki etiket, yoksa sütun adından.
     static string Etiket(string tablo, string ad) => Sema.Etiket(tablo, ad) ?? Etiket(ad);
 
-    // *_id sütununun gösterdiği tablo: adın bittiği en uzun tablo adı (dorse → arac).
+    // *_id sütununun gösterdiği tablo: adın bittiği en uzun tablo adı (dorse → arac); kullanici_id → kullanici (şemada değil).
     static string Baglanti(string alan)
     {
         if (!alan.EndsWith("_id")) return null;
         string a = alan[..^3];
-        return a.EndsWith("dorse") ? "arac" : Sema.Tablolar.Keys.Where(t => a == t || a.EndsWith("_" + t)).OrderByDescending(t => t.Length).FirstOrDefault();
+        return a.EndsWith("dorse") ? "arac" : a == "kullanici" ? a : Sema.Tablolar.Keys.Where(t => a == t || a.EndsWith("_" + t)).OrderByDescending(t => t.Length).FirstOrDefault();
     }
 
     object Deger(string tablo, string alan, object v, bool tikla)
@@ -161,7 +163,7 @@ internal sealed class AnaPencere : Window
         if (Baglanti(alan) is { } h && Cevir.Tam(v) is var id and > 0)
         {
             string ad = App.GorunumAdi(h, id);
-            return tikla ? Ui.Baglanti(ad, () => Ac(h, id)) : ad;
+            return tikla && Sema.Tablolar.ContainsKey(h) ? Ui.Baglanti(ad, () => Ac(h, id)) : ad;
         }
         if (v is string m && m.Length is 10 or 19 && m[4] == '-' && m[7] == '-') return m.Length == 10 ? Tr.TarihBicim(m) : Tr.TarihSaatBicim(m);
         return v is decimal or double or float ? Tr.SayiBicim(v, 2) : Cevir.Metin(v);
@@ -235,6 +237,68 @@ internal sealed class AnaPencere : Window
         App.Bildir("basari", ad + " silindi.");
         Geri();
     }
+
+    // Hesaplar (yalnız yönetici): ad, e-posta, rol; "Yeni kullanıcı" App.KullaniciOlustur ile.
+    void Kullanicilar() => Goster(new Ekran("Kullanıcılar", "kullanici", () =>
+    {
+        var satirlar = App.Listele("kullanici", null, "ad_soyad ASC");
+        var s = new SayfaIcerigi(Ui.GenisTablo(Ui.Tablo([new TabloSutunu("Ad soyad"), new TabloSutunu("E-posta"), new TabloSutunu("Rol")],
+            satirlar.Select(k => (object[])[k.Metin("ad_soyad"), k.Metin("eposta"), Roller.GetValueOrDefault(k.Metin("rol"), k.Metin("rol"))])), 700), satirlar.Count + " kullanıcı");
+        s.Aksiyonlar.Add(Ui.Buton("Yeni kullanıcı", "ana", "ekle", YeniKullanici));
+        return s;
+    }));
+
+    void YeniKullanici()
+    {
+        var ad = Ui.Metin("Ad soyad");
+        var eposta = Ui.Metin("E-posta");
+        var sifre = new PasswordBox { Padding = new Thickness(6, 4, 6, 4) };
+        var rol = Ui.Secim("Rol", Roller.Select(p => new SecimOgesi(p.Key, p.Value)).ToList(), null, null, true, false);
+        var hata = Baslat.HataSatiri();
+        Window w = null;
+        var kaydet = Ui.Buton("Kaydet", "ana", "kaydet", () =>
+        {
+            if (ad.Deger.Trim().Length == 0 || !eposta.Deger.Contains('@') || sifre.Password.Length < 6 || rol.SeciliDeger == null)
+                hata.Text = "Ad soyad, e-posta, en az 6 karakterli şifre ve rol gerekli.";
+            else if (Baslat.Dene(App, hata, () => App.KullaniciOlustur(ad.Deger.Trim(), eposta.Deger.Trim(), sifre.Password, rol.SeciliDeger))) w.DialogResult = true;
+        });
+        kaydet.IsDefault = true;
+        w = Baslat.Pencere("Yeni kullanıcı", Ui.Dikey(12, ad, eposta, Baslat.Etiketli("Şifre", sifre), rol, hata, Ui.Yatay(8, kaydet, Ui.Buton("Vazgeç", "ikincil", "", () => w.Close()))));
+        w.Owner = this;
+        w.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        if (w.ShowDialog() != true) return;
+        App.Bildir("basari", "Kullanıcı eklendi: " + ad.Deger.Trim() + " (" + Roller[rol.SeciliDeger] + ").");
+        KayitIslemleri.Duyur("kullanici");
+    }
+
+    // Sektör ayarları (şemanın "_ayarlar"ı): girilmemişse varsayılan gösterilir; değişen değer App.AyarYaz ile yazılır, boş bırakılan yazılmaz.
+    void Ayarlar() => Goster(new Ekran("Ayarlar", null, () =>
+    {
+        var alanlar = Sema.Ayarlar.Values.Select(a =>
+        {
+            object v = App.SektorAyar(a.Ad, a.Varsayilan);
+            string e = a.Etiket ?? Etiket(a.Ad);
+            UIElement oge = a.Tur switch
+            {
+                "evet" => Ui.OnayKutusu(e, Cevir.Ondalik(v) != 0),
+                "tam" or "ondalik" => Ui.Sayi(e, Cevir.Ondalik(v), a.Tur == "tam" ? 0 : 2),
+                _ => Ui.Metin(e, Cevir.Metin(v)),
+            };
+            return (a.Ad, Ilk: Cevir.Metin(v), Oge: oge);
+        }).ToList();
+        var s = new SayfaIcerigi(Ui.Kart(Ui.Form(alanlar.Select(a => (a.Oge, AlanGenisligi.Yarim)).ToArray())));
+        s.Aksiyonlar.Add(Ui.Buton("Kaydet", "ana", "kaydet", () =>
+        {
+            foreach (var (ad, ilk, oge) in alanlar)
+            {
+                object d = oge switch { OnayAlani o => o.Deger, SayiAlani n => n.Deger, MetinAlani m => m.Deger.Trim(), _ => null };
+                if (Cevir.Metin(d) is { Length: > 0 } yeni && yeni != ilk) App.AyarYaz(ad, d);
+            }
+            App.Bildir("basari", "Ayarlar kaydedildi.");
+            Yenile();
+        }));
+        return s;
+    }));
 
     // Şema sütunlarından kayıt formu; kaydedilen id'yi, iptal edilirse null döndürür.
     internal long? Form(string tablo, long? id, object onDeger)
