@@ -11,6 +11,7 @@ internal sealed class AnaPencere : Window
 {
     internal static AnaPencere Etkin;
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    static readonly Dictionary<string, string> Roller = new() { ["yonetici"] = "Yönetici", ["operasyon"] = "Operasyon", ["muhasebe"] = "Muhasebe", ["sofor"] = "Şoför" };
 
     sealed record Ekran(string Baslik, string Tablo, Func<object> Ciz);
 
@@ -51,7 +52,10 @@ internal sealed class AnaPencere : Window
         Grup("Genel", [("Pano", Pano)]);
         if (dv.Sayfalar.Count > 0) Grup("Sayfalar", dv.Sayfalar.Keys.Select(k => (Etiket(k), (Action)(() => Sayfa(k, new Dictionary<string, string>(), false)))));
         if (dv.Raporlar.Count > 0) Grup("Raporlar", dv.Raporlar.Keys.Select(k => (Etiket(k), (Action)(() => Sayfa(k, new Dictionary<string, string>(), true)))));
-        Grup("Kayıtlar", Sema.Tablolar.Select(p => (p.Value.Ad, (Action)(() => Liste(p.Key, null)))));
+        // Kalem tabloları ayrıca listelenmez: kalem ancak ana kaydıyla (kurallarıyla) kaydedilir.
+        Grup("Kayıtlar", Sema.Tablolar.Where(p => !(p.Key.EndsWith("_kalem") && Sema.Tablolar.ContainsKey(p.Key[..^6])))
+            .Select(p => (p.Value.Ad, (Action)(() => Liste(p.Key, null)))));
+        if (app.Kimlik.Rol == "yonetici") Grup("Yönetim", [("Kullanıcılar", Kullanicilar), ("Ayarlar", Ayarlar)]);
 
         var ust = new DockPanel { Margin = new Thickness(24, 16, 24, 8) };
         var geri = Ui.Buton("‹ Geri", "hayalet", "geri", Geri);
@@ -136,17 +140,20 @@ internal sealed class AnaPencere : Window
     {
         if (!(rapor ? App.Davranis.Raporlar : App.Davranis.Sayfalar).TryGetValue(kod, out var ciz)) { App.Bildir("uyari", "Sayfa bulunamadı: " + kod); return; }
         var b = new SayfaBaglami(p, Yenile);
-        Goster(new Ekran(Etiket(kod), null, () => ciz(App, b)));
+        Goster(new Ekran(Etiket(kod), "*", () => ciz(App, b)));
     }
 
     internal static string Etiket(string ad) => ad.Length == 0 ? ad : char.ToUpper(ad[0], new CultureInfo("tr-TR")) + ad[1..].Replace('_', ' ').Replace('-', ' ');
 
-    // *_id sütununun gösterdiği tablo: adın bittiği en uzun tablo adı (dorse → arac).
+    // Şemadaki etiket, yoksa sütun adından.
+    static string Etiket(string tablo, string ad) => Sema.Etiket(tablo, ad) ?? Etiket(ad);
+
+    // *_id sütununun gösterdiği tablo: adın bittiği en uzun tablo adı (dorse → arac); kullanici_id → kullanici (şemada değil).
     static string Baglanti(string alan)
     {
         if (!alan.EndsWith("_id")) return null;
         string a = alan[..^3];
-        return a.EndsWith("dorse") ? "arac" : Sema.Tablolar.Keys.Where(t => a == t || a.EndsWith("_" + t)).OrderByDescending(t => t.Length).FirstOrDefault();
+        return a.EndsWith("dorse") ? "arac" : a == "kullanici" ? a : Sema.Tablolar.Keys.Where(t => a == t || a.EndsWith("_" + t)).OrderByDescending(t => t.Length).FirstOrDefault();
     }
 
     object Deger(string tablo, string alan, object v, bool tikla)
@@ -156,7 +163,7 @@ internal sealed class AnaPencere : Window
         if (Baglanti(alan) is { } h && Cevir.Tam(v) is var id and > 0)
         {
             string ad = App.GorunumAdi(h, id);
-            return tikla ? Ui.Baglanti(ad, () => Ac(h, id)) : ad;
+            return tikla && Sema.Tablolar.ContainsKey(h) ? Ui.Baglanti(ad, () => Ac(h, id)) : ad;
         }
         if (v is string m && m.Length is 10 or 19 && m[4] == '-' && m[7] == '-') return m.Length == 10 ? Tr.TarihBicim(m) : Tr.TarihSaatBicim(m);
         return v is decimal or double or float ? Tr.SayiBicim(v, 2) : Cevir.Metin(v);
@@ -176,12 +183,12 @@ internal sealed class AnaPencere : Window
         var sanal = (dv.Sanallar.GetValueOrDefault(tablo) ?? []).Select(s => s.Alan);
         var alanlar = Sema.Tablolar[tablo].Alanlar.Keys.Take(7).Concat(sanal).Distinct().ToList();
         var renk = dv.SatirRenkleri.GetValueOrDefault(tablo);
-        var tbl = Ui.Tablo([new TabloSutunu("", "12"), .. alanlar.Select(a => new TabloSutunu(Etiket(a)))],
+        var tbl = Ui.Tablo([new TabloSutunu("", "12"), .. alanlar.Select(a => new TabloSutunu(Etiket(tablo, a)))],
             satirlar.Select(r => (object[])[renk?.Invoke(r, App) is { } c ? Ui.Rozet(" ", c, true) : null, .. alanlar.Select(a => Deger(tablo, a, r[a], false))]),
             null, i => Ac(tablo, satirlar[i].Id));
         var s = new SayfaIcerigi(Ui.GenisTablo(tbl, 900))
         {
-            AltBaslik = satirlar.Count + " kayıt" + (suzgec.Count > 0 ? " · " + string.Join(", ", suzgec.Select(p => Etiket(p.Ad) + ": " + Deger(tablo, p.Ad, p.Deger, false))) : ""),
+            AltBaslik = satirlar.Count + " kayıt" + (suzgec.Count > 0 ? " · " + string.Join(", ", suzgec.Select(p => Etiket(tablo, p.Ad) + ": " + Deger(tablo, p.Ad, p.Deger, false))) : ""),
         };
         if (App.Kimlik.Izin(tablo, "yaz"))
             s.Aksiyonlar.Add(Ui.Buton("Yeni", "ana", "ekle", () => { if (Form(tablo, null, filtre) is { } id) Ac(tablo, id); }));
@@ -194,7 +201,14 @@ internal sealed class AnaPencere : Window
         var t = Sema.Tablolar[tablo];
         var k = App.Bul(tablo, id) ?? throw new Hata("Kayıt bulunamadı.");
         App.SanalEkle(tablo, k);
-        var y = Ui.Dikey(16, Ui.Kart(Ui.TanimListesi(Alanlar(tablo).Select(a => (Etiket(a), Deger(tablo, a, k[a], true))).ToArray())));
+        var y = Ui.Dikey(16, Ui.Kart(Ui.TanimListesi(Alanlar(tablo).Select(a => (Etiket(tablo, a), Deger(tablo, a, k[a], true))).ToArray())));
+        // Kalemler (<tablo>_kalem): salt okunur tablo; kalem ana kayıtla kaydedilir.
+        if (Sema.Tablolar.TryGetValue(tablo + "_kalem", out var kt))
+        {
+            var ka = kt.Alanlar.Keys.Where(a => a != tablo + "_id").ToList();
+            y.Children.Add(Ui.Kart(Ui.GenisTablo(Ui.Tablo(ka.Select(a => new TabloSutunu(Etiket(kt.Kod, a))).ToList(),
+                App.Kalemler(tablo, id).Select(r => ka.Select(a => Deger(kt.Kod, a, r[a], true)).ToArray())), 700), kt.Ad));
+        }
         foreach (var ek in dv.DetayEkleri.GetValueOrDefault(tablo) ?? []) if (ek(k, App) is UIElement u) y.Children.Add(u);
         var s = new SayfaIcerigi(y) { AltBaslik = App.GorunumAdi(tablo, id) };
         for (int i = 0; i < t.Islemler.Count; i++)
@@ -206,7 +220,83 @@ internal sealed class AnaPencere : Window
         foreach (var (kod, ad) in t.Belgeler)
             if (!dv.BelgeKosullari.TryGetValue(kod, out var bk) || bk(k, App))
                 s.Aksiyonlar.Add(Ui.Buton(ad, "hayalet", "belge", () => Gezgin.Yazdir(tablo, id, kod)));
-        if (App.Kimlik.Izin(tablo, "yaz")) s.Aksiyonlar.Add(Ui.Buton("Düzenle", "ana", "kaydet", () => Form(tablo, id, null)));
+        if (App.Kimlik.Izin(tablo, "yaz"))
+        {
+            s.Aksiyonlar.Add(Ui.Buton("Düzenle", "ana", "kaydet", () => Form(tablo, id, null)));
+            s.Aksiyonlar.Add(Ui.Buton("Sil", "tehlike", "sil", () => Sil(tablo, id)));
+        }
+        return s;
+    }));
+
+    // Onaydan sonra App.Sil (SilOnce/SilSonra kurallarıyla); ret durum satırında, başarıda önceki ekrana dönülür (Geri yeniden çizer).
+    void Sil(string tablo, long id)
+    {
+        string ad = Sema.Tablolar[tablo].Ad + ": " + App.GorunumAdi(tablo, id);
+        if (MessageBox.Show(this, ad + " silinsin mi?", Title, MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+        if (!KayitIslemleri.Dene(App, () => App.Sil(tablo, id))) return;
+        App.Bildir("basari", ad + " silindi.");
+        Geri();
+    }
+
+    // Hesaplar (yalnız yönetici): ad, e-posta, rol; "Yeni kullanıcı" App.KullaniciOlustur ile.
+    void Kullanicilar() => Goster(new Ekran("Kullanıcılar", "kullanici", () =>
+    {
+        var satirlar = App.Listele("kullanici", null, "ad_soyad ASC");
+        var s = new SayfaIcerigi(Ui.GenisTablo(Ui.Tablo([new TabloSutunu("Ad soyad"), new TabloSutunu("E-posta"), new TabloSutunu("Rol")],
+            satirlar.Select(k => (object[])[k.Metin("ad_soyad"), k.Metin("eposta"), Roller.GetValueOrDefault(k.Metin("rol"), k.Metin("rol"))])), 700), satirlar.Count + " kullanıcı");
+        s.Aksiyonlar.Add(Ui.Buton("Yeni kullanıcı", "ana", "ekle", YeniKullanici));
+        return s;
+    }));
+
+    void YeniKullanici()
+    {
+        var ad = Ui.Metin("Ad soyad");
+        var eposta = Ui.Metin("E-posta");
+        var sifre = new PasswordBox { Padding = new Thickness(6, 4, 6, 4) };
+        var rol = Ui.Secim("Rol", Roller.Select(p => new SecimOgesi(p.Key, p.Value)).ToList(), null, null, true, false);
+        var hata = Baslat.HataSatiri();
+        Window w = null;
+        var kaydet = Ui.Buton("Kaydet", "ana", "kaydet", () =>
+        {
+            if (ad.Deger.Trim().Length == 0 || !eposta.Deger.Contains('@') || sifre.Password.Length < 6 || rol.SeciliDeger == null)
+                hata.Text = "Ad soyad, e-posta, en az 6 karakterli şifre ve rol gerekli.";
+            else if (Baslat.Dene(App, hata, () => App.KullaniciOlustur(ad.Deger.Trim(), eposta.Deger.Trim(), sifre.Password, rol.SeciliDeger))) w.DialogResult = true;
+        });
+        kaydet.IsDefault = true;
+        w = Baslat.Pencere("Yeni kullanıcı", Ui.Dikey(12, ad, eposta, Baslat.Etiketli("Şifre", sifre), rol, hata, Ui.Yatay(8, kaydet, Ui.Buton("Vazgeç", "ikincil", "", () => w.Close()))));
+        w.Owner = this;
+        w.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        if (w.ShowDialog() != true) return;
+        App.Bildir("basari", "Kullanıcı eklendi: " + ad.Deger.Trim() + " (" + Roller[rol.SeciliDeger] + ").");
+        KayitIslemleri.Duyur("kullanici");
+    }
+
+    // Sektör ayarları (şemanın "_ayarlar"ı): girilmemişse varsayılan gösterilir; değişen değer App.AyarYaz ile yazılır, boş bırakılan yazılmaz.
+    void Ayarlar() => Goster(new Ekran("Ayarlar", null, () =>
+    {
+        var alanlar = Sema.Ayarlar.Values.Select(a =>
+        {
+            object v = App.SektorAyar(a.Ad, a.Varsayilan);
+            string e = a.Etiket ?? Etiket(a.Ad);
+            UIElement oge = a.Tur switch
+            {
+                "evet" => Ui.OnayKutusu(e, Cevir.Ondalik(v) != 0),
+                "tam" or "ondalik" => Ui.Sayi(e, Cevir.Ondalik(v), a.Tur == "tam" ? 0 : 2),
+                _ => Ui.Metin(e, Cevir.Metin(v)),
+            };
+            return (a.Ad, Ilk: Cevir.Metin(v), Oge: oge);
+        }).ToList();
+        var s = new SayfaIcerigi(Ui.Kart(Ui.Form(alanlar.Select(a => (a.Oge, AlanGenisligi.Yarim)).ToArray())));
+        s.Aksiyonlar.Add(Ui.Buton("Kaydet", "ana", "kaydet", () =>
+        {
+            foreach (var (ad, ilk, oge) in alanlar)
+            {
+                object d = oge switch { OnayAlani o => o.Deger, SayiAlani n => n.Deger, MetinAlani m => m.Deger.Trim(), _ => null };
+                if (Cevir.Metin(d) is { Length: > 0 } yeni && yeni != ilk) App.AyarYaz(ad, d);
+            }
+            App.Bildir("basari", "Ayarlar kaydedildi.");
+            Yenile();
+        }));
         return s;
     }));
 
@@ -220,7 +310,7 @@ internal sealed class AnaPencere : Window
         var alanlar = new List<(string Ad, Func<object> Oku, UIElement Oge, string Ilk)>();
         foreach (var (ad, sa) in t.Alanlar)
         {
-            string e = Etiket(ad);
+            string e = Etiket(tablo, ad);
             object v = k[ad];
             var sec = Sema.Secenekler(tablo, ad);
             string hedef = Baglanti(ad);
