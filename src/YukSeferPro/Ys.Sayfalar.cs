@@ -29,7 +29,8 @@ public static partial class Ys
             var sefer = new Kayit { ["arac_id"] = a.Id, ["dorse_id"] = dorse?.Id, ["sofor_id"] = a["varsayilan_sofor_id"], ["planlanan_baslangic"] = ZamanMetin(t) };
             if (SeferUygunluk(app, sefer, [yuk]).Count > 0) continue;
             decimal istiab = tasiyan.Ondalik("istiab_kg"), hacim = tasiyan.Ondalik("hacim_m3"), paletKap = tasiyan.Ondalik("palet_kapasite");
-            if (Evet(app.SektorAyar("evrak_engel", 1)) && EvrakEngelleri(app, sefer, adr).Count > 0) continue;
+            // ADR yükünde evrak SeferUygunluk'ta denetlendi; burada yalnız ADR'siz yükün evrakı.
+            if (!adr && Evet(app.SektorAyar("evrak_engel", 1)) && EvrakEngelleri(app, sefer, false).Count > 0) continue;
 
             var nedenler = new List<string> { gerekli.Length > 0 ? KasaTipleri.GetValueOrDefault(gerekli, gerekli) + " kasa uygun (+35)." : "Kasa uygun (+35)." };
             var oran = Math.Max(istiab > 0 ? kg / istiab : 0, Math.Max(hacim > 0 ? m3 / hacim : 0, paletKap > 0 ? palet / paletKap : 0));
