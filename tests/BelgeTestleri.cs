@@ -14,6 +14,8 @@ public class BelgeTestleri
     {
         var app = Ortam.Demo();
         var s = app.Listele("sefer", new Kosul { ["durum"] = "yolda" }).First();
+        foreach (var (tur, no, bitis) in new[] { ("psikoteknik", "PT-SURESIZ", (string?)null), ("takograf_indirme", "TK-GECMIS", Ys.GunMetin(Saat.Bugun.AddDays(-400))) })
+            app.Kaydet("evrak", new Kayit { ["ait_oldugu"] = "sofor", ["sofor_id"] = s["sofor_id"], ["evrak_turu"] = tur, ["belge_no"] = no, ["bitis_tarihi"] = bitis, ["sefer_engeli"] = "hayir" });
         var html = BelgeYazici.Uret(app, "sefer", s.Id, "yol-emri");
         Assert.StartsWith("<!DOCTYPE html>", html);
         Assert.Contains("<b>" + s.Metin("sefer_no") + "</b>", html);
@@ -22,6 +24,9 @@ public class BelgeTestleri
         Assert.Contains(H(app.Bul("sofor", s.Tam("sofor_id"))!.Metin("ad_soyad")), html);
         Assert.All(app.Listele("yuk", new Kosul { ["sefer_id"] = s.Id }), y => Assert.Contains(y.Metin("yuk_no"), html));
         Assert.Contains("Verilen avans", html);
+        // Bitişi boş evrak geçmiş sayılmaz; süresi biten "(geçmiş)" yazılır
+        Assert.Contains("<td>PT-SURESIZ</td><td class=\"sag\">—</td>", html);
+        Assert.Contains("<td>TK-GECMIS</td><td class=\"sag\">" + Tr.TarihBicim(Saat.Bugun.AddDays(-400)) + " (geçmiş)</td>", html);
     }
 
     [Fact]

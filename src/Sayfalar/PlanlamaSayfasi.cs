@@ -144,7 +144,7 @@ public static class PlanlamaSayfasi
                ("Tahmini varış", varis),
                ("Navlun", Tr.ParaBicim(secili["navlun_tutari"], "₺"))
           });
-          var tablo = Tablo([new("Araç", w: "1.4*", en: 170), new("Kapasite"), new("Şoför", w: "*", en: 110), new("Son konum"), new("Durum"), new("Eşleştirme puanı", false, "1.6*", 190, true), new("")], satirlar, bosMetin: "Motorlu araç tanımlı değil.");
+          var tablo = Tablo([new("Araç", w: "1.4*", en: 170), new("Kapasite"), new("Yaş", w: "*", en: 110), new("Durum"), new("Son sefer"), new("Eşleştirme puanı", false, "1.6*", 190, true), new("")], satirlar, bosMetin: "Motorlu araç tanımlı değil.");
           return Dikey(8, Kart(Dikey(14, bilgi, GenisTablo(tablo, 1000)), "Araç önerisi: " + secili.Metin("yuk_no")),
                Ipucu("Puan (0-100) = 35 × kasa uygunluğu + 20 × kapasite kullanımı (%60 ve üstü tam puan) + 30 × (1 − boş km / 400) + 15 × zamanında müsaitlik. Boş km, aracın son konum ili ile yükleme ili merkezleri arasındaki tahmini karayolu mesafesidir. Süresi geçmiş engelleyici evrak, ADR uygunsuzluğu, kasa tipi ya da kapasite yetersizliği olan araç puanlanmaz."));
      }

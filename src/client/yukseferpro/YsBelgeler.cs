@@ -76,7 +76,7 @@ namespace YukSeferPro
                 {
                     string tur = e.Metin("evrak_turu");
                     evrak.Add(new[] { K(sahibi), K(Ys.EvrakTurleri.TryGetValue(tur, out var ad) ? ad : tur), K(e["belge_no"]),
-                        Tr.TarihBicim(e["bitis_tarihi"]) + (string.CompareOrdinal(e.Metin("bitis_tarihi"), tarih) < 0 ? " (geçmiş)" : string.Empty) });
+                        Tr.TarihBicim(e["bitis_tarihi"]) + (!e.Bos("bitis_tarihi") && string.CompareOrdinal(e.Metin("bitis_tarihi"), tarih) < 0 ? " (geçmiş)" : string.Empty) });
                 }
             }
             foreach (var k in new[] { arac, dorse }) if (k != null) Ekle("arac_id", k.Id, k.Metin("plaka"));
