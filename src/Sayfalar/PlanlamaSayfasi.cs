@@ -187,6 +187,8 @@ public static class PlanlamaSayfasi
           var seferler = app.Listele("sefer", new Kosul { ["durum"] = new[] { "planlandi", "yolda", "tamamlandi" } }, "planlanan_baslangic ASC");
           foreach (var s in seferler)
           {
+               // Tamamlanmış sefer, aracı sonra başka sefere çıkmadıysa (araç hâlâ varış ilinde) öneri verir.
+               if (s.Metin("durum") == "tamamlandi" && app.Db.DegerTam("SELECT COUNT(*) FROM `sefer` WHERE `arac_id` = ? AND `durum` <> 'iptal' AND `planlanan_baslangic` > ?", s["arac_id"], s["planlanan_baslangic"]) > 0) continue;
                var varis = Ys.Zaman(s["tahmini_varis"]) ?? Ys.Zaman(s["planlanan_baslangic"]) ?? Ys.Simdi;
                foreach (var y in bekleyen)
                {
