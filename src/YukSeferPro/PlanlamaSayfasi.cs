@@ -154,7 +154,7 @@ public static class PlanlamaSayfasi
      static UIElement Parsiyel(Uygulama app, Kayit secili, bool yetkili, Action<long, long> sefereEkle)
      {
           const int esik = 300; // km, toplam sapma eşiği
-          var oneriler = new List<(int Puan, object?[] Satir)>();
+          var oneriler = new List<(int Sapma, object?[] Satir)>();
           foreach (var s in app.Listele("sefer", new Kosul { ["durum"] = new[] { "planlandi", "yolda" } }, "planlanan_baslangic ASC"))
           {
                var bagli = app.Db.Satirlar("SELECT * FROM `yuk` WHERE `sefer_id` = ? AND `durum` <> 'iptal'", s.Id);
@@ -175,7 +175,7 @@ public static class PlanlamaSayfasi
           }
           if (oneriler.Count == 0) return Kart(Bos("Güzergâhı uyan açık sefer yok (yükleme ve boşaltma illerine toplam " + esik + " km içinde).", "harita"), "Mevcut sefere ekle (parsiyel)");
           var tablo = Tablo([new("Sefer"), new("Güzergâh", w: "*", en: 130), new("Başlangıç"), new("Kalan kapasite", sag: true), new("Güzergâh sapması", sag: true), new("", false, "1.4*", 120, true)],
-               oneriler.OrderBy(x => x.Puan).Take(8).Select(x => x.Satir));
+               oneriler.OrderBy(x => x.Sapma).Take(8).Select(x => x.Satir));
           return Kart(GenisTablo(tablo, 900), "Mevcut sefere ekle (parsiyel)");
      }
 

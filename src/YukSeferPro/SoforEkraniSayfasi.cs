@@ -8,7 +8,6 @@ using System.Windows.Media.Imaging;
 using CY.Arayuz;
 using CY.Belge;
 using CY.Veri;
-using P = CY.Veri.Cevir;
 
 namespace YukSeferPro;
 
@@ -27,7 +26,7 @@ public static class SoforEkraniSayfasi
         if (aktif == null && rol != "sofor")
         {
             var secili = Ys.Metin(b.Al("sofor", (string?)null));
-            var sid = P.SayisalMi(secili) ? P.Tam(secili) : 0L;
+            var sid = Cevir.SayisalMi(secili) ? Cevir.Tam(secili) : 0L;
             aktif = sid != 0 ? app.Bul("sofor", sid) : null;
         }
         if (aktif == null)
@@ -161,10 +160,10 @@ public static class SoforEkraniSayfasi
     private static UIElement SeferKarti(Uygulama app, Kayit s, long benId, Func<long, Kayit> seferim, Action<Action, string> islem)
     {
         var sid = s.Id;
-        var (arac, tasiyan, _) = Ys.Tasiyan(app, s);
+        var (arac, dorse, _) = Ys.Tasiyan(app, s);
         var yukler = app.Db.Satirlar("SELECT * FROM `yuk` WHERE `sefer_id` = ? AND `durum` <> 'iptal' ORDER BY `yukleme_zamani`, `id`", sid);
         var durum = s.Metin("durum");
-        var baslikYazi = Ui.Kalin((arac?.Metin("plaka") ?? "") + (tasiyan != null ? " + " + tasiyan.Metin("plaka") : ""));
+        var baslikYazi = Ui.Kalin((arac?.Metin("plaka") ?? "") + (dorse != null ? " + " + dorse.Metin("plaka") : ""));
         baslikYazi.VerticalAlignment = VerticalAlignment.Center;
         var icerik = Ui.Dikey(10, Ui.Yatay(8, Ui.SecimRozeti(app, "sefer", "durum", durum), baslikYazi));
         icerik.Children.Add(Ui.Yazi(Ys.Guzergah(s), false, 16.0, true, true));
@@ -246,7 +245,7 @@ public static class SoforEkraniSayfasi
                     {
                         throw new Hata("Olay türünü seçin.");
                     }
-                    var yukId = P.Tam(yuk?.SeciliDeger);
+                    var yukId = Cevir.Tam(yuk?.SeciliDeger);
                     app.Kaydet("teslim_kaydi", new Kayit
                     {
                         ["sefer_id"] = sid, ["yuk_id"] = yukId != 0 ? yukId : null, ["sofor_id"] = benId,
@@ -382,7 +381,7 @@ public static class SoforEkraniSayfasi
         var not = Ui.Metin("Not");
         var dugme = Ui.Buton("Masrafı kaydet", "ana", "fis", () => islem(() =>
         {
-            var x = P.Tam(sefer.SeciliDeger);
+            var x = Cevir.Tam(sefer.SeciliDeger);
             seferim(x);
             var miktar = tutar.Deger ?? 0;
             if (miktar <= 0)

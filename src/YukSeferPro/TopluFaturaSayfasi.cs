@@ -36,8 +36,8 @@ public static class TopluFaturaSayfasi
         var yukler = new List<Kayit>();
         foreach (var y in app.Listele("yuk", h, "cari_id ASC, teslim_zamani ASC"))
         {
-            string tur = Ys.Metin(y["teslim_zamani"]);
-            string gun = Ys.Gun(tur.Length > 0 ? tur : Ys.Metin(y["yukleme_zamani"]));
+            string teslim = Ys.Metin(y["teslim_zamani"]);
+            string gun = Ys.Gun(teslim.Length > 0 ? teslim : Ys.Metin(y["yukleme_zamani"]));
             if (gun.Length == 0 || (string.CompareOrdinal(gun, bas) >= 0 && string.CompareOrdinal(gun, bit) <= 0)) yukler.Add(y);
         }
 

@@ -21,7 +21,7 @@ public static class UetdsSayfasi
     private static List<Kayit> Yukleri(Uygulama app, long sid) =>
         app.Db.Satirlar("SELECT * FROM `yuk` WHERE `sefer_id` = ? AND `durum` <> 'iptal' ORDER BY `id`", sid);
 
-    private static string IlKod(object il) => Ys.Iller.TryGetValue(Ys.Metin(il), out var i) ? i.Item4 : string.Empty;
+    private static string IlKod(object il) => Ys.Iller.TryGetValue(Ys.Metin(il), out var i) ? i.Kod : string.Empty;
 
     public static object Ciz(Uygulama app, SayfaBaglami b)
     {

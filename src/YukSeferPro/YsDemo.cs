@@ -457,9 +457,9 @@ public static class YsDemo
       decimal plan = sefer.Ondalik("planlanan_km") != 0 ? sefer.Ondalik("planlanan_km") : 120;
       long km = (long)Ys.Yuvarla(plan * (p.KmKat ?? Demo.Ondalik(1.0m, 1.08m, 2)), 0) + sefer.Tam("bos_km");
       DateTime t1 = Cevir.Tarih(bas).Value.AddSeconds(1800);
-      (string, double, double, string) o1 = Ys.Iller[p.Cikis], o2 = Ys.Iller[p.Varis];
+      (string Ad, double Enlem, double Boylam, string Kod) cikisIl = Ys.Iller[p.Cikis], varisIl = Ys.Iller[p.Varis];
       Kaydet("teslim_kaydi", new Kayit
-      { ["sefer_id"] = sid, ["olay_turu"] = "yukleme", ["olay_zamani"] = Ys.ZamanMetin(t1), ["km_sayac"] = km0, ["enlem"] = (decimal)o1.Item2 + Demo.Ondalik(-0.04m, 0.04m, 4), ["boylam"] = (decimal)o1.Item3 + Demo.Ondalik(-0.04m, 0.04m, 4), ["konum_dogrulugu_m"] = Demo.Sayi(5, 25), ["kaynak"] = "sofor_ekrani", ["aciklama"] = "Yükleme tamamlandı, mühür takıldı." });
+      { ["sefer_id"] = sid, ["olay_turu"] = "yukleme", ["olay_zamani"] = Ys.ZamanMetin(t1), ["km_sayac"] = km0, ["enlem"] = (decimal)cikisIl.Enlem + Demo.Ondalik(-0.04m, 0.04m, 4), ["boylam"] = (decimal)cikisIl.Boylam + Demo.Ondalik(-0.04m, 0.04m, 4), ["konum_dogrulugu_m"] = Demo.Sayi(5, 25), ["kaynak"] = "sofor_ekrani", ["aciklama"] = "Yükleme tamamlandı, mühür takıldı." });
       if (p.Ref)
       {
         Guncelle("sefer", sid, new Kayit { ["uetds_ref"] = Demo.Sayi(100000000, 999999999).ToString(Inv) });
@@ -481,8 +481,8 @@ public static class YsDemo
       if (!bitti) return sid;
       foreach ((long yid, double saat) in p.Bekleme)
       {
-        Kaydet("teslim_kaydi", new Kayit { ["sefer_id"] = sid, ["yuk_id"] = yid, ["olay_turu"] = "bekleme_basladi", ["olay_zamani"] = Ys.ZamanMetin(t2), ["enlem"] = (decimal)o2.Item2, ["boylam"] = (decimal)o2.Item3, ["kaynak"] = "sofor_ekrani", ["aciklama"] = "Alıcı depoda boşaltma rampası dolu." });
-        Kaydet("teslim_kaydi", new Kayit { ["sefer_id"] = sid, ["yuk_id"] = yid, ["olay_turu"] = "bekleme_bitti", ["olay_zamani"] = Ys.ZamanMetin(t2.AddSeconds((long)(saat * 3600))), ["enlem"] = (decimal)o2.Item2, ["boylam"] = (decimal)o2.Item3, ["kaynak"] = "sofor_ekrani" });
+        Kaydet("teslim_kaydi", new Kayit { ["sefer_id"] = sid, ["yuk_id"] = yid, ["olay_turu"] = "bekleme_basladi", ["olay_zamani"] = Ys.ZamanMetin(t2), ["enlem"] = (decimal)varisIl.Enlem, ["boylam"] = (decimal)varisIl.Boylam, ["kaynak"] = "sofor_ekrani", ["aciklama"] = "Alıcı depoda boşaltma rampası dolu." });
+        Kaydet("teslim_kaydi", new Kayit { ["sefer_id"] = sid, ["yuk_id"] = yid, ["olay_turu"] = "bekleme_bitti", ["olay_zamani"] = Ys.ZamanMetin(t2.AddSeconds((long)(saat * 3600))), ["enlem"] = (decimal)varisIl.Enlem, ["boylam"] = (decimal)varisIl.Boylam, ["kaynak"] = "sofor_ekrani" });
         t2 = t2.AddSeconds((long)(saat * 3600));
       }
       for (int i = 0; i < p.Yukler.Length; i++)
@@ -494,8 +494,8 @@ public static class YsDemo
         {
           ["sefer_id"] = sid, ["yuk_id"] = yid, ["olay_turu"] = parsiyel ? "kismi_teslim" : "teslim", ["olay_zamani"] = Ys.ZamanMetin(t2.AddSeconds(1800 + i * 2700)),
           ["km_sayac"] = km0 + km, ["teslim_alan_ad"] = Demo.AdSoyad(), ["teslim_miktar"] = parsiyel ? y.Ondalik("agirlik_kg") * .9m : y.Ondalik("agirlik_kg"),
-          ["eksik_hasar"] = parsiyel ? 1 : 0, ["aciklama"] = parsiyel ? "2 palet ambalajı ezik, tutanak tutuldu." : null, ["enlem"] = (decimal)o2.Item2 + Demo.Ondalik(-.005m, .005m, 4),
-          ["boylam"] = (decimal)o2.Item3 + Demo.Ondalik(-.005m, .005m, 4), ["konum_dogrulugu_m"] = Demo.Sayi(4, 20), ["kaynak"] = "sofor_ekrani"
+          ["eksik_hasar"] = parsiyel ? 1 : 0, ["aciklama"] = parsiyel ? "2 palet ambalajı ezik, tutanak tutuldu." : null, ["enlem"] = (decimal)varisIl.Enlem + Demo.Ondalik(-.005m, .005m, 4),
+          ["boylam"] = (decimal)varisIl.Boylam + Demo.Ondalik(-.005m, .005m, 4), ["konum_dogrulugu_m"] = Demo.Sayi(4, 20), ["kaynak"] = "sofor_ekrani"
         });
       }
       if (p.Iade is { } iade && iade != 0) Kaydet("kasa_hareket", new Kayit { ["tarih"] = Ys.GunMetin(t2.AddSeconds(86400)), ["hareket_tipi"] = "sofor_iade", ["hesap"] = "kasa", ["sofor_id"] = sefer.Tam("sofor_id"), ["sefer_id"] = sid, ["tutar"] = iade, ["odeme_araci"] = "nakit", ["aciklama"] = "Kalan avans iadesi" });

@@ -64,25 +64,25 @@ public static class YsTestler
         d.Test("Navlun tarifeden hesaplanır: ton başı, asgari navlun ve motorin endeksi", app =>
         {
             var f = Kur(app);
-            decimal seferBasi = app.SektorAyarOndalik("guncel_motorin");
+            decimal motorin = app.SektorAyarOndalik("guncel_motorin");
             long t = app.Kaydet("navlun_tarife", new Kayit
             {
                 ["cari_id"] = f.Cari, ["cikis_il"] = "sivas", ["varis_il"] = "tokat",
                 ["fiyat_tipi"] = "ton_basi", ["birim_fiyat"] = 1000, ["min_navlun"] = 15000,
                 ["yakit_endeksli"] = 1, ["baz_motorin_fiyati"] = 50, ["yakit_payi_yuzde"] = 30, ["aktif"] = 1,
             });
-            decimal bekleyen = seferBasi > 0 ? Math.Max(0m, Ys.Yuvarla(1000m * (1 + 0.30m * (seferBasi - 50) / 50) / 10) * 10) : 1000m;
+            decimal beklenen = motorin > 0 ? Math.Max(0m, Ys.Yuvarla(1000m * (1 + 0.30m * (motorin - 50) / 50) / 10) * 10) : 1000m;
 
             var y = app.Bul("yuk", app.Kaydet("yuk", YukVerisi(f, new Kayit { ["agirlik_kg"] = 24000 })));
             app.Dogrula(y.Tam("navlun_tarife_id") == t, "Müşteriye özel tarife otomatik seçilmeli");
-            app.Dogrula(Math.Abs(y.Ondalik("navlun_tutari") - 24 * bekleyen) < 0.01m, $"Navlun 24 ton × {bekleyen.ToString(Inv)} olmalı, bulunan: {M(y["navlun_tutari"])}");
+            app.Dogrula(Math.Abs(y.Ondalik("navlun_tutari") - 24 * beklenen) < 0.01m, $"Navlun 24 ton × {beklenen.ToString(Inv)} olmalı, bulunan: {M(y["navlun_tutari"])}");
 
             var y2 = app.Bul("yuk", app.Kaydet("yuk", YukVerisi(f, new Kayit { ["agirlik_kg"] = 8000 })));
-            app.Dogrula(Math.Abs(y2.Ondalik("navlun_tutari") - Math.Max(15000m, 8 * bekleyen)) < 0.01m, "Asgari navlun uygulanmalı, bulunan: " + M(y2["navlun_tutari"]));
+            app.Dogrula(Math.Abs(y2.Ondalik("navlun_tutari") - Math.Max(15000m, 8 * beklenen)) < 0.01m, "Asgari navlun uygulanmalı, bulunan: " + M(y2["navlun_tutari"]));
 
             // Elle geçilen navlun korunur, hesaplanan ayrıca saklanır.
             var y3 = app.Bul("yuk", app.Kaydet("yuk", YukVerisi(f, new Kayit { ["agirlik_kg"] = 24000, ["navlun_tutari"] = 20000 })));
-            app.Dogrula(y3.Ondalik("navlun_tutari") == 20000m && Math.Abs(y3.Ondalik("hesaplanan_navlun") - 24 * bekleyen) < 0.01m,
+            app.Dogrula(y3.Ondalik("navlun_tutari") == 20000m && Math.Abs(y3.Ondalik("hesaplanan_navlun") - 24 * beklenen) < 0.01m,
                 "Elle girilen navlun korunmalı, hesaplanan ayrıca görünmeli");
         });
 
