@@ -104,12 +104,12 @@ public static class PlanlamaSayfasi
      static UIElement Rozetler(Kayit y)
      {
           var p = new WrapPanel();
-          void ro(Border r, string? ipucu = null) { r.Margin = new Thickness(0, 0, 4, 3); if (ipucu is not null) r.ToolTip = ipucu; p.Children.Add(r); }
+          void Ekle(Border r, string? ipucu = null) { r.Margin = new Thickness(0, 0, 4, 3); if (ipucu is not null) r.ToolTip = ipucu; p.Children.Add(r); }
           var kt = y.Metin("gerekli_kasa_tipi");
-          if (kt.Length > 0) { ro(Rozet(Ys.KasaTipleri.TryGetValue(kt, out var kta) ? kta : kt, "mor")); }
-          if (Ys.Evet(y["adr"])) { ro(Rozet("ADR" + (y.Bos("un_no") ? "" : " UN" + y.Metin("un_no")), "kirmizi")); }
-          if (Ys.Evet(y["parsiyel"])) { ro(Rozet("Parsiyel", "turkuaz")); }
-          if (!y.Bos("risk_uyarisi")) { ro(Rozet("Risk", "kirmizi"), y.Metin("risk_uyarisi")); }
+          if (kt.Length > 0) { Ekle(Rozet(Ys.KasaTipleri.TryGetValue(kt, out var kta) ? kta : kt, "mor")); }
+          if (Ys.Evet(y["adr"])) { Ekle(Rozet("ADR" + (y.Bos("un_no") ? "" : " UN" + y.Metin("un_no")), "kirmizi")); }
+          if (Ys.Evet(y["parsiyel"])) { Ekle(Rozet("Parsiyel", "turkuaz")); }
+          if (!y.Bos("risk_uyarisi")) { Ekle(Rozet("Risk", "kirmizi"), y.Metin("risk_uyarisi")); }
           return p;
      }
 
@@ -124,7 +124,7 @@ public static class PlanlamaSayfasi
                HafifYazi(a.Yas > 0 ? Tr.SayiBicim(a.Yas) + " yaş" : "—"),
                HafifYazi(a.DurumAdi),
                YsArayuz.Surec(a.Son?.Metin("durum")),
-               CY.Arayuz.Ui.Puan(a.Puan, a.Puan >= 70 ? "yesil" : (a.Puan >= 40 ? "sari" : "kirmizi"), ipucu: string.Join(" ", a.Nedenler)),
+               Puan(a.Puan, a.Puan >= 70 ? "yesil" : (a.Puan >= 40 ? "sari" : "kirmizi"), ipucu: string.Join(" ", a.Nedenler)),
                (object?)(yetkili ? Buton("Seç", "hayalet", "hedef", () => seferOlustur(secili.Id, a.AracId)) : null)
           }).ToList();
           var km = Ys.MesafeKm(secili["yukleme_il"], secili["bosaltma_il"]);

@@ -25,7 +25,7 @@ public static class SoforEkraniSayfasi
         var asil = aktif != null;
         if (aktif == null && rol != "sofor")
         {
-            var secili = Ys.Metin(b.Al("sofor", (string?)null));
+            var secili = Ys.Metin(b.Al("sofor"));
             var sid = Cevir.SayisalMi(secili) ? Cevir.Tam(secili) : 0L;
             aktif = sid != 0 ? app.Bul("sofor", sid) : null;
         }
@@ -121,11 +121,11 @@ public static class SoforEkraniSayfasi
     private static UIElement SoforSecimi(Uygulama app)
     {
         var soforler = app.Listele("sofor", new Kosul { ["durum"] = "aktif" }, "ad_soyad ASC")
-            .Select(so =>
+            .Select(sofor =>
             {
-                var acik = app.Db.DegerTam("SELECT COUNT(*) FROM `sefer` WHERE (`sofor_id` = ? OR `ikinci_sofor_id` = ?) AND `durum` IN ('planlandi','yolda')", so.Id, so.Id);
-                var sid = so.Id;
-                return new object?[] { so.Metin("ad_soyad"), Tr.TelefonBicim(so.Metin("telefon")), acik.ToString(Inv),
+                var acik = app.Db.DegerTam("SELECT COUNT(*) FROM `sefer` WHERE (`sofor_id` = ? OR `ikinci_sofor_id` = ?) AND `durum` IN ('planlandi','yolda')", sofor.Id, sofor.Id);
+                var sid = sofor.Id;
+                return new object?[] { sofor.Metin("ad_soyad"), Tr.TelefonBicim(sofor.Metin("telefon")), acik.ToString(Inv),
                     Ui.Buton("Şoför ekranını aç", "ikincil", "telefon", () => Gezgin.Sayfa("sofor-ekrani", new { sofor = sid })) };
             })
             .ToList();
@@ -381,23 +381,23 @@ public static class SoforEkraniSayfasi
         var not = Ui.Metin("Not");
         var dugme = Ui.Buton("Masrafı kaydet", "ana", "fis", () => islem(() =>
         {
-            var x = Cevir.Tam(sefer.SeciliDeger);
-            seferim(x);
+            var seferId = Cevir.Tam(sefer.SeciliDeger);
+            seferim(seferId);
             var miktar = tutar.Deger ?? 0;
             if (miktar <= 0)
             {
                 throw new Hata("Tutarı girin.");
             }
-            var tur2 = Ys.Metin(tur.SeciliDeger);
-            var odeme2 = Ys.Metin(odeme.SeciliDeger);
-            var litre2 = litre.Deger ?? 0;
+            var turDeger = Ys.Metin(tur.SeciliDeger);
+            var odemeDeger = Ys.Metin(odeme.SeciliDeger);
+            var litreDeger = litre.Deger ?? 0;
             app.Kaydet("sefer_masraf", new Kayit
             {
-                ["sefer_id"] = x, ["sofor_id"] = benId, ["islem_zamani"] = Tr.Simdi(),
-                ["masraf_turu"] = Ys.MasrafTurleri.ContainsKey(tur2) ? tur2 : "diger",
+                ["sefer_id"] = seferId, ["sofor_id"] = benId, ["islem_zamani"] = Tr.Simdi(),
+                ["masraf_turu"] = Ys.MasrafTurleri.ContainsKey(turDeger) ? turDeger : "diger",
                 ["tutar_kdv_dahil"] = miktar,
-                ["odeme_sekli"] = odeme2 is "sofor_nakit" or "firma_karti" or "yakit_karti" or "hgs" ? odeme2 : "sofor_nakit",
-                ["litre"] = litre2 > 0 ? litre2 : null, ["km_sayac"] = km.Deger.HasValue ? (long)km.Deger.Value : null,
+                ["odeme_sekli"] = odemeDeger is "sofor_nakit" or "firma_karti" or "yakit_karti" or "hgs" ? odemeDeger : "sofor_nakit",
+                ["litre"] = litreDeger > 0 ? litreDeger : null, ["km_sayac"] = km.Deger.HasValue ? (long)km.Deger.Value : null,
                 ["depo_doldu"] = depo.Deger ? 1 : 0, ["fis_no"] = Bosa(fisNo.Deger), ["fis_foto"] = fisFoto.Kaydet(app, "fis"),
                 ["aciklama"] = Bosa(not.Deger), ["kaynak"] = "sofor_ekrani", ["onay_durumu"] = rol == "sofor" ? "bekliyor" : "onaylandi"
             });

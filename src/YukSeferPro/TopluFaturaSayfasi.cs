@@ -31,10 +31,10 @@ public static class TopluFaturaSayfasi
         long cariId = Cevir.SayisalMi(cariSecim) ? Cevir.Tam(cariSecim) : 0;
         bool yetkili = app.Kimlik.Izin("fatura", "yaz");
 
-        var h = new Kosul { ["durum"] = "teslim_edildi", ["fatura_id"] = null };
-        if (cariId != 0) h["cari_id"] = cariId;
+        var kosul = new Kosul { ["durum"] = "teslim_edildi", ["fatura_id"] = null };
+        if (cariId != 0) kosul["cari_id"] = cariId;
         var yukler = new List<Kayit>();
-        foreach (var y in app.Listele("yuk", h, "cari_id ASC, teslim_zamani ASC"))
+        foreach (var y in app.Listele("yuk", kosul, "cari_id ASC, teslim_zamani ASC"))
         {
             string teslim = Ys.Metin(y["teslim_zamani"]);
             string gun = Ys.Gun(teslim.Length > 0 ? teslim : Ys.Metin(y["yukleme_zamani"]));
@@ -146,13 +146,13 @@ public static class TopluFaturaSayfasi
             {
                 var yuk = !k.Bos("yuk_id") ? app.Bul("yuk", k.Tam("yuk_id")) : null;
                 satirlar.Add(new object[] { f.Metin("fatura_no"), Tr.TarihBicim(f["fatura_tarihi"]), app.Goster("fatura", "belge_tipi", f["belge_tipi"]), app.Goster("fatura", "senaryo", f["senaryo"]), Tr.TarihBicim(f["vade_tarihi"]), cari?.Metin("vkn_tckn") ?? string.Empty, cari?.Metin("unvan") ?? string.Empty,
-                    cari?.Metin("vergi_dairesi") ?? string.Empty, cari?.Metin("adres") ?? string.Empty, cari?.Metin("ilce") ?? string.Empty, Ys.IlAd(cari?["il"]), cari?.Metin("eposta") ?? string.Empty, k.Metin("aciklama"), ef(k["miktar"]), app.Goster("fatura_kalem", "birim", k["birim"]), ef(k["birim_fiyat"]), Tr.SayiKisa(k["kdv_orani"]), ef(k["kdv_tutar"]), ef(k["tutar"]),
-                    pay > 0 ? tevkifatKodu : string.Empty, pay > 0 ? pay.ToString(Inv) + "/10" : string.Empty, ef(f["tevkif_edilen_kdv"]), ef(f["odenecek_tutar"]), yuk?.Metin("irsaliye_no") ?? string.Empty });
+                    cari?.Metin("vergi_dairesi") ?? string.Empty, cari?.Metin("adres") ?? string.Empty, cari?.Metin("ilce") ?? string.Empty, Ys.IlAd(cari?["il"]), cari?.Metin("eposta") ?? string.Empty, k.Metin("aciklama"), TutarMetni(k["miktar"]), app.Goster("fatura_kalem", "birim", k["birim"]), TutarMetni(k["birim_fiyat"]), Tr.SayiKisa(k["kdv_orani"]), TutarMetni(k["kdv_tutar"]), TutarMetni(k["tutar"]),
+                    pay > 0 ? tevkifatKodu : string.Empty, pay > 0 ? pay.ToString(Inv) + "/10" : string.Empty, TutarMetni(f["tevkif_edilen_kdv"]), TutarMetni(f["odenecek_tutar"]), yuk?.Metin("irsaliye_no") ?? string.Empty });
             }
         }
         if (satirlar.Count == 0) { app.Bildir("bilgi", "Entegratöre aktarılmayı bekleyen fatura yok."); return; }
         DisaAktar.Tablo(app, "efatura-aktarim-" + Tr.Bugun(), "e-Fatura aktarım", basliklar, satirlar);
     }
 
-    internal static string ef(object x) => Ys.Yuvarla(Cevir.Ondalik(x)).ToString("0.00", System.Globalization.CultureInfo.GetCultureInfo("tr-TR"));
+    internal static string TutarMetni(object x) => Ys.Yuvarla(Cevir.Ondalik(x)).ToString("0.00", System.Globalization.CultureInfo.GetCultureInfo("tr-TR"));
 }

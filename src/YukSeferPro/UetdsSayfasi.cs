@@ -38,15 +38,12 @@ public static class UetdsSayfasi
             if (zaman != null && zaman < simdi) { gecen++; continue; }
             if (zaman != null && (zaman.Value - simdi).TotalSeconds < 7200) { acil++; }
         }
-        UIElement Sayi(string etiket, string deger, string simge, string ton) =>
-            Ui.Istatistik(etiket, deger, simge, ton);
-
         var icerik = Ui.Dikey(16,
             Ui.DengeliIzgara(new UIElement[]
             {
-                Sayi("Bildirim bekleyen", bekleyen.Count.ToString(Inv), "kalkan", "mavi"),
-                Sayi("Son süresi geçen", gecen.ToString(Inv), "uyari", gecen > 0 ? "kirmizi" : "gri"),
-                Sayi("2 saatten az kalan", acil.ToString(Inv), "saat", acil > 0 ? "sari" : "gri"),
+                Ui.Istatistik("Bildirim bekleyen", bekleyen.Count.ToString(Inv), "kalkan", "mavi"),
+                Ui.Istatistik("Son süresi geçen", gecen.ToString(Inv), "uyari", gecen > 0 ? "kirmizi" : "gri"),
+                Ui.Istatistik("2 saatten az kalan", acil.ToString(Inv), "saat", acil > 0 ? "sari" : "gri"),
                 Ui.Istatistik("Bu ay bildirilen", app.Say("sefer", new Kosul { ["uetds_durum"] = "bildirildi", ["uetds_bildirim_zamani >="] = ":ay_basi" }).ToString(Inv), "onay", "yesil",
                     "Geç: " + app.Say("sefer", new Kosul { ["uetds_gec"] = 1, ["uetds_bildirim_zamani >="] = ":ay_basi" }).ToString(Inv)),
             }, 4, 16, 200));
@@ -126,7 +123,7 @@ public static class UetdsSayfasi
         var yukler = Yukleri(app, s.Id);
         var (sureMetni, ton) = Ys.KalanSure(s["uetds_son_zaman"]);
         var (arac, dorse, _) = Ys.Tasiyan(app, s);
-        var so = app.Bul("sofor", s.Tam("sofor_id"));
+        var sofor = app.Bul("sofor", s.Tam("sofor_id"));
         var eksikler = Ys.UetdsEksikler(app, s, yukler);
         var durum = s.Metin("uetds_durum");
 
@@ -134,20 +131,20 @@ public static class UetdsSayfasi
         var ustSatir = new WrapPanel();
         var yukYazi = Ui.Yazi(
             (arac?.Metin("plaka") ?? string.Empty) + (dorse != null ? " + " + dorse.Metin("plaka") : string.Empty)
-            + " · " + (so?.Metin("ad_soyad") ?? string.Empty)
+            + " · " + (sofor?.Metin("ad_soyad") ?? string.Empty)
             + " · " + Ys.Guzergah(s, "cikis_il", "varis_il")
             + " · " + yukler.Count.ToString(Inv) + " yük",
             true, 13, false);
         yukYazi.VerticalAlignment = VerticalAlignment.Center;
-        foreach (var ad in new UIElement[]
+        foreach (var oge in new UIElement[]
         {
             Ui.SecimRozeti(app, "sefer", "uetds_durum", durum),
             Ui.Rozet("Son süre " + Tr.TarihSaatBicim(s["uetds_son_zaman"]) + " · " + sureMetni, ton),
             yukYazi,
         })
         {
-            if (ad is FrameworkElement fe) { fe.Margin = new Thickness(0, 0, 8, 4); }
-            ustSatir.Children.Add(ad);
+            if (oge is FrameworkElement fe) { fe.Margin = new Thickness(0, 0, 8, 4); }
+            ustSatir.Children.Add(oge);
         }
         var icerik = Ui.Dikey(12, ustSatir);
 
@@ -182,20 +179,19 @@ public static class UetdsSayfasi
             icerik.Children.Add(kutu);
         }
 
-        string? ozet = Ozet(app, s, arac, dorse, so, yukler);
+        string? ozet = Ozet(app, s, arac, dorse, sofor, yukler);
         var ozetKutusu = Ui.UzunMetin(null, ozet);
         ozetKutusu.Kutu.IsReadOnly = true;
         ozetKutusu.Kutu.MinHeight = 150;
         ozetKutusu.Kutu.MaxHeight = 260;
         ozetKutusu.Kutu.FontFamily = new System.Windows.Media.FontFamily("Consolas, Segoe UI");
         ozetKutusu.Visibility = Visibility.Collapsed;
-        Button? ozetDugme = null;
-        void OzetErkenBak()
+        void OzetAcKapa()
         {
             var acik = ozetKutusu.Visibility != Visibility.Visible;
             ozetKutusu.Visibility = acik ? Visibility.Visible : Visibility.Collapsed;
         }
-        ozetDugme = Ui.Buton("e-Devlet giriş özeti", "hayalet", "goz", OzetErkenBak, "Özeti göster / gizle");
+        var ozetDugme = Ui.Buton("e-Devlet giriş özeti", "hayalet", "goz", OzetAcKapa, "Özeti göster / gizle");
         var ozetKopyala = Ui.Buton("Özeti kopyala", "hayalet", "kopyala", () => Ileti.Kopyala(ozet, "Panoya kopyalandı"));
         icerik.Children.Add(Ui.Yatay(8, ozetDugme, ozetKopyala));
         icerik.Children.Add(ozetKutusu);
@@ -245,9 +241,8 @@ public static class UetdsSayfasi
             }
         }
 
-        var kartBasligi = s.Metin("sefer_no");
         var seferId = s.Id;
-        var kart = Ui.Kart(icerik, kartBasligi, Ui.Buton("Sefer", "hayalet", "goz", () => Gezgin.Ac("sefer", seferId)));
+        var kart = Ui.Kart(icerik, s.Metin("sefer_no"), Ui.Buton("Sefer", "hayalet", "goz", () => Gezgin.Ac("sefer", seferId)));
         if (odakta)
         {
             kart.BorderThickness = new Thickness(2);
@@ -257,14 +252,14 @@ public static class UetdsSayfasi
     }
 
     /// <summary>e-Devlet ekranına girilecek sefer, araç, şoför ve yük bilgilerinin özet metni.</summary>
-    private static string Ozet(Uygulama app, Kayit s, Kayit? arac, Kayit? dorse, Kayit? so, IReadOnlyList<Kayit> yukler)
+    private static string Ozet(Uygulama app, Kayit s, Kayit? arac, Kayit? dorse, Kayit? sofor, IReadOnlyList<Kayit> yukler)
     {
         var sb = new StringBuilder();
         var baslangic = s.Bos("baslangic_zamani") ? s["planlanan_baslangic"] : s["baslangic_zamani"];
         sb.Append("SEFER: ").Append(s.Metin("sefer_no"))
           .Append("\nAraç plakası: ").Append(arac?.MetinVeyaNull("plaka") ?? "-")
           .Append("\nDorse plakası: ").Append(dorse?.MetinVeyaNull("plaka") ?? "-")
-          .Append("\nŞoför: ").Append(so?.MetinVeyaNull("ad_soyad") ?? "-").Append(" / TCKN ").Append(so?.MetinVeyaNull("tckn") ?? "-")
+          .Append("\nŞoför: ").Append(sofor?.MetinVeyaNull("ad_soyad") ?? "-").Append(" / TCKN ").Append(sofor?.MetinVeyaNull("tckn") ?? "-")
           .Append("\nSefer başlangıcı: ").Append(Tr.TarihSaatBicim(baslangic))
           .Append("\nGüzergâh: ").Append(Ys.Guzergah(s, "cikis_il", "varis_il"));
         for (var i = 0; i < yukler.Count; i++)
@@ -297,14 +292,14 @@ public static class UetdsSayfasi
         foreach (var s in app.Listele("sefer", new Kosul { ["uetds_durum"] = new[] { "eksik_bilgi", "hazir", "guncelleme_gerekli" } }, "uetds_son_zaman ASC"))
         {
             var (arac, dorse, _) = Ys.Tasiyan(app, s);
-            var so = app.Bul("sofor", s.Tam("sofor_id"));
-            var so2 = s.Bos("ikinci_sofor_id") ? null : app.Bul("sofor", s.Tam("ikinci_sofor_id"));
+            var sofor = app.Bul("sofor", s.Tam("sofor_id"));
+            var ikinciSofor = s.Bos("ikinci_sofor_id") ? null : app.Bul("sofor", s.Tam("ikinci_sofor_id"));
             foreach (var y in Yukleri(app, s.Id))
             {
                 satirlar.Add(
                 [
                     s.Metin("sefer_no"), Ys.UetdsDurum.TryGetValue(s.Metin("uetds_durum"), out var d) ? d : s.Metin("uetds_durum"), Tr.TarihSaatBicim(s["uetds_son_zaman"]),
-                    arac?.Metin("plaka") ?? string.Empty, dorse?.Metin("plaka") ?? string.Empty, so?.Metin("tckn") ?? string.Empty, so?.Metin("ad_soyad") ?? string.Empty, so2?.Metin("tckn") ?? string.Empty,
+                    arac?.Metin("plaka") ?? string.Empty, dorse?.Metin("plaka") ?? string.Empty, sofor?.Metin("tckn") ?? string.Empty, sofor?.Metin("ad_soyad") ?? string.Empty, ikinciSofor?.Metin("tckn") ?? string.Empty,
                     Tr.TarihSaatBicim(s.Bos("baslangic_zamani") ? s["planlanan_baslangic"] : s["baslangic_zamani"]),
                     y.Metin("yuk_no"), y.Metin("gonderici_vkn"), y.Metin("gonderici_unvan"), y.Metin("alici_vkn"), y.Metin("alici_unvan"),
                     IlKod(y["yukleme_il"]), Ys.IlAd(y["yukleme_il"]), y.Metin("yukleme_ilce"), IlKod(y["bosaltma_il"]), Ys.IlAd(y["bosaltma_il"]), y.Metin("bosaltma_ilce"),

@@ -19,12 +19,12 @@ namespace YukSeferPro
         public static void YolEmri(BelgeYazici b, Kayit s, Uygulama app)
         {
             var (arac, dorse, _) = Ys.Tasiyan(app, s);
-            var so = !s.Bos("sofor_id") ? app.Bul("sofor", s.Tam("sofor_id")) : null;
-            var so2 = !s.Bos("ikinci_sofor_id") ? app.Bul("sofor", s.Tam("ikinci_sofor_id")) : null;
+            var sofor = !s.Bos("sofor_id") ? app.Bul("sofor", s.Tam("sofor_id")) : null;
+            var ikinciSofor = !s.Bos("ikinci_sofor_id") ? app.Bul("sofor", s.Tam("ikinci_sofor_id")) : null;
             var yukler = app.Db.Satirlar("SELECT * FROM `yuk` WHERE `sefer_id` = ? AND `durum` <> 'iptal' ORDER BY `yukleme_zamani`, `id`", s.Id);
             var avans = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `kasa_hareket` WHERE `sefer_id` = ? AND `hareket_tipi` = 'sofor_avans'", s.Id);
-            string pl = Ys.Metin(s["planlanan_baslangic"]);
-            string tarih = Ys.Gun(pl.Length > 0 ? pl : Tr.Bugun());
+            string baslangic = Ys.Metin(s["planlanan_baslangic"]);
+            string tarih = Ys.Gun(baslangic.Length > 0 ? baslangic : Tr.Bugun());
 
             b.IkiSutun(sol => sol.Kutu("Sefer", k =>
                 k.TanimTablosu(new[]
@@ -41,8 +41,8 @@ namespace YukSeferPro
                     {
                         ("Araç", K((arac?.MetinVeyaNull("plaka") ?? "—") + " · " + (arac?.Metin("marka_model") ?? string.Empty))),
                         ("Dorse", dorse != null ? K(dorse.Metin("plaka") + " · " + (Ys.KasaTipleri.TryGetValue(dorse.Metin("kasa_tipi"), out var ad) ? ad : string.Empty)) : "—"),
-                        ("Şoför", SoforSatiri(so)),
-                        ("İkinci şoför", SoforSatiri(so2)),
+                        ("Şoför", SoforSatiri(sofor)),
+                        ("İkinci şoför", SoforSatiri(ikinciSofor)),
                         ("Verilen avans", Tr.ParaBicim(avans, "₺")),
                     })));
 
@@ -80,7 +80,7 @@ namespace YukSeferPro
                 }
             }
             foreach (var k in new[] { arac, dorse }) if (k != null) Ekle("arac_id", k.Id, k.Metin("plaka"));
-            foreach (var k in new[] { so, so2 }) if (k != null) Ekle("sofor_id", k.Id, k.Metin("ad_soyad"));
+            foreach (var k in new[] { sofor, ikinciSofor }) if (k != null) Ekle("sofor_id", k.Id, k.Metin("ad_soyad"));
             if (evrak.Count > 0)
                 b.Kutu("Araç ve şoför evrakı", k => k.Tablo(new[] { "Sahibi", "Evrak", "No", "Geçerlilik" }, evrak, new[] { 3 }));
 
@@ -88,7 +88,7 @@ namespace YukSeferPro
                 + "Sürüş ve dinlenme sürelerine (günlük 9 saat sürüş, 4,5 saatte 45 dk mola) uyulmalıdır. Masraf fişleri saklanmalı ve şoför ekranından fotoğraflanmalıdır.");
             b.Imzalar(
                 new Imza("Sevk eden (operasyon)", "Ad soyad / imza", null),
-                new Imza("Teslim alan şoför", (so?.Metin("ad_soyad") ?? string.Empty) + " / imza", null));
+                new Imza("Teslim alan şoför", (sofor?.Metin("ad_soyad") ?? string.Empty) + " / imza", null));
         }
 
         // ═══ Teslim / POD ═══════════════════════════════════════════════════

@@ -15,13 +15,13 @@ public static class YsDemo
     app.AyarYaz("firma_adi", "Hat Lojistik Taşımacılık Ltd. Şti.");
     KaydetSecenek sessiz = KaydetSecenek.SessizSecenek;
 
-    DateTime t5 = Ys.Simdi;
-    t5 = t5.AddTicks(-(t5.Ticks % 3000000000L));
+    DateTime simdi = Ys.Simdi;
+    simdi = simdi.AddTicks(-(simdi.Ticks % 3000000000L));
 
     // ======================================================== Kullanıcılar (şifre: Demo1234)
     app.KullaniciOlustur("Selin Kaya", "operasyon@demo.local", "Demo1234", "operasyon");
     app.KullaniciOlustur("Murat Demir", "muhasebe@demo.local", "Demo1234", "muhasebe");
-    long soforUser = app.KullaniciOlustur("Ramazan Yıldırım", "sofor@demo.local", "Demo1234", "sofor");
+    long soforKullanici = app.KullaniciOlustur("Ramazan Yıldırım", "sofor@demo.local", "Demo1234", "sofor");
 
     // ======================================================== Cariler
     Dictionary<string, long> cari = new();
@@ -79,10 +79,10 @@ public static class YsDemo
     });
 
     // ======================================================== Şoförler
-    Dictionary<string, long> soför = [];
+    Dictionary<string, long> soforler = [];
     (string Kod, string Ad, string Eh, string Src, string PrimTipi, decimal PrimDeger, decimal HarcirahGun, long? KullaniciId, string Durum)[] soforListesi =
     [
-      ("ramazan", "Ramazan Yıldırım", "ce", "src4", "sefer_basi", 750m, 600m, soforUser, "aktif"),
+      ("ramazan", "Ramazan Yıldırım", "ce", "src4", "sefer_basi", 750m, 600m, soforKullanici, "aktif"),
       ("huseyin", "Hüseyin Aksoy", "ce", "src3,src4", "km_basi", 0.9m, 600m, null, "aktif"),
       ("mehmet", "Mehmet Çelik", "ce", "src4,src5", "navlun_yuzde", 4m, 650m, null, "aktif"),
       ("ali", "Ali Rıza Şahin", "c,ce", "src4", "sefer_basi", 500m, 500m, null, "aktif"),
@@ -93,7 +93,7 @@ public static class YsDemo
     ];
     foreach (var sr in soforListesi)
     {
-      soför[sr.Kod] = Kaydet("sofor", new Kayit
+      soforler[sr.Kod] = Kaydet("sofor", new Kayit
       {
         ["ad_soyad"] = sr.Ad, ["tckn"] = Demo.Tckn(), ["telefon"] = Demo.Telefon(), ["ehliyet_sinifi"] = sr.Eh, ["src_turleri"] = sr.Src,
         ["surucu_karti_no"] = "TR" + Demo.Sayi(10000000, 99999999), ["ise_giris"] = Tarih(-Demo.Sayi(200, 3000)), ["prim_tipi"] = sr.PrimTipi, ["prim_degeri"] = sr.PrimDeger,
@@ -121,7 +121,7 @@ public static class YsDemo
         ["plaka"] = c.Plaka, ["arac_tipi"] = c.AracTipi, ["sahiplik"] = c.Sahip, ["taseron_cari_id"] = c.Sahip == "taseron" ? cari["ozturk"] : null,
         ["marka_model"] = c.MarkaModel, ["model_yili"] = c.Yil, ["kasa_tipi"] = c.KasaTipi, ["istiab_kg"] = c.IstiabKg, ["hacim_m3"] = c.HacimM3, ["palet_kapasite"] = c.AracTipi == "kirkayak" ? 18 : null,
         ["hedef_tuketim_l100"] = c.HedefL100, ["depo_litre"] = c.DepoL, ["km_sayac"] = c.KmSayac, ["yillik_sabit_gider"] = c.YilGider != 0 ? c.YilGider : null,
-        ["yillik_hedef_km"] = c.YilHedefKm != 0 ? c.YilHedefKm : null, ["varsayilan_sofor_id"] = soför[c.Sofor], ["durum"] = c.Durum,
+        ["yillik_hedef_km"] = c.YilHedefKm != 0 ? c.YilHedefKm : null, ["varsayilan_sofor_id"] = soforler[c.Sofor], ["durum"] = c.Durum,
         ["son_konum_il"] = "bursa", ["musait_zaman"] = Tarih(-200) + " 08:00:00", ["hgs_etiket_no"] = Demo.Sayi(1000000000, 1999999999).ToString(Inv),
         ["yakit_kart_no"] = c.Sahip == "ozmal" ? "7080 " + Demo.Sayi(1000, 9999) + " " + Demo.Sayi(1000, 9999) : null
       });
@@ -152,20 +152,20 @@ public static class YsDemo
     }
 
     // ======================================================== Araç muayene, sigorta ve belgeler
-    (string Kod, long MuayHave, long TraSigBit, long? TakografBit, long? TasitKartiBit)[] aracBelge =
+    (string Kod, long MuayBit, long TraSigBit, long? TakografBit, long? TasitKartiBit)[] aracBelge =
       [("a1", 142, 88, 410, 600), ("a2", 300, 9, 500, 600), ("a3", 200, 160, 260, 600), ("a4", 55, 27, 90, 600), ("a5", 330, 210, null, 600), ("a6", 400, 120, null, null), ("a7", 180, 70, 330, 450), ("a8", -12, 40, 150, 600)];
-    foreach (var (kod, muayHave, traSigBit, takografBit, tasitKartiBit) in aracBelge)
+    foreach (var (kod, muayBit, traSigBit, takografBit, tasitKartiBit) in aracBelge)
     {
-      Evrak("arac", cekiler[kod], null, "arac_muayene", muayHave, null, 1650, null, "TÜVTÜRK");
+      Evrak("arac", cekiler[kod], null, "arac_muayene", muayBit, null, 1650, null, "TÜVTÜRK");
       Evrak("arac", cekiler[kod], null, "trafik_sigortasi", traSigBit, "ZMMS-" + Demo.Sayi(100000, 999999), Demo.Sayi(18000, 42000), null, "Kuzey Sigorta Aracılık");
       if (takografBit != null) Evrak("arac", cekiler[kod], null, "takograf_muayene", takografBit, null, 2400, takografBit - 730);
       if (tasitKartiBit != null) Evrak("arac", cekiler[kod], null, "tasit_karti", tasitKartiBit, "TK-" + Demo.Sayi(1000000, 9999999), null, tasitKartiBit - 1460, "Ulaştırma ve Altyapı Bakanlığı");
     }
     Evrak("arac", cekiler["a1"], null, "takograf_indirme", 3, null, null, -87);
     Evrak("arac", cekiler["a3"], null, "kasko", 95, "KSK-" + Demo.Sayi(100000, 999999), 64000, null, "Kuzey Sigorta Aracılık");
-    foreach (var (kod, muayHave, traSigBit) in new (string Kod, long MuayHave, long TraSigBit)[] { ("d1", 210, 150), ("d2", 95, 230), ("d3", 175, 60), ("d4", 260, 140), ("d5", 120, 90) })
+    foreach (var (kod, muayBit, traSigBit) in new (string Kod, long MuayBit, long TraSigBit)[] { ("d1", 210, 150), ("d2", 95, 230), ("d3", 175, 60), ("d4", 260, 140), ("d5", 120, 90) })
     {
-      Evrak("arac", dorseler[kod], null, "arac_muayene", muayHave, null, 950, null, "TÜVTÜRK");
+      Evrak("arac", dorseler[kod], null, "arac_muayene", muayBit, null, 950, null, "TÜVTÜRK");
       Evrak("arac", dorseler[kod], null, "trafik_sigortasi", traSigBit, "ZMMS-" + Demo.Sayi(100000, 999999), Demo.Sayi(6000, 11000), null, "Kuzey Sigorta Aracılık");
     }
     Evrak("arac", dorseler["d3"], null, "adr_uygunluk", 120, "ADR-TR-" + Demo.Sayi(10000, 99999), 3200, -245);
@@ -174,14 +174,14 @@ public static class YsDemo
     foreach (var sr in soforListesi)
     {
       string kod = sr.Kod;
-      Evrak("sofor", null, soför[kod], "ehliyet", Demo.Sayi(400, 2500), Demo.Sayi(100000, 999999).ToString(Inv));
-      Evrak("sofor", null, soför[kod], "src", 3650, "SRC-" + Demo.Sayi(1000000, 9999999), null, -Demo.Sayi(500, 3000));
-      if (kod == "serkan") Evrak("sofor", null, soför[kod], "psikoteknik", -40, null, 1200, -1865);
-      else if (kod != "oguz") Evrak("sofor", null, soför[kod], "psikoteknik", null, null, 1200, -Demo.Sayi(200, 1500));
+      Evrak("sofor", null, soforler[kod], "ehliyet", Demo.Sayi(400, 2500), Demo.Sayi(100000, 999999).ToString(Inv));
+      Evrak("sofor", null, soforler[kod], "src", 3650, "SRC-" + Demo.Sayi(1000000, 9999999), null, -Demo.Sayi(500, 3000));
+      if (kod == "serkan") Evrak("sofor", null, soforler[kod], "psikoteknik", -40, null, 1200, -1865);
+      else if (kod != "oguz") Evrak("sofor", null, soforler[kod], "psikoteknik", null, null, 1200, -Demo.Sayi(200, 1500));
       if (kod is "ramazan" or "huseyin" or "mehmet" or "ali" or "serkan")
-        Evrak("sofor", null, soför[kod], "surucu_karti", kod == "huseyin" ? 18 : Demo.Sayi(200, 1500), null, null, null, "TOBB");
+        Evrak("sofor", null, soforler[kod], "surucu_karti", kod == "huseyin" ? 18 : Demo.Sayi(200, 1500), null, null, null, "TOBB");
     }
-    Evrak("sofor", null, soför["mehmet"], "adr_sertifikasi", 400, "ADR-S-" + Demo.Sayi(10000, 99999), 2800, -1425);
+    Evrak("sofor", null, soforler["mehmet"], "adr_sertifikasi", 400, "ADR-S-" + Demo.Sayi(10000, 99999), 2800, -1425);
     Evrak("firma", null, null, "yetki_belgesi", 420, "K1-16-0123456", null, -1405, "Ulaştırma ve Altyapı Bakanlığı");
     Evrak("firma", null, null, "tasiyici_sorumluluk", 25, "TSS-" + Demo.Sayi(100000, 999999), 48000, -340, "Kuzey Sigorta Aracılık");
     Evrak("firma", null, null, "tmfb", 300, "TMFB-" + Demo.Sayi(10000, 99999), null, -430, "Ulaştırma ve Altyapı Bakanlığı");
@@ -330,24 +330,24 @@ public static class YsDemo
     long g13 = Yuk("ege", "izmir", "Kemalpaşa", "bursa", "Gürsu", Dt(-2, "05:00"), Ea(("alici_unvan", "Bursa Hal Soğuk Hava Deposu"), ("yuk_cinsi", "Yaş meyve sebze"), ("hs_kodu", "0808"), ("agirlik_kg", (object)19000), ("hacim_m3", (object)70), ("palet_adedi", (object)26), ("gerekli_kasa_tipi", "frigo")));
     Sefer(new() { Arac = cekiler["a2"], Cikis = "izmir", Varis = "bursa", Bas = Dt(-2, "04:30"), BosKm = 330, Yukler = [g13], Durum = "tamamlandi", Avans = 2000m,
       Masraf = [Otoyol(1420m), Ea(("masraf_turu", "yemek_konaklama"), ("tutar_kdv_dahil", 1650), ("kdv_orani", 10), ("odeme_sekli", "sofor_nakit"), ("onay_durumu", "reddedildi"), ("aciklama", "Fişsiz otel gideri"))], Bekleme = [(g13, 30)], Sure = 6 });
-    long g14 = Yuk("uludag", "bursa", "Nilüfer", "istanbul", "Bağcılar", Dq(-3), Ea(("alici_unvan", "Uludağ Tekstil Bağcılar Showroom"), ("yuk_cinsi", "Tekstil ürünü (koli)"), ("hs_kodu", "6109"), ("agirlik_kg", (object)14500), ("hacim_m3", (object)80), ("palet_adedi", (object)32)));
+    long g14 = Yuk("uludag", "bursa", "Nilüfer", "istanbul", "Bağcılar", Simdiden(-3), Ea(("alici_unvan", "Uludağ Tekstil Bağcılar Showroom"), ("yuk_cinsi", "Tekstil ürünü (koli)"), ("hs_kodu", "6109"), ("agirlik_kg", (object)14500), ("hacim_m3", (object)80), ("palet_adedi", (object)32)));
     Sefer(new()
     {
-      Arac = cekiler["a1"], Cikis = "bursa", Varis = "istanbul", Bas = Dq(-3.5), Yukler = [g14], Durum = "yolda", Avans = 2500m, Ref = false,
-      Masraf = [Otoyol(2240m).Birlestir(Ea(("islem_zamani", Dq(-1))))]
+      Arac = cekiler["a1"], Cikis = "bursa", Varis = "istanbul", Bas = Simdiden(-3.5), Yukler = [g14], Durum = "yolda", Avans = 2500m, Ref = false,
+      Masraf = [Otoyol(2240m).Birlestir(Ea(("islem_zamani", Simdiden(-1))))]
     });
-    long g15 = Yuk("korfez", "kocaeli", "Dilovası", "mersin", "Akdeniz", Dq(-20), Ea(("alici_unvan", "Mersin Liman Kimya Antreposu"), ("yuk_cinsi", "Kimyasal (IBC tank)"), ("hs_kodu", "2815"), ("ambalaj_tipi", "ibc"), ("agirlik_kg", (object)22000), ("hacim_m3", (object)24), ("adr", (object)1), ("un_no", "1824"), ("adr_sinifi", "8"), ("ambalaj_grubu", "ii")));
+    long g15 = Yuk("korfez", "kocaeli", "Dilovası", "mersin", "Akdeniz", Simdiden(-20), Ea(("alici_unvan", "Mersin Liman Kimya Antreposu"), ("yuk_cinsi", "Kimyasal (IBC tank)"), ("hs_kodu", "2815"), ("ambalaj_tipi", "ibc"), ("agirlik_kg", (object)22000), ("hacim_m3", (object)24), ("adr", (object)1), ("un_no", "1824"), ("adr_sinifi", "8"), ("ambalaj_grubu", "ii")));
     Sefer(new()
     {
-      Arac = cekiler["a3"], Cikis = "kocaeli", Varis = "mersin", Bas = Dq(-20.5), BosKm = 450, Yukler = [g15], Durum = "yolda", Avans = 5000m,
+      Arac = cekiler["a3"], Cikis = "kocaeli", Varis = "mersin", Bas = Simdiden(-20.5), BosKm = 450, Yukler = [g15], Durum = "yolda", Avans = 5000m,
       Masraf = [
-        Ea(("masraf_turu", "yakit"), ("litre", 180), ("km_sayac", null), ("tutar_kdv_dahil", 10080), ("odeme_sekli", "yakit_karti"), ("islem_zamani", Dq(-19))),
-        Ea(("masraf_turu", "yakit"), ("litre", 160), ("tutar_kdv_dahil", 8990), ("odeme_sekli", "yakit_karti"), ("islem_zamani", Dq(-12))),
+        Ea(("masraf_turu", "yakit"), ("litre", 180), ("km_sayac", null), ("tutar_kdv_dahil", 10080), ("odeme_sekli", "yakit_karti"), ("islem_zamani", Simdiden(-19))),
+        Ea(("masraf_turu", "yakit"), ("litre", 160), ("tutar_kdv_dahil", 8990), ("odeme_sekli", "yakit_karti"), ("islem_zamani", Simdiden(-12))),
         Otoyol(1980m),
       ]
     });
-    long g16 = Yuk("inegol", "bursa", "İnegöl", "eskisehir", "Odunpazarı", Dq(-8), Ea(("alici_unvan", "Eskişehir Mobilya Evi"), ("alici_vkn", null), ("hs_kodu", null), ("yuk_cinsi", "Mobilya"), ("ambalaj_tipi", "adet"), ("agirlik_kg", (object)3900), ("hacim_m3", (object)26), ("navlun_tutari", (object)9500)));
-    Sefer(new() { Arac = cekiler["a5"], Cikis = "bursa", Varis = "eskisehir", Bas = Dq(-8.5), BosKm = 0, Yukler = [g16], Durum = "yolda", Ref = false, Masraf = [Yemek(260m).Birlestir(Ea(("onay_durumu", "bekliyor"), ("kaynak", "sofor_ekrani")))] });
+    long g16 = Yuk("inegol", "bursa", "İnegöl", "eskisehir", "Odunpazarı", Simdiden(-8), Ea(("alici_unvan", "Eskişehir Mobilya Evi"), ("alici_vkn", null), ("hs_kodu", null), ("yuk_cinsi", "Mobilya"), ("ambalaj_tipi", "adet"), ("agirlik_kg", (object)3900), ("hacim_m3", (object)26), ("navlun_tutari", (object)9500)));
+    Sefer(new() { Arac = cekiler["a5"], Cikis = "bursa", Varis = "eskisehir", Bas = Simdiden(-8.5), BosKm = 0, Yukler = [g16], Durum = "yolda", Ref = false, Masraf = [Yemek(260m).Birlestir(Ea(("onay_durumu", "bekliyor"), ("kaynak", "sofor_ekrani")))] });
 
     // Planlananlar
     long g17 = Yuk("uludag", "bursa", "Nilüfer", "balikesir", "Altıeylül", Dt(1, "09:00"), Ea(("alici_unvan", "Balıkesir Tekstil Mağazası"), ("yuk_cinsi", "Tekstil ürünü (koli)"), ("hs_kodu", "6109"), ("ambalaj_tipi", "koli"), ("agirlik_kg", (object)1100), ("hacim_m3", (object)10), ("navlun_tutari", (object)4800)));
@@ -362,7 +362,7 @@ public static class YsDemo
     Yuk("marmara", "bursa", "Osmangazi", "ankara", "Sincan", Dt(2, "07:30"), Ea(("alici_unvan", "Marmara Beyaz Eşya Ankara Bölge Deposu"), ("yuk_cinsi", "Beyaz eşya"), ("hs_kodu", "8418"), ("agirlik_kg", (object)9800), ("hacim_m3", (object)58), ("palet_adedi", (object)18), ("parsiyel", (object)1)));
     Yuk("korfez", "kocaeli", "Dilovası", "ankara", "Sincan", Dt(2, "06:00"), Ea(("alici_unvan", "Sincan OSB Boya San. A.Ş."), ("yuk_cinsi", "Kimyasal (IBC tank)"), ("hs_kodu", "2806"), ("ambalaj_tipi", "ibc"), ("agirlik_kg", (object)16000), ("hacim_m3", (object)18), ("adr", (object)1), ("un_no", "1789"), ("adr_sinifi", "8"), ("ambalaj_grubu", "ii"), ("navlun_tutari", (object)28000)));
     Yuk("ege", "izmir", "Kemalpaşa", "istanbul", "Bayrampaşa", Dt(3, "05:00"), Ea(("alici_unvan", "İstanbul Hal Soğuk Hava Deposu"), ("yuk_cinsi", "Yaş meyve sebze"), ("hs_kodu", "0808"), ("agirlik_kg", (object)18000), ("hacim_m3", (object)66), ("palet_adedi", (object)26), ("gerekli_kasa_tipi", "frigo")));
-    Yuk("uludag", "istanbul", "Esenyurt", "bursa", "Nilüfer", Dq(3.5), Ea(("alici_unvan", "Uludağ Tekstil Nilüfer Fabrika"), ("yuk_cinsi", "İplik bobin"), ("hs_kodu", "5205"), ("agirlik_kg", (object)12000), ("hacim_m3", (object)60), ("palet_adedi", (object)24), ("notlar", "Bağcılar teslimatı sonrası dönüş yükü olarak değerlendirilebilir.")));
+    Yuk("uludag", "istanbul", "Esenyurt", "bursa", "Nilüfer", Simdiden(3.5), Ea(("alici_unvan", "Uludağ Tekstil Nilüfer Fabrika"), ("yuk_cinsi", "İplik bobin"), ("hs_kodu", "5205"), ("agirlik_kg", (object)12000), ("hacim_m3", (object)60), ("palet_adedi", (object)24), ("notlar", "Bağcılar teslimatı sonrası dönüş yükü olarak değerlendirilebilir.")));
     Yuk("ege", "mersin", "Tarsus", "bursa", "Gürsu", Dt(2, "06:00"), Ea(("alici_unvan", "Bursa Hal Soğuk Hava Deposu"), ("yuk_cinsi", "Narenciye (kasa)"), ("hs_kodu", "0805"), ("agirlik_kg", (object)20000), ("hacim_m3", (object)72), ("palet_adedi", (object)26), ("gerekli_kasa_tipi", "frigo"), ("navlun_tutari", (object)30000)));
     Yuk("gemlik", "bursa", "Gemlik", "kocaeli", "Gebze", Dt(1, "07:00"), Ea(("alici_unvan", "Gebze İnşaat Malzemeleri"), ("yuk_cinsi", "Yapı malzemesi"), ("hs_kodu", "2517"), ("ambalaj_tipi", "dokme"), ("agirlik_kg", (object)25000), ("hacim_m3", (object)18), ("gerekli_kasa_tipi", "damper"), ("navlun_tutari", (object)14500)));
     Kaydet("yuk", new Kayit
@@ -378,7 +378,7 @@ public static class YsDemo
     void Guncelle(string v, long id, Kayit d) => app.Kaydet(v, d, id, null, sessiz);
     static string Tarih(long gun) => Saat.Bugun.AddDays(gun).ToString("yyyy-MM-dd", Inv);
     static string Dt(double gun, string saat = "08:00") => Ys.ZamanMetin(Saat.Bugun.Add(TimeSpan.ParseExact(saat, @"hh\:mm", Inv)).AddSeconds((long)Ys.Yuvarla(gun * 86400.0, 0)));
-    string Dq(double saat) => Ys.ZamanMetin(t5.AddSeconds((long)Math.Floor(saat * 3600)));
+    string Simdiden(double saat) => Ys.ZamanMetin(simdi.AddSeconds((long)Math.Floor(saat * 3600)));
     static string Ekle(string z, long saniye) => Ys.ZamanMetin(Cevir.Tarih(z).Value.AddSeconds(saniye));
     void Evrak(string ait, long? aracId, long? soforId, string tur, long? bitis, string? no = null, decimal? tutar = null, long? bas = null, string kurum = "") => Kaydet("evrak", new Kayit
     {
@@ -452,8 +452,8 @@ public static class YsDemo
       if (p.Durum == "iptal") { Guncelle("sefer", sid, new Kayit { ["durum"] = "iptal", ["kapanis_notu"] = p.Not ?? "Müşteri talebiyle iptal" }); return sid; }
       // çıkış-varış mesafesiyle uyumlu km üretelim
       Kayit sefer = app.Bul("sefer", sid);
-      Kayit ars = app.Bul("arac", sefer.Tam("arac_id"));
-      long km0 = ars.Tam("km_sayac");
+      Kayit arac = app.Bul("arac", sefer.Tam("arac_id"));
+      long km0 = arac.Tam("km_sayac");
       decimal plan = sefer.Ondalik("planlanan_km") != 0 ? sefer.Ondalik("planlanan_km") : 120;
       long km = (long)Ys.Yuvarla(plan * (p.KmKat ?? Demo.Ondalik(1.0m, 1.08m, 2)), 0) + sefer.Tam("bos_km");
       DateTime t1 = Cevir.Tarih(bas).Value.AddSeconds(1800);
@@ -474,9 +474,9 @@ public static class YsDemo
       bool bitti = p.Durum is "tamamlandi" or "kapandi";
       if (!taseron && bitti)
       {
-        decimal l = Ys.Yuvarla((decimal)km * ars.Ondalik("hedef_tuketim_l100") / 100 * (p.TuketimKat ?? Demo.Ondalik(0.95m, 1.1m, 2)), 1);
+        decimal litre = Ys.Yuvarla((decimal)km * arac.Ondalik("hedef_tuketim_l100") / 100 * (p.TuketimKat ?? Demo.Ondalik(0.95m, 1.1m, 2)), 1);
         Kaydet("sefer_masraf", new Kayit
-        { ["sefer_id"] = sid, ["islem_zamani"] = Ys.ZamanMetin(t2.AddSeconds(-1800)), ["masraf_turu"] = "yakit", ["litre"] = l, ["km_sayac"] = km0 + km, ["depo_doldu"] = 1, ["tutar_kdv_dahil"] = Ys.Yuvarla(l * Demo.Ondalik(53.5m, 57.5m, 2), 2), ["kdv_orani"] = 20, ["odeme_sekli"] = "yakit_karti", ["fis_no"] = Demo.Sayi(100000, 999999).ToString(Inv), ["kaynak"] = "yakit_karti_ekstre" });
+        { ["sefer_id"] = sid, ["islem_zamani"] = Ys.ZamanMetin(t2.AddSeconds(-1800)), ["masraf_turu"] = "yakit", ["litre"] = litre, ["km_sayac"] = km0 + km, ["depo_doldu"] = 1, ["tutar_kdv_dahil"] = Ys.Yuvarla(litre * Demo.Ondalik(53.5m, 57.5m, 2), 2), ["kdv_orani"] = 20, ["odeme_sekli"] = "yakit_karti", ["fis_no"] = Demo.Sayi(100000, 999999).ToString(Inv), ["kaynak"] = "yakit_karti_ekstre" });
       }
       if (!bitti) return sid;
       foreach ((long yid, double saat) in p.Bekleme)

@@ -31,12 +31,12 @@ public static class YsRaporlar
             b.Parametreler["bit"] = bitGirdi.Deger?.ToString("yyyy-MM-dd", Inv) ?? varsayilanBit;
             b.Yenile();
         });
-        TextBlock lbl1 = Ui.Yazi("Dönem", false, 13, true);
-        lbl1.VerticalAlignment = VerticalAlignment.Center;
-        TextBlock lbl2 = Ui.Yazi("–", true);
-        lbl2.VerticalAlignment = VerticalAlignment.Center;
+        TextBlock donem = Ui.Yazi("Dönem", false, 13, true);
+        donem.VerticalAlignment = VerticalAlignment.Center;
+        TextBlock ara = Ui.Yazi("–", true);
+        ara.VerticalAlignment = VerticalAlignment.Center;
         WrapPanel satir = new();
-        foreach (UIElement x in new UIElement[] { lbl1, basGirdi, lbl2, bitGirdi, gosterBtn })
+        foreach (UIElement x in new UIElement[] { donem, basGirdi, ara, bitGirdi, gosterBtn })
         {
             if (x is FrameworkElement fe) fe.Margin = new Thickness(0, 4, 10, 4);
             satir.Children.Add(x);
@@ -118,9 +118,9 @@ public static class YsRaporlar
         List<object[]> satirlar = [];
         List<long> cariler = [];
         decimal[] toplamlar = new decimal[6];
-        foreach (Kayit Cr in app.Listele("cari", new Kosul { ["tur"] = "musteri" }, "unvan ASC"))
+        foreach (Kayit cari in app.Listele("cari", new Kosul { ["tur"] = "musteri" }, "unvan ASC"))
         {
-            List<Ys.AcikFatura> acik = Ys.CariAcikFaturalar(app, Cr.Id);
+            List<Ys.AcikFatura> acik = Ys.CariAcikFaturalar(app, cari.Id);
             if (acik.Count == 0) continue;
             decimal[] kova = new decimal[6]; // toplam · vadesi gelmemiş · 1–30 · 31–60 · 61–90 · 90+
             foreach (Ys.AcikFatura f in acik)
@@ -131,13 +131,13 @@ public static class YsRaporlar
                 kova[0] += f.Kalan;
             }
             for (int i = 0; i < 6; i++) toplamlar[i] += kova[i];
-            decimal limit = Cr.Ondalik("risk_limiti");
-            decimal kullanilan = Ys.CariBakiye(app, Cr.Id);
-            long cid = Cr.Id;
+            decimal limit = cari.Ondalik("risk_limiti");
+            decimal kullanilan = Ys.CariBakiye(app, cari.Id);
+            long cid = cari.Id;
             cariler.Add(cid);
             satirlar.Add(
             [
-                Ui.Baglanti(Cr.Metin("unvan"), () => Gezgin.Ac("cari", cid)),
+                Ui.Baglanti(cari.Metin("unvan"), () => Gezgin.Ac("cari", cid)),
                 Ui.Kalin(Tr.ParaBicim(kova[0], "₺")),
                 TutarHucresi(kova[1]),
                 TutarHucresi(kova[2]),

@@ -95,13 +95,13 @@ public static class YsTestler
                 ["ait_oldugu"] = "arac", ["arac_id"] = f.Arac, ["evrak_turu"] = "arac_muayene",
                 ["bitis_tarihi"] = Ys.GunMetin(Saat.Bugun.AddDays(-1)), ["aktif"] = 1,
             });
-            Kayit Tl() => new Kayit
+            Kayit SeferVerisi() => new Kayit
             {
                 ["arac_id"] = f.Arac, ["cikis_il"] = "sivas", ["varis_il"] = "tokat", ["planlanan_baslangic"] = Tr.Simdi(),
             };
             if (Ys.Evet(app.SektorAyar("evrak_engel", 1)))
             {
-                string hata = HataMesaji(() => app.Kaydet("sefer", Tl()));
+                string hata = HataMesaji(() => app.Kaydet("sefer", SeferVerisi()));
                 app.Dogrula(hata != null && hata.Contains("muayene"), "Süresi geçmiş muayeneyle sefer engellenmeli: " + hata);
             }
 
@@ -112,7 +112,7 @@ public static class YsTestler
                 ["bitis_tarihi"] = Ys.GunMetin(Saat.Bugun.AddDays(365)), ["aktif"] = 1,
             });
             app.Dogrula(app.Bul("evrak", evrak).Tam("aktif") == 0, "Yenilenen evrak eski kaydı pasif yapmalı");
-            long s = app.Kaydet("sefer", Tl());
+            long s = app.Kaydet("sefer", SeferVerisi());
             var sef = app.Bul("sefer", s);
             app.Dogrula(sef.Tam("dorse_id") == f.Dorse && sef.Tam("sofor_id") == f.Sofor, "Aracın bağlı dorsesi ve varsayılan şoförü gelmeli");
             app.Dogrula(sef.Ondalik("planlanan_km") > 50 && !sef.Bos("tahmini_varis"), "Planlanan km il merkezlerinden tahmin edilmeli ve tahmini varış hesaplanmalı");
@@ -186,11 +186,11 @@ public static class YsTestler
         {
             var f = Kur(app, tevkifat: 1);
             long yid = app.Kaydet("yuk", YukVerisi(f, new Kayit { ["navlun_tutari"] = 20000, ["durum"] = "teslim_edildi" }));
-            List<Kayit> Ts() => new()
+            List<Kayit> Kalemler() => new()
             {
                 new Kayit { ["yuk_id"] = yid, ["kalem_turu"] = "navlun", ["aciklama"] = "Sivas → Tokat navlun", ["miktar"] = 1, ["birim"] = "sefer", ["birim_fiyat"] = 20000, ["kdv_orani"] = 20 },
             };
-            long fid = app.Kaydet("fatura", new Kayit { ["cari_id"] = f.Cari, ["fatura_tarihi"] = Tr.Bugun(), ["durum"] = "taslak" }, null, Ts());
+            long fid = app.Kaydet("fatura", new Kayit { ["cari_id"] = f.Cari, ["fatura_tarihi"] = Tr.Bugun(), ["durum"] = "taslak" }, null, Kalemler());
             var fat = app.Bul("fatura", fid);
 
             decimal pay = app.SektorAyarOndalik("tevkifat_pay", 2);
@@ -203,7 +203,7 @@ public static class YsTestler
 
             Kayit yuk = app.Bul("yuk", yid);
             app.Dogrula(yuk.Metin("durum") == "faturalandi" && yuk.Tam("fatura_id") == fid, "Faturaya eklenen yük \"Faturalandı\" olmalı");
-            string cift = HataMesaji(() => app.Kaydet("fatura", new Kayit { ["cari_id"] = f.Cari, ["fatura_tarihi"] = Tr.Bugun(), ["durum"] = "taslak" }, null, Ts()));
+            string cift = HataMesaji(() => app.Kaydet("fatura", new Kayit { ["cari_id"] = f.Cari, ["fatura_tarihi"] = Tr.Bugun(), ["durum"] = "taslak" }, null, Kalemler()));
             app.Dogrula(cift != null && cift.Contains("zaten faturalanmış"), "Aynı yük ikinci kez faturalanmamalı: " + cift);
             app.Sil("fatura", fid);
             yuk = app.Bul("yuk", yid);
