@@ -35,7 +35,7 @@ public static class PlanlamaSayfasi
           else
           {
                var satirlar = bekleyen.Select(Satir).ToList();
-               var tablo = Tablo([new("Yük"), new("Müşteri / cins", w: "1.6*", en: 150), new("Güzergâh", w: "1.2*", en: 130), new("Yükleme"), new("Miktar", sag: true), new("Özellik", w: "*", en: 110), new("")], satirlar);
+               var tablo = Tablo([new("Yük"), new("Müşteri / cins", Genislik: "1.6*", MinGenislik: 150), new("Güzergâh", Genislik: "1.2*", MinGenislik: 130), new("Yükleme"), new("Miktar", Sigdir: true), new("Özellik", Genislik: "*", MinGenislik: 110), new("")], satirlar);
                gov.Children.Add(Kart(GenisTablo(tablo, 980), "Araç bekleyen yükler"));
           }
           if (secili is not null && hedefSefer is null)
@@ -144,7 +144,7 @@ public static class PlanlamaSayfasi
                ("Tahmini varış", varis),
                ("Navlun", Tr.ParaBicim(secili["navlun_tutari"], "₺"))
           });
-          var tablo = Tablo([new("Araç", w: "1.4*", en: 170), new("Kapasite"), new("Yaş", w: "*", en: 110), new("Durum"), new("Son sefer"), new("Eşleştirme puanı", false, "1.6*", 190, true), new("")], satirlar, bosMetin: "Motorlu araç tanımlı değil.");
+          var tablo = Tablo([new("Araç", Genislik: "1.4*", MinGenislik: 170), new("Kapasite"), new("Yaş", Genislik: "*", MinGenislik: 110), new("Durum"), new("Son sefer"), new("Eşleştirme puanı", false, "1.6*", 190, true), new("")], satirlar, bosMetin: "Motorlu araç tanımlı değil.");
           return Dikey(8, Kart(Dikey(14, bilgi, GenisTablo(tablo, 1000)), "Araç önerisi: " + secili.Metin("yuk_no")),
                Ipucu("Puan (0-100) = 35 × kasa uygunluğu + 20 × kapasite kullanımı (%60 ve üstü tam puan) + 30 × (1 − boş km / 400) + 15 × zamanında müsaitlik. Boş km, aracın son konum ili ile yükleme ili merkezleri arasındaki tahmini karayolu mesafesidir. Süresi geçmiş engelleyici evrak, ADR uygunsuzluğu, kasa tipi ya da kapasite yetersizliği olan araç puanlanmaz."));
      }
@@ -174,7 +174,7 @@ public static class PlanlamaSayfasi
                }));
           }
           if (oneriler.Count == 0) return Kart(Bos("Güzergâhı uyan açık sefer yok (yükleme ve boşaltma illerine toplam " + esik + " km içinde).", "harita"), "Mevcut sefere ekle (parsiyel)");
-          var tablo = Tablo([new("Sefer"), new("Güzergâh", w: "*", en: 130), new("Başlangıç"), new("Kalan kapasite", sag: true), new("Güzergâh sapması", sag: true), new("", false, "1.4*", 120, true)],
+          var tablo = Tablo([new("Sefer"), new("Güzergâh", Genislik: "*", MinGenislik: 130), new("Başlangıç"), new("Kalan kapasite", Sigdir: true), new("Güzergâh sapması", Sigdir: true), new("", false, "1.4*", 120, true)],
                oneriler.OrderBy(x => x.Sapma).Take(8).Select(x => x.Satir));
           return Kart(GenisTablo(tablo, 900), "Mevcut sefere ekle (parsiyel)");
      }
@@ -208,7 +208,7 @@ public static class PlanlamaSayfasi
                }
           }
           if (satirlar.Count == 0) return Kart(Bos("Şu an açık seferlerin varış iline yakın (" + esik + " km) bekleyen yük yok.", "geri"), "Dönüş yükü önerileri");
-          var tablo = Tablo([new("Sefer / araç"), new("Varış"), new("Dönüş yükü", w: "2*", en: 200), new("Yükleme"), new("Varıştan uzaklık", sag: true), new("")], satirlar.Take(10));
+          var tablo = Tablo([new("Sefer / araç"), new("Varış"), new("Dönüş yükü", Genislik: "2*", MinGenislik: 200), new("Yükleme"), new("Varıştan uzaklık", Sigdir: true), new("")], satirlar.Take(10));
           return Kart(GenisTablo(tablo, 900), "Dönüş yükü önerileri");
      }
 }

@@ -88,7 +88,7 @@ public static class TopluFaturaSayfasi
         sayfa.Children.Add(Ui.DengeliIzgara(new UIElement[] { Ui.Istatistik("Faturalanmamış yük", yukler.Count.ToString(Inv), "kutu", "turuncu"), Ui.Istatistik("Müşteri", yukler.Select(y => y.Tam("cari_id")).Distinct().Count().ToString(Inv), "kullanicilar", "mor"),
             Ui.Istatistik("Toplam (KDV hariç)", Tr.ParaBicim(toplam, "₺"), "para", "yesil"), Ui.Istatistik("Teslim kanıtı eksik", kanitEksik.ToString(Inv), "uyari", kanitEksik != 0 ? "kirmizi" : "gri") }, 4, 16, 200));
 
-        var tablo = Ui.Tablo(new[] { new TabloSutunu("", false, "34"), new TabloSutunu("Yük"), new TabloSutunu("Müşteri", false, "1.5*", 150), new TabloSutunu("Güzergâh", false, "1.2*", 130), new TabloSutunu("Teslim"), new TabloSutunu("Kanıt"), new TabloSutunu("Navlun", sayisal: true), new TabloSutunu("Bekleme + ek", sayisal: true), new TabloSutunu("Toplam", sayisal: true) },
+        var tablo = Ui.Tablo(new[] { new TabloSutunu("", false, "34"), new TabloSutunu("Yük"), new TabloSutunu("Müşteri", false, "1.5*", 150), new TabloSutunu("Güzergâh", false, "1.2*", 130), new TabloSutunu("Teslim"), new TabloSutunu("Kanıt"), new TabloSutunu("Navlun", Sigdir: true), new TabloSutunu("Bekleme + ek", Sigdir: true), new TabloSutunu("Toplam", Sigdir: true) },
             satirlar, new object[] { null, null, null, null, null, null, null, Ui.Kalin("Toplam"), Ui.Kalin(Tr.ParaBicim(toplam, "₺")) }, acilis: null);
         var tarih = Ui.Tarih("Fatura tarihi", Saat.Bugun);
         var mod = Ui.Secim("Gruplama", new[] { new SecimOgesi("cari", "Müşteri başına tek fatura"), new SecimOgesi("yuk", "Her yük için ayrı fatura") }, "cari", arama: false);

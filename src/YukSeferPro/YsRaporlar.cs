@@ -105,7 +105,7 @@ public static class YsRaporlar
                 new TabloSutunu("Ton başı gelir", Sigdir: true)
             ],
             satirlar,
-            ipucu: [Ui.Kalin("Toplam"), Ui.Kalin(toplamSefer.ToString(Inv)), null, null, Ui.Kalin(Tr.ParaBicim(toplamNet, "₺")),
+            alt: [Ui.Kalin("Toplam"), Ui.Kalin(toplamSefer.ToString(Inv)), null, null, Ui.Kalin(Tr.ParaBicim(toplamNet, "₺")),
                 toplamGelir > 0 ? Tr.SayiBicim(toplamNet / toplamGelir * 100, 1) + " %" : "—", null, null]);
         return Ui.Dikey(16, tanim.filtre,
             Ui.Kart(Ui.GenisTablo(tablo, 900), aralikEtiket),
@@ -148,9 +148,9 @@ public static class YsRaporlar
             ]);
         }
         if (satirlar.Count == 0) return Ui.Kart(Ui.Bos("Açık müşteri alacağı yok.", "para"));
-        List<object> ipucu = [Ui.Kalin("Toplam")];
-        ipucu.AddRange(toplamlar.Select(v => (object)Ui.Kalin(Tr.ParaBicim(v, "₺"))));
-        ipucu.Add(null);
+        List<object> toplamSatiri = [Ui.Kalin("Toplam")];
+        toplamSatiri.AddRange(toplamlar.Select(v => (object)Ui.Kalin(Tr.ParaBicim(v, "₺"))));
+        toplamSatiri.Add(null);
         TabloGorunumu tablo = Ui.Tablo(
             [
                 new TabloSutunu(Metin: "Müşteri", Genislik: "1.8*", MinGenislik: 160),
@@ -163,8 +163,8 @@ public static class YsRaporlar
                 new TabloSutunu("Risk limiti", Sigdir: true)
             ],
             satirlar,
-            car: i => Gezgin.Ac("cari", cariler[i]),
-            ipucu: ipucu);
+            tikla: i => Gezgin.Ac("cari", cariler[i]),
+            alt: toplamSatiri);
         return Ui.Dikey(16,
             Ui.Kart(Ui.GenisTablo(tablo, 860), "Vade yaşlandırma (" + Tr.TarihBicim(Tr.Bugun()) + ")"),
             Ui.Ipucu("Kesilmiş faturaların kalanı vade tarihine göre gruplanır; faturaya bağlanmamış tahsilatlar vadesi en eski faturadan düşülür."));

@@ -183,7 +183,7 @@ internal sealed class AnaPencere : Window
         var sanal = (dv.Sanallar.GetValueOrDefault(tablo) ?? []).Select(s => s.Alan);
         var alanlar = Sema.Tablolar[tablo].Alanlar.Keys.Take(7).Concat(sanal).Distinct().ToList();
         var renk = dv.SatirRenkleri.GetValueOrDefault(tablo);
-        var tbl = Ui.Tablo([new TabloSutunu("", "12"), .. alanlar.Select(a => new TabloSutunu(Etiket(tablo, a)))],
+        var tbl = Ui.Tablo([new TabloSutunu("", false, "12"), .. alanlar.Select(a => new TabloSutunu(Etiket(tablo, a)))],
             satirlar.Select(r => (object[])[renk?.Invoke(r, App) is { } c ? Ui.Rozet(" ", c, true) : null, .. alanlar.Select(a => Deger(tablo, a, r[a], false))]),
             null, i => Ac(tablo, satirlar[i].Id));
         var s = new SayfaIcerigi(Ui.GenisTablo(tbl, 900))

@@ -279,9 +279,9 @@ public static class Ui
         _ => Yazi(Convert.ToString(deger, CultureInfo.CurrentCulture), false, 13, false, sar)
     };
 
-    public static TabloGorunumu Tablo(IReadOnlyList<TabloSutunu> sutunlar, IEnumerable<object[]> satirlar, IReadOnlyList<object> ipucu = null, Action<int> car = null,
+    public static TabloGorunumu Tablo(IReadOnlyList<TabloSutunu> sutunlar, IEnumerable<object[]> satirlar, IReadOnlyList<object> alt = null, Action<int> tikla = null,
         string bosMetin = "Kayıt bulunamadı.", bool zebra = true, Action<int> acilis = null, bool vurgu = true) =>
-        new(sutunlar, satirlar, ipucu, car, bosMetin, zebra, acilis, vurgu);
+        new(sutunlar, satirlar, alt, tikla, bosMetin, zebra, acilis, vurgu);
 
     // Geniş tablo için yatay kaydırma: genişliği doldurur ama minGenislik'ten hiç daralmaz.
     public static UIElement GenisTablo(UIElement tablo, double minGenislik = 0)

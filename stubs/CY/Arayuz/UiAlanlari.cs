@@ -122,24 +122,18 @@ public sealed class TarihAlani : StackPanel
     }
 }
 
-// Alanlar iki türlü adlandırılır: (Metin, Sigdir, Genislik, MinGenislik) ve (metin, w, en, sag/sayisal).
-// Sigdir = sag = sayisal: sağa yaslı sayı sütunu. Genislik: "Auto", "*", "1.6*" veya piksel. Sar: metni kaydırır.
-public sealed record TabloSutunu(string Metin, bool Sigdir = false, string Genislik = "Auto", double MinGenislik = 0, bool Sar = false)
-{
-    public TabloSutunu(string Metin) : this(Metin, false) { }
-
-    public TabloSutunu(string metin, string w = "Auto", double en = 0, bool sag = false, bool sayisal = false) : this(metin, sag || sayisal, w, en) { }
-}
+// Sigdir: sağa yaslı sayı sütunu. Genislik: "Auto", "*", "1.6*" veya piksel. Sar: metni kaydırır.
+public sealed record TabloSutunu(string Metin, bool Sigdir = false, string Genislik = "Auto", double MinGenislik = 0, bool Sar = false);
 
 // Tablo: başlık satırı, satırlar (string → yazı, UIElement aynen, null → boş), isteğe bağlı alt satır.
-// car: satıra tıklama (indeksle); acilis: satıra çift tık; zebra: sırayla gölgeli satırlar; vurgu: fare altındaki satır.
+// tikla: satıra tıklama (indeksle); acilis: satıra çift tık; zebra: sırayla gölgeli satırlar; vurgu: fare altındaki satır.
 public sealed class TabloGorunumu : Border
 {
     static readonly Brush Golge = Ui.Firca("gri", 0x0d), Vurgu = Ui.Firca("mavi", 0x16);
     readonly Grid izgara = new();
     readonly IReadOnlyList<TabloSutunu> sutunlar;
 
-    internal TabloGorunumu(IReadOnlyList<TabloSutunu> sutunlar, IEnumerable<object[]> satirlar, IReadOnlyList<object> alt, Action<int> car,
+    internal TabloGorunumu(IReadOnlyList<TabloSutunu> sutunlar, IEnumerable<object[]> satirlar, IReadOnlyList<object> alt, Action<int> tikla,
         string bosMetin, bool zebra, Action<int> acilis, bool vurgu)
     {
         this.sutunlar = sutunlar;
@@ -159,10 +153,10 @@ public sealed class TabloGorunumu : Border
                     h.MouseEnter += (_, _) => zemin.Background = Vurgu;
                     h.MouseLeave += (_, _) => zemin.Background = asil;
                 }
-                if (car != null)
+                if (tikla != null)
                 {
                     h.Cursor = Cursors.Hand;
-                    h.MouseLeftButtonUp += (_, _) => car(no);
+                    h.MouseLeftButtonUp += (_, _) => tikla(no);
                 }
                 if (acilis != null) h.MouseLeftButtonDown += (_, e) => { if (e.ClickCount == 2) acilis(no); };
             }
