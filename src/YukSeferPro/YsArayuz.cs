@@ -21,7 +21,7 @@ namespace YukSeferPro {
             Ui.Rozet(adlar.TryGetValue(anahtar, out string a) ? a : anahtar, renkler.TryGetValue(anahtar, out string r) ? r : "gri");
         public static object Surec(string durum) => durum == null ? "—" : DurumRozeti(Ys.SeferDurum, Ys.SeferRenk, durum);
 
-        // 🔑 yönetici+operasyon — CARİ DETAY: Alacağımız/Borcumuz, vadesi geçen (açık faturalardan), risk limiti.
+        // Cari detayı: alacağımız/borcumuz, vadesi geçen (açık faturalardan), risk limiti.
         public static object CariOzeti(Kayit k, Uygulama app) {
             if (!Ys.Finans(app)) return null;
             var faturalar = Ys.CariAcikFaturalar(app, k.Id);
@@ -36,7 +36,7 @@ namespace YukSeferPro {
             return Ui.Bolum("Cari özet", Ui.Izgara(kartlar, 2, 10, 0));
         }
 
-        // 🔑 yönetici+operasyon — ARAÇ DETAY: (a) km_basi_sabit_maliyet yalnız MOTORLU (b) süresi geçen/geçecek evrak.
+        // Araç detayı: km başı sabit maliyet yalnız motorlu araçta; süresi geçen/geçecek evrak.
         public static object AracOzeti(Kayit k, Uygulama app) {
             var kartlar = new List<UIElement> { Ui.Istatistik("Km sayacı", k["km_sayac"].SayiBicim(0) + " km", "harita", "mavi") };
             if (k.Metin("sinif") == "motorlu")
@@ -45,7 +45,7 @@ namespace YukSeferPro {
             long aracId = k.Id;
             kartlar.Add(Ui.Istatistik("Evrak uyarısı", uyari.ToString(Inv), "sertifika", uyari > 0 ? "kirmizi" : "yesil", "30 gün içinde biten / geçmiş",
                 () => Gezgin.Liste("evrak", new { arac_id = aracId })));
-            if (Ys.Finans(app) && k.Metin("sinif") == "motorlu") {   // bu-yıl-net-kâr: yalnız MOTORLU araçta
+            if (Ys.Finans(app) && k.Metin("sinif") == "motorlu") {   // bu yıl net kâr yalnız motorlu araçta
                 string basYil = Saat.Simdi.Year.ToString(Inv) + "-01-01 00:00:00";
                 var kosul = new Kosul { ["arac_id"] = k.Id, ["durum"] = "kapandi", ["planlanan_baslangic >="] = basYil };
                 kartlar.Add(Ui.Istatistik("Bu yıl net kâr", app.Topla("sefer", "net_kar", kosul).ParaBicim("₺"), "para", "yesil", app.Say("sefer", kosul).ToString(Inv) + " kapanan sefer"));
@@ -53,7 +53,7 @@ namespace YukSeferPro {
             return Ui.Bolum("Araç özeti", Ui.Izgara(kartlar, 2, 10, 0));
         }
 
-        // 🔑 yönetici+operasyon — ŞOFÖR DETAY: bitmek üzere evrak + "🔑 finans: Şoförde avans / Bu ay prim+harcırah".
+        // Şoför detayı: bitmek üzere evrak; finans yetkisiyle şoförde avans ve bu ay prim + harcırah.
         public static object SoforOzeti(Kayit k, Uygulama app) {
             long soforId = k.Id;
             long uyari = Ys.EvrakUyariSayisi(app, "sofor_id", k.Id);
@@ -72,7 +72,7 @@ namespace YukSeferPro {
             return Ui.Bolum("Şoför özeti", yigin);
         }
 
-        // 🔑 yönetici+operasyon — YÜK NAVLUN ÖZETİ: tarife + güncel fiyat + hesaplanan navlun + ek ücret + bekleme
+        // Yük navlun özeti: tarife + güncel fiyat + hesaplanan navlun + ek ücret + bekleme
         // + teslim kanıtı.
         public static object YukNavlun(Kayit y, Uygulama app) {
             var tarife = !y.Bos("navlun_tarife_id") ? app.Bul("navlun_tarife", y.Tam("navlun_tarife_id")) : null;
@@ -107,7 +107,7 @@ namespace YukSeferPro {
             return Ui.Bolum("Navlun ve teslim", yigin);
         }
 
-        // 🔑 yönetici+operasyon — SEFER KÂR-ZARAR DÖKÜMÜ: gelir − giderler = NET KÂR/ZARAR (formül).
+        // Sefer kâr-zarar dökümü: gelir − giderler = net kâr/zarar.
         public static object SeferKarZarar(Kayit s, Uygulama app) {
             var yigin = Ui.Dikey(10);
             if (!s.Bos("surus_uyarisi")) yigin.Children.Add(Ui.Uyari(s.Metin("surus_uyarisi"), "uyari"));
